@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Authorization;
+
+namespace EvdeLia.Components.Layout;
+
+[Authorize]
+public partial class ReconnectModal
+{
+}
