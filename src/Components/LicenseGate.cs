@@ -32,7 +32,7 @@ public class LicenseGate : ComponentBase
     private bool shouldRedirectToAbout;
 
     [Parameter]
-    public RouteData RouteData { get; set; } = default!;
+    public Microsoft.AspNetCore.Components.RouteData RouteData { get; set; } = default!;
 
     [Inject]
     private ILicenseService LicenseService { get; set; } = default!;

@@ -16,7 +16,7 @@ public class Routes : ComponentBase
         builder.AddComponentParameter(2, nameof(Router.NotFoundPage), typeof(NotFound));
         // Every matched route passes through LicenseGate, which also applies authorization.
         // Unmatched routes render NotFound without the gate.
-        builder.AddComponentParameter(3, nameof(Router.Found), (RenderFragment<RouteData>)(routeData => found =>
+        builder.AddComponentParameter(3, nameof(Router.Found), (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => found =>
         {
             found.OpenComponent<LicenseGate>(4);
             found.AddComponentParameter(5, nameof(LicenseGate.RouteData), routeData);
