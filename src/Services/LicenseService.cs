@@ -115,6 +115,15 @@ public class LicenseService : ILicenseService
         return BuildStatusResult(state);
     }
 
+    /// <summary>
+    /// True only while the installation is activated or its trial is running.
+    /// </summary>
+    public async Task<bool> IsLicensedOrTrialActiveAsync()
+    {
+        var status = (await GetStatusAsync()).Status;
+        return status is LicenseStatusKind.Activated or LicenseStatusKind.TrialActive;
+    }
+
     public async Task<LicenseStatusResult> SaveSuccessfulActivationAsync(string licenseKey, string activationEmail, string validationMessage)
     {
         if (string.IsNullOrWhiteSpace(licenseKey))

@@ -1,0 +1,134 @@
+using System.Security.Claims;
+using EvdeLia.Components;
+using EvdeLia.Data;
+using EvdeLia.Data.Seeders;
+using EvdeLia.Services;
+using EvdeLia.Services.Security;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// Written by the email settings page; the port it holds takes effect at the next start.
+builder.Configuration.AddJsonFile(Path.Combine(Directory.GetCurrentDirectory(), "runtime-settings.json"), optional: true);
+
+var webPort = builder.Configuration.GetValue<int?>("WebServer:Port") ?? 5233;
+builder.WebHost.UseUrls($"http://0.0.0.0:{webPort}");
+
+var mediaOptions = new MediaStorageOptions
+{
+    AppDataPath = Path.GetFullPath(builder.Configuration["MediaStorage:AppDataPath"] ?? "App_Data"),
+    MediaRootPath = Path.GetFullPath(builder.Configuration["MediaStorage:MediaRootPath"] ?? Path.Combine("App_Data", "media"))
+};
+Directory.CreateDirectory(mediaOptions.AppDataPath);
+builder.Services.AddSingleton(mediaOptions);
+
+var fileLogger = new FileLoggerProvider(Path.Combine(mediaOptions.AppDataPath, "logs"));
+builder.Logging.AddProvider(fileLogger);
+builder.Services.AddSingleton(fileLogger);
+
+builder.Services.AddDataProtection()
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(mediaOptions.AppDataPath, "keys")));
+
+builder.Services.AddDbContextFactory<AppDbContext>(options =>
+    options.UseNpgsql(builder.Configuration.GetConnectionString("DefaultConnection")));
+builder.Services.AddDbContextFactory<MediaDbContext>(options =>
+    options.UseSqlite($"Data Source={Path.Combine(mediaOptions.AppDataPath, "media.db")}"));
+
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(options =>
+    {
+        options.LoginPath = "/login";
+        options.AccessDeniedPath = "/login";
+    });
+builder.Services.AddAuthorization();
+builder.Services.AddCascadingAuthenticationState();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddHttpClient();
+builder.Services.AddMemoryCache();
+builder.Services.AddSignalR();
+builder.Services.AddControllers();
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+
+builder.Services.AddSingleton<ILicenseService, LicenseService>();
+builder.Services.AddSingleton<IEmailService, EmailService>();
+builder.Services.AddSingleton<BugReportService>();
+builder.Services.AddScoped<AppThemeState>();
+builder.Services.AddScoped<TimeDisplayState>();
+builder.Services.AddScoped<TimeFormattingService>();
+
+var app = builder.Build();
+
+EncryptedStringValueConverter.Configure(app.Services.GetRequiredService<IDataProtectionProvider>());
+
+using (var scope = app.Services.CreateScope())
+{
+    using var db = scope.ServiceProvider.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+    db.Database.Migrate();
+    SensorLibrarySeeder.Seed(db);
+    StartupDataSeeder.Seed(db, app.Configuration["Admin:InitialPassword"], app.Logger);
+
+    using var mediaDb = scope.ServiceProvider.GetRequiredService<IDbContextFactory<MediaDbContext>>().CreateDbContext();
+    mediaDb.Database.EnsureCreated();
+}
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapStaticAssets();
+app.MapControllers();
+
+// The sign-in form posts here with its antiforgery token; the rule matches the mobile login.
+app.MapPost("/login", async ([FromForm] string? username, [FromForm] string? password, [FromForm] bool? rememberMe,
+    [FromForm] string? returnUrl, HttpContext http, IDbContextFactory<AppDbContext> dbFactory) =>
+{
+    if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
+        return Results.LocalRedirect("/login?error=invalid");
+
+    await using var db = await dbFactory.CreateDbContextAsync();
+    var user = await db.AppUsers.FirstOrDefaultAsync(u => u.IsActive && (u.Username == username || u.Email == username));
+    if (user == null || (user.LockoutEndUtc.HasValue && user.LockoutEndUtc.Value > DateTime.UtcNow))
+        return Results.LocalRedirect("/login?error=invalid");
+
+    if (!PasswordService.VerifyPassword(password, user.PasswordHash))
+    {
+        user.FailedLoginAttempts++;
+        if (user.FailedLoginAttempts >= 5)
+            user.LockoutEndUtc = DateTime.UtcNow.AddMinutes(15);
+        await db.SaveChangesAsync();
+        return Results.LocalRedirect("/login?error=invalid");
+    }
+
+    user.FailedLoginAttempts = 0;
+    user.LockoutEndUtc = null;
+    await db.SaveChangesAsync();
+
+    var identity = new ClaimsIdentity(new[]
+    {
+        new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()),
+        new Claim(ClaimTypes.Name, user.Username),
+        new Claim(ClaimTypes.Email, user.Email),
+        new Claim(ClaimTypes.Role, user.Role)
+    }, CookieAuthenticationDefaults.AuthenticationScheme);
+
+    await http.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity),
+        new AuthenticationProperties { IsPersistent = rememberMe == true });
+
+    return Results.LocalRedirect(!string.IsNullOrEmpty(returnUrl) && returnUrl.StartsWith('/') && !returnUrl.StartsWith("//") ? returnUrl : "/");
+});
+
+// The layout's logout form posts no token.
+app.MapPost("/logout", async (HttpContext http) =>
+{
+    await http.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
+    return Results.LocalRedirect("/login");
+}).DisableAntiforgery();
+
+app.MapRazorComponents<App>()
+    .AddInteractiveServerRenderMode();
+
+app.Run();

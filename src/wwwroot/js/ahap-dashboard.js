@@ -1,0 +1,2 @@
+// Chart helpers that the dashboard and weather station pages call through JS interop.
+window.ahapDashboard = window.ahapDashboard || {};
