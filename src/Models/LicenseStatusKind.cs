@@ -1,0 +1,9 @@
+namespace EvdeLia.Models;
+
+public enum LicenseStatusKind
+{
+    TrialNotStarted,
+    TrialActive,
+    TrialExpired,
+    Activated
+}
