@@ -17,6 +17,8 @@ builder.Configuration.AddJsonFile(Path.Combine(Directory.GetCurrentDirectory(), 
 
 var webPort = builder.Configuration.GetValue<int?>("WebServer:Port") ?? 5233;
 builder.WebHost.UseUrls($"http://0.0.0.0:{webPort}");
+// Serves the framework's and the build's static assets when run from the build output in any environment.
+builder.WebHost.UseStaticWebAssets();
 
 var mediaOptions = new MediaStorageOptions
 {

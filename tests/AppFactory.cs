@@ -1,0 +1,44 @@
+using EvdeLia.Data;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EvdeLia.Tests;
+
+/// <summary>
+/// Starts the real program against its own new PostgreSQL database and temporary data folder;
+/// both are removed when the factory is disposed.
+/// </summary>
+public class AppFactory : WebApplicationFactory<Program>
+{
+    public const string AdminPassword = "Admin-Test-Pass1";
+
+    private static readonly string ServerConnection =
+        Environment.GetEnvironmentVariable("AHAP_TEST_CONNECTION") ?? "Host=127.0.0.1;Port=5432;Username=ahap;Password=ahap";
+
+    public string ConnectionString { get; } = ServerConnection + $";Database=ahap_test_{Guid.NewGuid():N}";
+
+    public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+        builder.UseSetting("Admin:InitialPassword", AdminPassword);
+        builder.UseSetting("MediaStorage:AppDataPath", AppDataPath);
+        builder.UseSetting("MediaStorage:MediaRootPath", Path.Combine(AppDataPath, "media"));
+    }
+
+    public AppDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await using (var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(ConnectionString).Options))
+        {
+            await db.Database.EnsureDeletedAsync();
+        }
+        if (Directory.Exists(AppDataPath))
+            Directory.Delete(AppDataPath, recursive: true);
+    }
+}
