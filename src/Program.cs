@@ -2,7 +2,9 @@ using System.Security.Claims;
 using EvdeLia.Components;
 using EvdeLia.Data;
 using EvdeLia.Data.Seeders;
+using EvdeLia.Hubs;
 using EvdeLia.Services;
+using EvdeLia.Services.Queues;
 using EvdeLia.Services.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -61,6 +63,10 @@ builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
 builder.Services.AddScoped<TimeDisplayState>();
 builder.Services.AddScoped<TimeFormattingService>();
+builder.Services.AddSingleton<RuleEvaluationQueue>();
+// One broker instance serves both as the hosted service and as the publisher the pages call.
+builder.Services.AddSingleton<MqttBrokerService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
 
 var app = builder.Build();
 
@@ -83,6 +89,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapControllers();
+app.MapHub<AutomationHub>("/hubs/automation");
 
 // The sign-in form posts here with its antiforgery token; the rule matches the mobile login.
 app.MapPost("/login", async ([FromForm] string? username, [FromForm] string? password, [FromForm] bool? rememberMe,

@@ -19,6 +19,9 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public string ConnectionString { get; } = ServerConnection + $";Database=ahap_test_{Guid.NewGuid():N}";
 
+    /// <summary>A free port for this instance's embedded MQTT broker.</summary>
+    public int MqttPort { get; } = FreePort();
+
     public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -27,6 +30,16 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("Admin:InitialPassword", AdminPassword);
         builder.UseSetting("MediaStorage:AppDataPath", AppDataPath);
         builder.UseSetting("MediaStorage:MediaRootPath", Path.Combine(AppDataPath, "media"));
+        builder.UseSetting("Mqtt:Port", MqttPort.ToString());
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public AppDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();

@@ -28,7 +28,7 @@ public class MqttBrokerService : IHostedService, IDisposable
     private readonly ILogger<MqttBrokerService> _logger;
     private readonly IConfiguration _config;
     private MqttServer? _server;
-    private MQTTnet.Client.IMqttClient? _internalClient;
+    private IMqttClient? _internalClient;
     private bool _disposed;
 
     public int MqttPort { get; private set; } = 1883;
@@ -51,21 +51,20 @@ public class MqttBrokerService : IHostedService, IDisposable
     {
         MqttPort = _config.GetValue<int?>("Mqtt:Port") ?? 1883;
 
-        var factory = new MQTTnet.MqttFactory();
         var serverOptions = new MqttServerOptionsBuilder()
             .WithDefaultEndpoint()
             .WithDefaultEndpointPort(MqttPort)
             .Build();
 
-        _server = factory.CreateMqttServer(serverOptions);
+        _server = new MqttServerFactory().CreateMqttServer(serverOptions);
         _server.ClientConnectedAsync += OnClientConnectedAsync;
         _server.ClientDisconnectedAsync += OnClientDisconnectedAsync;
 
         await _server.StartAsync();
         _logger.LogInformation("MQTT broker started on port {Port}.", MqttPort);
 
-        _internalClient = factory.CreateMqttClient();
-        var clientOptions = new MQTTnet.Client.MqttClientOptionsBuilder()
+        _internalClient = new MqttClientFactory().CreateMqttClient();
+        var clientOptions = new MqttClientOptionsBuilder()
             .WithTcpServer("127.0.0.1", MqttPort)
             .WithClientId("ahap-server-internal")
             .WithCleanSession()
@@ -75,7 +74,7 @@ public class MqttBrokerService : IHostedService, IDisposable
 
         _internalClient.ApplicationMessageReceivedAsync += OnMessageReceivedAsync;
 
-        var subscribeOptions = new MQTTnet.Client.MqttClientSubscribeOptionsBuilder()
+        var subscribeOptions = new MqttClientSubscribeOptionsBuilder()
             .WithTopicFilter("ahap/board/+/heartbeat", qualityOfServiceLevel: MqttQualityOfServiceLevel.AtMostOnce)
             .WithTopicFilter("ahap/board/+/telemetry", qualityOfServiceLevel: MqttQualityOfServiceLevel.AtMostOnce)
             .WithTopicFilter("ahap/board/+/status", qualityOfServiceLevel: MqttQualityOfServiceLevel.AtMostOnce)
@@ -114,7 +113,7 @@ public class MqttBrokerService : IHostedService, IDisposable
         return Task.CompletedTask;
     }
 
-    private async Task OnMessageReceivedAsync(MQTTnet.Client.MqttApplicationMessageReceivedEventArgs e)
+    private async Task OnMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs e)
     {
         var topic = e.ApplicationMessage.Topic;
         var payload = e.ApplicationMessage.ConvertPayloadToString();
