@@ -67,6 +67,12 @@ builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
+builder.Services.AddSingleton<FirmwareTemplateService>();
+builder.Services.AddSingleton<BaseSketchGeneratorService>();
+builder.Services.AddSingleton<ArduinoCliService>();
+// One build service queues the builds for the pages and runs them as the hosted service.
+builder.Services.AddSingleton<FirmwareBuildService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildService>());
 
 var app = builder.Build();
 

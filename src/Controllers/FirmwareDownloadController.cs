@@ -82,7 +82,7 @@ public class FirmwareDownloadController : ControllerBase
     private static string SanitizeName(string name) =>
         new string(name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray()).Trim('-');
 
-    private static string? DetectServerIp()
+    internal static string? DetectServerIp()
     {
         try
         {
