@@ -1593,7 +1593,7 @@ namespace EvdeLia.Services
                         sb.AppendLine($"    flow{no}Pulses = 0;");
                         sb.AppendLine($"    interrupts();");
                         sb.AppendLine($"    {s}.pulseCount = pulses{no};");
-                        sb.AppendLine($"    {s}.flowRate = (pulses{no} / FLOW{no}_PULSES_PER_LMIN) / (TELEMETRY_MS / 60000.0);");
+                        sb.AppendLine($"    {s}.flowRate = (pulses{no} / FLOW{no}_PULSES_PER_LMIN) / (TELEMETRY_MS / 1000.0);");
                         sb.AppendLine($"    {s}.totalVolume += pulses{no} / (FLOW{no}_PULSES_PER_LMIN * 60.0);");
                         sb.AppendLine($"    Serial.print(\"[S{no}] flow=\"); Serial.print({s}.flowRate); Serial.print(\"L/min total=\"); Serial.print({s}.totalVolume); Serial.println(\"L\");");
                         sb.AppendLine("  }");
