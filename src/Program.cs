@@ -67,6 +67,8 @@ builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
+builder.Services.AddSingleton<SensorAlertEvaluator>();
+builder.Services.AddSingleton<SensorConditionEvaluator>();
 
 var app = builder.Build();
 

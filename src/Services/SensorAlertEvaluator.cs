@@ -175,7 +175,7 @@ public class SensorAlertEvaluator
 
             var conditionSummary = BuildConditionSummary(rule, latestValues);
             var body = BuildEmailBody(rule, conditionSummary, wasAlreadyActive);
-            var result = await _emailService.SendEmailAsync(recipient, subject, body);
+            var result = await _emailService.SendEmailAsync(recipient, subject, body, isHtml: true);
 
             // Stamped whether or not the send succeeded, so a failed send also starts the
             // cooldown.
