@@ -69,6 +69,7 @@ builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
+builder.Services.AddHostedService<RuleEvaluationWorker>();
 
 var app = builder.Build();
 
