@@ -73,6 +73,9 @@ builder.Services.AddSingleton<ArduinoCliService>();
 // One build service queues the builds for the pages and runs them as the hosted service.
 builder.Services.AddSingleton<FirmwareBuildService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildService>());
+builder.Services.AddSingleton<SensorAlertEvaluator>();
+builder.Services.AddSingleton<SensorConditionEvaluator>();
+builder.Services.AddHostedService<RuleEvaluationWorker>();
 
 var app = builder.Build();
 
