@@ -651,10 +651,10 @@ public class EditUser : ComponentBase
         public string Email { get; set; } = string.Empty;
 
         /// <summary>
-        /// Blank passes here because StringLength skips empty strings, so the minimum of 6 applies
-        /// only when a password is typed.
+        /// Blank passes here because RegularExpression skips empty strings, so the length of 6 to
+        /// 100 applies only when a password is typed.
         /// </summary>
-        [StringLength(100, MinimumLength = 6, ErrorMessage = "New password must be at least 6 characters.")]
+        [RegularExpression("^.{6,100}$", ErrorMessage = "New password must be at least 6 characters.")]
         public string Password { get; set; } = string.Empty;
 
         public string ConfirmPassword { get; set; } = string.Empty;
