@@ -606,12 +606,12 @@ namespace EvdeLia.Components.Pages
                 var user = await db.AppUsers.FirstOrDefaultAsync(x => x.UserId == PendingDeleteUserId.Value);
                 if (user == null)
                 {
-                    Message = "User not found.";
                     PendingDeleteUserId = null;
                     PendingDeleteUsername = string.Empty;
-                    // Reloading drops a row that no longer exists. It also clears Message, so
-                    // "User not found." does not survive the reload.
+                    // Reloading drops a row that no longer exists. It also clears Message, so the
+                    // message is set after it.
                     await LoadUsersAsync();
+                    Message = "User not found.";
                     return;
                 }
 
@@ -620,10 +620,10 @@ namespace EvdeLia.Components.Pages
                 // against the row just read from the database.
                 if (string.Equals(user.Username, ProtectedAdminUsername, StringComparison.OrdinalIgnoreCase))
                 {
-                    Message = "The default admin account cannot be deleted.";
                     PendingDeleteUserId = null;
                     PendingDeleteUsername = string.Empty;
                     await LoadUsersAsync();
+                    Message = "The default admin account cannot be deleted.";
                     return;
                 }
 
@@ -631,10 +631,10 @@ namespace EvdeLia.Components.Pages
                 // and this rule does not apply.
                 if (CurrentUserId.HasValue && user.UserId == CurrentUserId.Value)
                 {
-                    Message = "You cannot delete the account you are currently signed in with.";
                     PendingDeleteUserId = null;
                     PendingDeleteUsername = string.Empty;
                     await LoadUsersAsync();
+                    Message = "You cannot delete the account you are currently signed in with.";
                     return;
                 }
 
