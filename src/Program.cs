@@ -59,6 +59,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<IEmailService, EmailService>();
+builder.Services.AddSingleton<IPasswordResetService, PasswordResetService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
 builder.Services.AddScoped<TimeDisplayState>();
