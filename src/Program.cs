@@ -47,6 +47,19 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
     {
         options.LoginPath = "/login";
         options.AccessDeniedPath = "/login";
+        // The API answers with the status code instead of sending its callers to the sign-in page.
+        options.Events.OnRedirectToLogin = context =>
+        {
+            if (context.Request.Path.StartsWithSegments("/api")) context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            else context.Response.Redirect(context.RedirectUri);
+            return Task.CompletedTask;
+        };
+        options.Events.OnRedirectToAccessDenied = context =>
+        {
+            if (context.Request.Path.StartsWithSegments("/api")) context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            else context.Response.Redirect(context.RedirectUri);
+            return Task.CompletedTask;
+        };
     });
 builder.Services.AddAuthorization();
 builder.Services.AddCascadingAuthenticationState();
@@ -77,6 +90,8 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildServi
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
 builder.Services.AddHostedService<RuleEvaluationWorker>();
+// The weather station page and the mobile API read the weather snapshot and history through it.
+builder.Services.AddSingleton<WeatherStationService>();
 
 var app = builder.Build();
 

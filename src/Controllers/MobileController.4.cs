@@ -134,6 +134,8 @@ public partial class MobileController : ControllerBase
         f.FlashLedManualState = req.State;
         f.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync();
+        // As the output toggle: the board gets its outputs, the flash LED pin among them, again.
+        _ = _mqttBroker.PublishOutputsForBoardAsync(f.RoleId);
         return Ok();
     }
 
@@ -146,6 +148,7 @@ public partial class MobileController : ControllerBase
         f.RecordingEnabled = req.Enabled;
         f.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync();
+        _ = _mqttBroker.PublishOutputsForBoardAsync(f.RoleId);
         return Ok();
     }
 
@@ -164,6 +167,7 @@ public partial class MobileController : ControllerBase
             f.FlashLedCaptureUntilUtc = DateTime.UtcNow.AddMilliseconds(f.FlashWarmupMilliseconds + 2000);
             f.UpdatedAtUtc = DateTime.UtcNow;
             await db.SaveChangesAsync();
+            _ = _mqttBroker.PublishOutputsForBoardAsync(f.RoleId);
         }
 
         return Ok(new { message = "Snapshot capture triggered." });

@@ -32,6 +32,7 @@ public static class SensorRuleConditionEvaluator
         var values = await db.SensorReadingValues
             .AsNoTracking()
             .Include(v => v.SensorChannel)
+            .Include(v => v.SensorReadingPacket)
             .Where(v => latestIds.Contains(v.SensorReadingValueId))
             .ToListAsync();
 

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using System.Security.Claims;
 
-namespace TelriRio.Controllers
+namespace EvdeLia.Controllers
 {
     [ApiController]
     [Route("api/mobile")]

@@ -8,6 +8,8 @@ using Microsoft.Extensions.Caching.Memory;
 using System.Collections.Concurrent;
 using System.Security.Claims;
 
+namespace EvdeLia.Controllers;
+
 public partial class MobileController : ControllerBase
 {
     [HttpGet("dashboard")]
@@ -43,18 +45,13 @@ public partial class MobileController : ControllerBase
         // Roles with no enabled schedules have no group here and fall back to a count of 0 below.
         var scheduleCountMap = scheduleCounts.ToDictionary(x => x.RoleId, x => x.Count);
 
-        // Only one device message is shown per role; if several devices share a role, the first
-        // one loaded wins and the order is not fixed by the query.
         var result = roles.Select(r => new
         {
             r.RoleId,
             r.Name,
             r.Description,
-            r.BoardIdentifier,
-            r.IsEnabled,
-            HasHardwareOutputs = r.Outputs?.Any(o => !o.IsOutputBySensorCondition) ?? false,
+            HasHardwareOutputs = r.Outputs?.Any() ?? false,
             HasDevice = boardDevices.Any(d => d.RoleId == r.RoleId),
-            DeviceMessage = boardDevices.FirstOrDefault(d => d.RoleId == r.RoleId)?.LastMessage,
             ActiveSchedules = scheduleCountMap.TryGetValue(r.RoleId, out var sCount) ? sCount : 0
         }).ToList();
 
@@ -128,9 +125,10 @@ public partial class MobileController : ControllerBase
             .Where(v => latestPacketIds.Contains(v.SensorReadingPacketId))
             .ToListAsync();
 
-        // ToDictionary throws on a duplicate key, so this assumes each latest packet holds at most
-        // one value per channel, and that no other channel's row shares one of these packet ids.
-        var latestValueByChannelId = latestValueRows.ToDictionary(x => x.SensorChannelId, x => x);
+        // A latest packet may hold one channel twice, and another channel's latest packet may hold
+        // an older value of this one, so each channel keeps its row of the newest packet.
+        var latestValueByChannelId = latestValueRows.GroupBy(x => x.SensorChannelId)
+            .ToDictionary(g => g.Key, g => g.MaxBy(x => (x.SensorReadingPacketId, x.SensorReadingValueId))!);
 
         var result = channels.Select(c =>
         {

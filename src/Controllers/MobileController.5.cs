@@ -7,6 +7,8 @@ using EvdeLia.Data;
 using EvdeLia.Models;
 using EvdeLia.Services;
 
+namespace EvdeLia.Controllers;
+
 public partial class MobileController : ControllerBase
 {
     // ── Email settings test ──────────────────────────────────────────
@@ -111,16 +113,22 @@ public partial class MobileController : ControllerBase
         if (string.IsNullOrWhiteSpace(req.Username) || string.IsNullOrWhiteSpace(req.Password))
             return BadRequest(new { error = "Username and password are required." });
 
+        // As on the Add User page, the email is required and unique, and both are checked trimmed.
+        var username = req.Username.Trim();
+        var email = req.Email?.Trim();
+        if (string.IsNullOrWhiteSpace(email))
+            return BadRequest(new { error = "Email is required." });
+
         await using var db = await _dbFactory.CreateDbContextAsync();
-        // The duplicate check compares the untrimmed name while the stored name is trimmed, so "
-        // bob" passes this check even when "bob" exists.
-        if (await db.AppUsers.AnyAsync(u => u.Username == req.Username))
+        if (await db.AppUsers.AnyAsync(u => u.Username == username))
             return Conflict(new { error = "Username already exists." });
+        if (await db.AppUsers.AnyAsync(u => u.Email == email))
+            return Conflict(new { error = "Email already exists." });
 
         var user = new AppUser
         {
-            Username = req.Username.Trim(),
-            Email = req.Email?.Trim() ?? string.Empty,
+            Username = username,
+            Email = email,
             PasswordHash = PasswordService.HashPassword(req.Password),
             Role = req.Role?.Trim() ?? "Viewer",
             IsActive = true,
@@ -298,8 +306,8 @@ public partial class MobileController : ControllerBase
                 latestNumericValue = latestValue?.NumericValue,
                 latestBooleanValue = latestValue?.BooleanValue,
                 latestTextValue = latestValue?.TextValue ?? string.Empty,
-                latestRawPayload = latestValue?.RawPayload ?? string.Empty,
-                latestReadingAtUtc = latestValue?.Timestamp.ToString("o") ?? s.LastReadingAtUtc?.ToString("o")
+                latestRawPayload = latestValue?.SensorReadingPacket?.RawPayloadJson ?? string.Empty,
+                latestReadingAtUtc = latestValue?.CapturedAtUtc.ToString("o") ?? s.LastReadingAtUtc?.ToString("o")
             };
         })
     };

@@ -1,4 +1,4 @@
-namespace SELTELIN.Api.Controllers;
+namespace EvdeLia.Controllers;
 
 public class TestEmailRequest
 {
