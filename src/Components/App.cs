@@ -22,6 +22,7 @@ public class App : ComponentBase
 
     private const string ScriptMarkup =
         "\n    <script src=\"_framework/blazor.web.js\"></script>\n    " +
+        "<script src=\"lib/chart.js/dist/chart.umd.js\"></script>\n    " +
         "<script src=\"js/ahap-dashboard.js\"></script>";
 
     /// <summary>
