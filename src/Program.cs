@@ -67,6 +67,10 @@ builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
+builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
 
 var app = builder.Build();
 

@@ -277,7 +277,7 @@ namespace EvdeLia.Controllers
             {
                 sensorChannelId = s.SensorChannelId,
                 sensorName = s.SensorName,
-                points = s.Points.Select(p => new { timestampUtc = p.TimestampUtc.ToString("o"), value = p.Value })
+                points = s.Points.Select(p => new { timestampUtc = p.Timestamp.ToString("o"), value = p.Value })
             }));
         }
 

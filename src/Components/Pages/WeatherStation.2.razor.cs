@@ -140,10 +140,6 @@ public class WeatherStation : ComponentBase, IDisposable
             RenderRecommendedSensors(builder);
             builder.CloseRegion();
         }
-
-        // The Chart.js script is emitted on every render, including while loading, so the library
-        // is on the page before any chart is drawn.
-        builder.AddMarkupContent(10, "<script src=\"https://cdnjs.cloudflare.com/ajax/libs/Chart.js/4.4.1/chart.umd.min.js\"></script>");
     }
 
     private void RenderToolbar(RenderTreeBuilder builder)
@@ -870,12 +866,12 @@ public class WeatherStation : ComponentBase, IDisposable
     // with null where a given sensor has no reading at that time — chart.js simply skips those.
     private (string[] Labels, List<object> Datasets) BuildChartPayload(List<WeatherSeriesHistory> series)
     {
-        var allTimestamps = series.SelectMany(s => s.Points.Select(p => p.At)).Distinct().OrderBy(t => t).ToList();
+        var allTimestamps = series.SelectMany(s => s.Points.Select(p => p.Timestamp)).Distinct().OrderBy(t => t).ToList();
         var labels = allTimestamps.Select(t => TimeFormat.Format(t, "MM/dd HH:mm")).ToArray();
 
         var datasets = series.Select((s, i) =>
         {
-            var lookup = s.Points.ToDictionary(p => p.At, p => (double?)p.Value);
+            var lookup = s.Points.ToDictionary(p => p.Timestamp, p => (double?)p.Value);
             var data = allTimestamps.Select(t => lookup.TryGetValue(t, out var v) ? v : null).ToArray();
             return (object)new
             {
