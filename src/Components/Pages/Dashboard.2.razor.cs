@@ -509,7 +509,7 @@ namespace EvdeLia.Components.Pages
                             .ToListAsync();
 
                         widget.HistoricalPoints = points;
-                        widget.LastLoadedTimestampUtc = DateTime.UtcNow;
+                        widget.LastLoadedTimestampUtc = points.Count > 0 ? points[^1].TimestampUtc : windowCutoff;
                     }
 
                     // Trim points that have rolled out of the visible time window (they stay in
