@@ -77,6 +77,10 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildServi
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
 builder.Services.AddHostedService<RuleEvaluationWorker>();
+builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
 
 var app = builder.Build();
 
