@@ -763,13 +763,14 @@ public class WeatherStation : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Clearing ChartRendered on every chart forces a full redraw with the new time axis rather
-    /// than an in-place data update.
+    /// Clearing ChartRendered on every chart once the new series are loaded forces a full redraw
+    /// with the new time axis rather than an in-place data update; cleared earlier, a render during
+    /// the load would draw the old series and mark them drawn.
     /// </summary>
     private async Task OnHistoryRangeChangedAsync()
     {
-        foreach (var chart in metricCharts) chart.ChartRendered = false;
         await LoadMetricHistoriesAsync();
+        foreach (var chart in metricCharts) chart.ChartRendered = false;
     }
 
     /// <summary>
