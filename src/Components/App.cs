@@ -15,6 +15,7 @@ public class App : ComponentBase
         "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1.0\">\n    " +
         "<base href=\"/\">\n    " +
         "<link rel=\"stylesheet\" href=\"lib/bootstrap/dist/css/bootstrap.min.css\">\n    " +
+        "<link rel=\"stylesheet\" href=\"lib/bootstrap-icons/font/bootstrap-icons.min.css\">\n    " +
         "<link rel=\"stylesheet\" href=\"A-HAPv3.styles.css\">\n    " +
         "<link rel=\"stylesheet\" href=\"app.css\">\n    ";
 
