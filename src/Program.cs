@@ -90,8 +90,10 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildServi
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
 builder.Services.AddHostedService<RuleEvaluationWorker>();
-// The weather station page and the mobile API read the weather snapshot and history through it.
 builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
 
 var app = builder.Build();
 
