@@ -16,15 +16,18 @@ public class EspController : ControllerBase
     private readonly AppDbContext _context;
     private readonly ILogger<EspController> _logger;
     private readonly ILicenseService _licenseService;
+    private readonly IEmailService _emailService;
 
     public EspController(
         AppDbContext context,
         ILogger<EspController> logger,
-        ILicenseService licenseService)
+        ILicenseService licenseService,
+        IEmailService emailService)
     {
         _context = context;
         _logger = logger;
         _licenseService = licenseService;
+        _emailService = emailService;
     }
 
     [HttpGet("outputs")]
@@ -178,6 +181,7 @@ public class EspController : ControllerBase
         }
 
         await _context.SaveChangesAsync();
+        await RoleStatusAlerts.SendIfChangedAsync(_context, _emailService, heartbeatResult.Role, _logger);
 
         var primaryFeed = await _context.VideoFeeds
             .AsNoTracking()

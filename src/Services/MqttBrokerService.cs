@@ -205,6 +205,7 @@ public class MqttBrokerService : IHostedService, IDisposable
 
         role.Status = "Online";
         await db.SaveChangesAsync();
+        await RoleStatusAlerts.SendIfChangedAsync(db, scope.ServiceProvider.GetRequiredService<IEmailService>(), role, _logger);
     }
 
     private async Task HandleTelemetryAsync(int roleId, string payload)
@@ -374,6 +375,8 @@ public class MqttBrokerService : IHostedService, IDisposable
             role.Status = "Offline";
 
         await db.SaveChangesAsync();
+        if (role != null)
+            await RoleStatusAlerts.SendIfChangedAsync(db, scope.ServiceProvider.GetRequiredService<IEmailService>(), role, _logger);
     }
 
     /// <summary>

@@ -313,10 +313,8 @@ namespace EvdeLia.Components.Pages
             // position with those rows. The count-based value is used instead. For example, three
             // rows all numbered 0 give 4. A mix such as {0, 2} keeps 1, because a positive number
             // exists.
-            if (nextOutputNo == 1 && usedOutputNos.Any(n => n <= 0))
+            if (usedPositiveOutputNos.Count == 0 && usedOutputNos.Any(n => n <= 0))
             {
-                // This count includes rows of every number, so it differs from the gap search
-                // whenever positive numbers are also present.
                 nextOutputNo = await Db.RoleOutputs
                     .AsNoTracking()
                     .CountAsync(o => o.RoleId == RoleId) + 1;
