@@ -1,0 +1,291 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Bunit;
+using EvdeLia.Components.Pages;
+using EvdeLia.Data;
+using EvdeLia.Models;
+using EvdeLia.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using MQTTnet;
+
+namespace EvdeLia.Tests;
+
+/// <summary>
+/// Roles, outputs and boards: the role pages, the board endpoints, the MQTT broker and the role status e-mails.
+/// </summary>
+public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private readonly AppFactory _factory;
+    private readonly BunitContext _ui = new();
+    private readonly IServiceScope _pageScope;
+
+    public RoleBoardTests(AppFactory factory)
+    {
+        _factory = factory;
+        _pageScope = factory.Services.CreateScope();
+        _ui.Services.AddFallbackServiceProvider(_pageScope.ServiceProvider);
+    }
+
+    public Task InitializeAsync() => SetTrialAsync(active: true);
+
+    public async Task DisposeAsync()
+    {
+        await _ui.DisposeAsync();
+        _pageScope.Dispose();
+    }
+
+    [Fact]
+    public async Task Pages_create_a_role_and_number_its_outputs()
+    {
+        var page = _ui.Render<AddNewRole>();
+        await page.Find("#newRoleName").ChangeAsync(new() { Value = "Greenhouse" });
+        await page.Find("form").SubmitAsync();
+
+        await using var db = _factory.CreateDb();
+        var role = await db.Roles.SingleAsync(r => r.Name == "Greenhouse");
+        Assert.Equal("Offline", role.Status);
+        Assert.True(await db.BoardDevices.AnyAsync(b => b.RoleId == role.RoleId));
+
+        foreach (var (name, pin, no) in new[] { ("Pump", "16", "1"), ("Fan", "17", "2") })
+        {
+            var add = RenderAddOutput(role.RoleId);
+            Assert.Equal(no, add.Find(".detail-value").TextContent);
+            await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = name });
+            await add.Find("input[type=number]").ChangeAsync(new() { Value = pin });
+            await add.Find("button.save-btn").ClickAsync(new());
+        }
+        Assert.Equal(new[] { 1, 2 }, await db.RoleOutputs.Where(o => o.RoleId == role.RoleId).OrderBy(o => o.GpioPin).Select(o => o.LocalOutputNo).ToListAsync());
+
+        var client = await WebClient.SignedInAsync(_factory);
+        Assert.Contains("Greenhouse", await client.GetStringAsync("/all-roles"));
+        Assert.Contains("Greenhouse", await client.GetStringAsync("/"));
+    }
+
+    [Theory]
+    [InlineData(new[] { 1, 2, 4 }, 3)]
+    [InlineData(new[] { 0, 3 }, 1)]
+    [InlineData(new[] { -1, 0 }, 3)]
+    public async Task AddOutput_offers_the_lowest_unused_number(int[] used, int expected)
+    {
+        var roleId = await AddRoleAsync("Numbers", false, used.Select(n => (n, false, false)).ToArray());
+
+        var add = RenderAddOutput(roleId);
+        Assert.Equal(expected.ToString(), add.Find(".detail-value").TextContent);
+        await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = "Added" });
+        await add.Find("button.save-btn").ClickAsync(new());
+
+        await using var db = _factory.CreateDb();
+        Assert.Equal(expected, (await db.RoleOutputs.SingleAsync(o => o.RoleId == roleId && o.Name == "Added")).LocalOutputNo);
+    }
+
+    [Fact]
+    public async Task Heartbeats_by_mqtt_and_http_mark_the_role_online_with_its_ip()
+    {
+        var roleId = await AddRoleAsync("Pond", false);
+        using var board = await ConnectMqttAsync($"ahap-board-{roleId}");
+        var client = await WebClient.SignedInAsync(_factory);
+
+        await board.PublishStringAsync($"ahap/board/{roleId}/heartbeat", "{\"ip\":\"10.9.8.7\"}");
+        await WaitForRoleAsync(roleId, (r, b) => r.Status == "Online" && b.IsOnline && b.IpAddress == "10.9.8.7");
+        Assert.Contains("10.9.8.7", await client.GetStringAsync("/"));
+        Assert.Contains("status-badge online", await client.GetStringAsync("/all-roles"));
+
+        await board.PublishStringAsync($"ahap/board/{roleId}/status", "offline");
+        await WaitForRoleAsync(roleId, (r, b) => r.Status == "Offline" && !b.IsOnline);
+
+        var response = await client.GetAsync($"/api/esp/heartbeat?board={roleId}&ip=10.9.8.6");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await WaitForRoleAsync(roleId, (r, b) => r.Status == "Online" && b.IpAddress == "10.9.8.6");
+
+        response = await client.PostAsJsonAsync("/api/esp/heartbeat", new { board = roleId, ipAddress = "10.9.8.5", firmwareVersion = "2.1" });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        await WaitForRoleAsync(roleId, (r, b) => b.IpAddress == "10.9.8.5" && b.FirmwareVersion == "2.1");
+    }
+
+    [Fact]
+    public async Task Each_status_change_mails_the_notification_mailbox_once()
+    {
+        using var smtp = new SmtpSink();
+        await using (var db = _factory.CreateDb())
+        {
+            await db.EmailSettings.ExecuteUpdateAsync(s => s
+                .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, smtp.Port)
+                .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")
+                .SetProperty(e => e.EncryptionMode, "None").SetProperty(e => e.NotificationEmail, "owner@example.test"));
+        }
+        var roleId = await AddRoleAsync("Barn", true);
+        using var board = await ConnectMqttAsync($"ahap-board-{roleId}");
+        var http = _factory.CreateClient();
+
+        await board.PublishStringAsync($"ahap/board/{roleId}/heartbeat", "{}");
+        await board.PublishStringAsync($"ahap/board/{roleId}/heartbeat", "{}");
+        await WaitForRoleAsync(roleId, (r, _) => r.LastEmailAlertStatus == "Online");
+        await http.GetAsync($"/api/esp/heartbeat?board={roleId}");
+        await board.PublishStringAsync($"ahap/board/{roleId}/status", "offline");
+        await WaitForRoleAsync(roleId, (r, _) => r.LastEmailAlertStatus == "Offline");
+        await http.GetAsync($"/api/esp/heartbeat?board={roleId}");
+        await http.GetAsync($"/api/esp/heartbeat?board={roleId}");
+        await WaitForRoleAsync(roleId, (r, _) => r.LastEmailAlertStatus == "Online");
+
+        Assert.Equal(new[] { "owner@example.test A-HAP - Role Online: Barn", "owner@example.test A-HAP - Role Offline: Barn", "owner@example.test A-HAP - Role Online: Barn" }, smtp.Mails);
+    }
+
+    [Theory]
+    [InlineData(true, "{\"16\":1,\"17\":0,\"18\":1}")]
+    [InlineData(false, "{\"16\":0,\"17\":1,\"18\":1}")]
+    public async Task Boards_get_the_same_output_levels_by_http_and_mqtt_and_all_off_unlicensed(bool licensed, string expected)
+    {
+        // Pump on (active high), fan on (active low), light off (active low).
+        var roleId = await AddRoleAsync("Levels", false, (1, true, false), (2, true, true), (3, false, true));
+        await SetTrialAsync(licensed);
+        var received = new List<string>();
+        using var watcher = await ConnectMqttAsync("watcher-" + Guid.NewGuid().ToString("N"));
+        watcher.ApplicationMessageReceivedAsync += e => { lock (received) received.Add(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
+        await watcher.SubscribeAsync($"ahap/board/{roleId}/outputs");
+
+        await _factory.Services.GetRequiredService<MqttBrokerService>().PublishOutputsForBoardAsync(roleId);
+
+        var levels = JsonSerializer.Deserialize<SortedDictionary<string, int>>(expected)!;
+        Assert.Equal(levels, await _factory.CreateClient().GetFromJsonAsync<SortedDictionary<string, int>>($"/api/esp/outputs?board={roleId}"));
+        bool Published() { lock (received) return received.Any(m => levels.SequenceEqual(JsonSerializer.Deserialize<SortedDictionary<string, int>>(m)!)); }
+        for (var i = 0; i < 100 && !Published(); i++)
+            await Task.Delay(100);
+        Assert.True(Published());
+    }
+
+    [Theory]
+    [InlineData("/api/esp/heartbeat?board=9999", HttpStatusCode.NotFound)]
+    [InlineData("/api/esp/heartbeat", HttpStatusCode.BadRequest)]
+    [InlineData("/api/esp/outputs?board=0", HttpStatusCode.BadRequest)]
+    [InlineData("/api/esp/outputs?board=9999", HttpStatusCode.OK)]
+    public async Task Unknown_board_ids_are_refused(string url, HttpStatusCode expected)
+    {
+        var response = await _factory.CreateClient().GetAsync(url);
+
+        Assert.Equal(expected, response.StatusCode);
+        if (expected == HttpStatusCode.OK)
+            Assert.Equal("{}", await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Renders AddOutput and waits until its first query has closed the page's database connection.</summary>
+    private IRenderedComponent<AddOutput> RenderAddOutput(int roleId)
+    {
+        var add = _ui.Render<AddOutput>(p => p.Add(x => x.RoleId, roleId));
+        var connection = _pageScope.ServiceProvider.GetRequiredService<AppDbContext>().Database.GetDbConnection();
+        add.WaitForState(() => connection.State == System.Data.ConnectionState.Closed, Wait);
+        return add;
+    }
+
+    private async Task<int> AddRoleAsync(string name, bool emailAlerts, params (int No, bool On, bool ActiveLow)[] outputs)
+    {
+        await using var db = _factory.CreateDb();
+        var role = new Role { Name = name, Status = "Offline", EmailNotificationsEnabled = emailAlerts };
+        db.Roles.Add(role);
+        await db.SaveChangesAsync();
+        db.BoardDevices.Add(new BoardDevice { RoleId = role.RoleId, DeviceName = name, CreatedAt = DateTime.UtcNow, LastSeen = DateTime.UtcNow });
+        var pin = 16;
+        foreach (var (no, on, activeLow) in outputs)
+            db.RoleOutputs.Add(new RoleOutput { RoleId = role.RoleId, LocalOutputNo = no, Name = $"Out {pin}", GpioPin = pin++, Status = on, IsActiveLow = activeLow });
+        await db.SaveChangesAsync();
+        return role.RoleId;
+    }
+
+    private async Task WaitForRoleAsync(int roleId, Func<Role, BoardDevice, bool> condition)
+    {
+        for (var i = 0; ; i++)
+        {
+            await using var db = _factory.CreateDb();
+            var role = await db.Roles.SingleAsync(r => r.RoleId == roleId);
+            var board = await db.BoardDevices.SingleAsync(b => b.RoleId == roleId);
+            if (condition(role, board))
+                return;
+            Assert.True(i < 100, $"Role {roleId} did not reach the expected state.");
+            await Task.Delay(100);
+        }
+    }
+
+    private async Task<IMqttClient> ConnectMqttAsync(string clientId)
+    {
+        var client = new MqttClientFactory().CreateMqttClient();
+        await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId(clientId).Build());
+        return client;
+    }
+
+    private async Task SetTrialAsync(bool active)
+    {
+        await using var db = _factory.CreateDb();
+        await db.LicenseStates.ExecuteDeleteAsync();
+        var now = DateTime.UtcNow;
+        db.LicenseStates.Add(new LicenseState
+        {
+            InstallationId = Guid.NewGuid().ToString("N"),
+            TrialStartedAtUtc = now.AddDays(-3),
+            TrialExpiresAtUtc = active ? now.AddDays(4) : now.AddDays(-1),
+            UpdatedAtUtc = now
+        });
+        await db.SaveChangesAsync();
+    }
+
+    /// <summary>A minimal SMTP server on a free loopback port; keeps "recipient subject" of each mail it accepts.</summary>
+    private sealed class SmtpSink : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+
+        public SmtpSink()
+        {
+            _listener.Start();
+            _ = ServeAsync();
+        }
+
+        public List<string> Mails { get; } = new();
+
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        private async Task ServeAsync()
+        {
+            while (true)
+            {
+                using var connection = await _listener.AcceptTcpClientAsync();
+                using var reader = new StreamReader(connection.GetStream());
+                await using var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                await writer.WriteLineAsync("220 sink");
+                string? to = null, subject = null;
+                var inData = false;
+                while (await reader.ReadLineAsync() is { } line)
+                {
+                    if (inData && line != ".")
+                        subject = line.StartsWith("Subject: ") ? line[9..] : subject;
+                    else if (inData)
+                    {
+                        inData = false;
+                        lock (Mails) Mails.Add($"{to} {subject}");
+                        await writer.WriteLineAsync("250 accepted");
+                    }
+                    else if (line.StartsWith("RCPT TO:"))
+                    {
+                        to = line[8..].Trim(' ', '<', '>');
+                        await writer.WriteLineAsync("250 ok");
+                    }
+                    else if (line == "DATA")
+                    {
+                        inData = true;
+                        await writer.WriteLineAsync("354 go on");
+                    }
+                    else if (line == "QUIT")
+                    {
+                        await writer.WriteLineAsync("221 bye");
+                        break;
+                    }
+                    else
+                        await writer.WriteLineAsync("250 ok");
+                }
+            }
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+}
