@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Bunit;
 using EvdeLia.Components.Pages;
@@ -228,64 +227,5 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
             UpdatedAtUtc = now
         });
         await db.SaveChangesAsync();
-    }
-
-    /// <summary>A minimal SMTP server on a free loopback port; keeps "recipient subject" of each mail it accepts.</summary>
-    private sealed class SmtpSink : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public SmtpSink()
-        {
-            _listener.Start();
-            _ = ServeAsync();
-        }
-
-        public List<string> Mails { get; } = new();
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        private async Task ServeAsync()
-        {
-            while (true)
-            {
-                using var connection = await _listener.AcceptTcpClientAsync();
-                using var reader = new StreamReader(connection.GetStream());
-                await using var writer = new StreamWriter(connection.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-                await writer.WriteLineAsync("220 sink");
-                string? to = null, subject = null;
-                var inData = false;
-                while (await reader.ReadLineAsync() is { } line)
-                {
-                    if (inData && line != ".")
-                        subject = line.StartsWith("Subject: ") ? line[9..] : subject;
-                    else if (inData)
-                    {
-                        inData = false;
-                        lock (Mails) Mails.Add($"{to} {subject}");
-                        await writer.WriteLineAsync("250 accepted");
-                    }
-                    else if (line.StartsWith("RCPT TO:"))
-                    {
-                        to = line[8..].Trim(' ', '<', '>');
-                        await writer.WriteLineAsync("250 ok");
-                    }
-                    else if (line == "DATA")
-                    {
-                        inData = true;
-                        await writer.WriteLineAsync("354 go on");
-                    }
-                    else if (line == "QUIT")
-                    {
-                        await writer.WriteLineAsync("221 bye");
-                        break;
-                    }
-                    else
-                        await writer.WriteLineAsync("250 ok");
-                }
-            }
-        }
-
-        public void Dispose() => _listener.Stop();
     }
 }
