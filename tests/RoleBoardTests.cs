@@ -82,6 +82,58 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task ManageRole_switches_outputs_and_the_board_gets_each_level_active_low_inverted()
+    {
+        // Pump active high on GPIO 16, fan active low on GPIO 17, both off.
+        var roleId = await AddRoleAsync("Switches", false, (1, false, false), (2, false, true));
+        var received = new List<string>();
+        using var board = await ConnectMqttAsync("watcher-" + Guid.NewGuid().ToString("N"));
+        board.ApplicationMessageReceivedAsync += e => { lock (received) received.Add(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
+        await board.SubscribeAsync($"ahap/board/{roleId}/outputs");
+        var page = _ui.Render<ManageRole>(p => p.Add(x => x.Id, roleId));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".desktop-table .toggle-status-btn").Count), Wait);
+
+        foreach (var (button, expected) in new[] { (0, "{\"16\":1,\"17\":1}"), (0, "{\"16\":0,\"17\":1}"), (1, "{\"16\":0,\"17\":0}"), (1, "{\"16\":0,\"17\":1}") })
+        {
+            await page.InvokeAsync(() => page.FindAll(".desktop-table .toggle-status-btn")[button].ClickAsync(new()));
+            Assert.True(await LastReceivedAsync(received, expected));
+            Assert.True(SameLevels(expected, await _factory.CreateClient().GetStringAsync($"/api/esp/outputs?board={roleId}")));
+        }
+    }
+
+    [Fact]
+    public async Task ManageRole_edits_the_role_and_its_board_then_deletes_it()
+    {
+        var roleId = await AddRoleAsync("Shed", true);
+        await using var db = _factory.CreateDb();
+        await db.Roles.Where(r => r.RoleId == roleId).ExecuteUpdateAsync(s => s.SetProperty(r => r.LastEmailAlertStatus, "Online"));
+        var variantId = (await db.BoardVariants.FirstAsync()).BoardVariantId;
+        var page = _ui.Render<ManageRole>(p => p.Add(x => x.Id, roleId));
+        page.WaitForAssertion(() => page.Find("#roleName"), Wait);
+
+        // The page refreshes itself on a timer, so each element is found and used in one dispatch.
+        Task Change(string selector, object value) => page.InvokeAsync(() => page.Find(selector).ChangeAsync(new() { Value = value }));
+        await Change("#roleName", "Tool shed");
+        await Change("#roleDescription", "Lights");
+        await Change("#roleEmailNotifications", false);
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
+        await Change("select.form-select", variantId.ToString());
+        await Change("input[type=number].form-control-sm", "300");
+        await Change("label.checkbox-label input[type=checkbox]", true);
+        await Change("input[type=text].form-control-sm", " 192.168.1.77 ");
+
+        var role = await db.Roles.AsNoTracking().SingleAsync(r => r.RoleId == roleId);
+        Assert.Equal(("Tool shed", "Lights", false, ""), (role.Name, role.Description, role.EmailNotificationsEnabled, role.LastEmailAlertStatus));
+        var board = await db.BoardDevices.AsNoTracking().SingleAsync(b => b.RoleId == roleId);
+        Assert.Equal((variantId, 1000, true, "192.168.1.77"), (board.BoardVariantId, board.OutputPollMs, board.WifiStaticIpEnabled, board.WifiStaticIp));
+
+        await page.InvokeAsync(() => page.Find("button.delete-btn").ClickAsync(new()));
+        await page.InvokeAsync(() => page.Find("button.delete-confirm-btn").ClickAsync(new()));
+        Assert.False(await db.Roles.AnyAsync(r => r.RoleId == roleId));
+        Assert.EndsWith("/all-roles", _ui.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
+    }
+
+    [Fact]
     public async Task Heartbeats_by_mqtt_and_http_mark_the_role_online_with_its_ip()
     {
         var roleId = await AddRoleAsync("Pond", false);
@@ -148,12 +200,8 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
 
         await _factory.Services.GetRequiredService<MqttBrokerService>().PublishOutputsForBoardAsync(roleId);
 
-        var levels = JsonSerializer.Deserialize<SortedDictionary<string, int>>(expected)!;
-        Assert.Equal(levels, await _factory.CreateClient().GetFromJsonAsync<SortedDictionary<string, int>>($"/api/esp/outputs?board={roleId}"));
-        bool Published() { lock (received) return received.Any(m => levels.SequenceEqual(JsonSerializer.Deserialize<SortedDictionary<string, int>>(m)!)); }
-        for (var i = 0; i < 100 && !Published(); i++)
-            await Task.Delay(100);
-        Assert.True(Published());
+        Assert.True(SameLevels(expected, await _factory.CreateClient().GetStringAsync($"/api/esp/outputs?board={roleId}")));
+        Assert.True(await LastReceivedAsync(received, expected));
     }
 
     [Theory]
@@ -205,6 +253,18 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
             Assert.True(i < 100, $"Role {roleId} did not reach the expected state.");
             await Task.Delay(100);
         }
+    }
+
+    private static bool SameLevels(string expected, string json) =>
+        JsonSerializer.Deserialize<SortedDictionary<string, int>>(expected)!.SequenceEqual(JsonSerializer.Deserialize<SortedDictionary<string, int>>(json)!);
+
+    private static async Task<bool> LastReceivedAsync(List<string> received, string expected)
+    {
+        for (var i = 0; i < 100; i++, await Task.Delay(100))
+            lock (received)
+                if (received.Count > 0 && SameLevels(expected, received[^1]))
+                    return true;
+        return false;
     }
 
     private async Task<IMqttClient> ConnectMqttAsync(string clientId)
