@@ -80,9 +80,7 @@ public class FirmwareBuildService : BackgroundService
     /// <summary>Stops the board's running build and cancels its queued ones.</summary>
     public void CancelBuild(int boardId)
     {
-        if (_running.TryGetValue(boardId, out var cts))
-            cts.Cancel();
-
+        // Queued builds first: once the running build stops, the worker may take the next one at once.
         using var db = _dbFactory.CreateDbContext();
         var now = DateTime.UtcNow;
         var line = $"[{now:HH:mm:ss}] Cancelled before it started.\n";
@@ -92,6 +90,11 @@ public class FirmwareBuildService : BackgroundService
                 .SetProperty(b => b.Status, "Cancelled")
                 .SetProperty(b => b.CompletedAtUtc, now)
                 .SetProperty(b => b.BuildLog, b => b.BuildLog + line));
+        if (_running.TryGetValue(boardId, out var cts))
+        {
+            try { cts.Cancel(); }
+            catch (ObjectDisposedException) { } // the build ended meanwhile
+        }
         UpdatePendingFlag(db, boardId);
     }
 
@@ -191,7 +194,7 @@ public class FirmwareBuildService : BackgroundService
                 .Where(s => s.BoardId == board.BoardId && s.IsEnabled)
                 .OrderBy(s => s.LocalSensorNo)
                 .ToListAsync(ct);
-            var wifi = await db.BoardWifiSettings.AsNoTracking().FirstOrDefaultAsync(ct);
+            var wifi = await db.BoardWifiSettings.AsNoTracking().OrderBy(w => w.BoardWifiSettingsId).FirstOrDefaultAsync(ct);
             var videoFeed = await db.VideoFeeds.AsNoTracking()
                 .Where(f => f.RoleId == board.RoleId && f.IsEnabled)
                 .OrderBy(f => f.SortOrder)
