@@ -1,0 +1,216 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using EvdeLia.Models;
+using EvdeLia.Services;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EvdeLia.Tests;
+
+/// <summary>
+/// The program with the arduino-cli stand-in and its ESP32 core installed, pushing to the OTA board stand-in;
+/// a listener on 127.0.0.2 at the same port takes uploads and never answers, as a board that hangs.
+/// </summary>
+public class FirmwareFactory : AppFactory, IAsyncLifetime
+{
+    public StandIns StandIns { get; } = new();
+    public string OtaDir { get; } = Directory.CreateTempSubdirectory("ahap-ota-").FullName;
+    public int OtaPort { get; }
+    private readonly TcpListener _hangingBoard;
+
+    public FirmwareFactory()
+    {
+        OtaPort = StandIns.StartOtaBoard(OtaDir);
+        _hangingBoard = new TcpListener(IPAddress.Parse("127.0.0.2"), OtaPort);
+        _hangingBoard.Start();
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Firmware:OtaPort", OtaPort.ToString());
+    }
+
+    public async Task InitializeAsync()
+    {
+        var cli = Services.GetRequiredService<ArduinoCliService>();
+        Directory.CreateDirectory(Path.GetDirectoryName(cli.CliPath)!);
+        File.Copy(Path.Combine(StandIns.StubsDir, "arduino-cli"), cli.CliPath);
+        await cli.InstallEsp32CoreAsync(_ => { });
+
+        await using var db = CreateDb();
+        db.LicenseStates.Add(new LicenseState
+        {
+            InstallationId = Guid.NewGuid().ToString("N"),
+            TrialStartedAtUtc = DateTime.UtcNow,
+            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(7),
+            UpdatedAtUtc = DateTime.UtcNow
+        });
+        db.BoardWifiSettings.Add(new BoardWifiSettings { Ssid = "GreenNet", Password = "s3cret-pw", UpdatedAtUtc = DateTime.UtcNow });
+        await db.SaveChangesAsync();
+    }
+
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+
+    public override async ValueTask DisposeAsync()
+    {
+        _hangingBoard.Stop();
+        StandIns.Dispose();
+        await base.DisposeAsync();
+        Directory.Delete(OtaDir, recursive: true);
+    }
+
+    /// <summary>A role with its board at the address, on the ESP32 Dev Module variant unless told otherwise.</summary>
+    public async Task<BoardDevice> AddBoardAsync(string? ipAddress, bool withVariant = true)
+    {
+        await using var db = CreateDb();
+        var role = new Role { Name = "Board " + Guid.NewGuid().ToString("N")[..6], Status = "Online" };
+        db.Roles.Add(role);
+        await db.SaveChangesAsync();
+        var board = new BoardDevice
+        {
+            RoleId = role.RoleId,
+            DeviceName = role.Name,
+            IpAddress = ipAddress,
+            IsOnline = true,
+            CreatedAt = DateTime.UtcNow,
+            LastSeen = DateTime.UtcNow,
+            BoardVariantId = withVariant ? (await db.BoardVariants.FirstAsync(v => v.Fqbn == "esp32:esp32:esp32")).BoardVariantId : null
+        };
+        db.BoardDevices.Add(board);
+        await db.SaveChangesAsync();
+        return board;
+    }
+
+    public async Task<EspFirmwareBuild> WaitForBuildAsync(int buildId, params string[] statuses)
+    {
+        for (var i = 0; ; i++)
+        {
+            await using var db = CreateDb();
+            var build = await db.EspFirmwareBuilds.AsNoTracking().FirstAsync(b => b.EspFirmwareBuildId == buildId);
+            if (statuses.Contains(build.Status) || i == 300) return build;
+            await Task.Delay(100);
+        }
+    }
+}
+
+public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
+{
+    private readonly FirmwareFactory _factory;
+    private FirmwareBuildService Builds => _factory.Services.GetRequiredService<FirmwareBuildService>();
+
+    public FirmwareBuildTests(FirmwareFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Queued_build_compiles_the_sketch_and_pushes_it_to_the_board()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        await using (var db = _factory.CreateDb())
+        {
+            var flowSensor = await db.SensorTypes.FirstAsync(t => t.Name == "YF-S201 Flow Sensor");
+            db.Sensors.Add(new Sensor
+            {
+                BoardId = board.BoardId, SensorTypeId = flowSensor.SensorTypeId, LocalSensorNo = 1, AliasName = "Inlet",
+                PinConfigJson = "{\"dataPin\":27}", PollIntervalSeconds = 5, IsEnabled = true,
+                CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var buildId = await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "Manual sync for " + board.DeviceName);
+        var build = await _factory.WaitForBuildAsync(buildId, "Success", "Failed");
+
+        Assert.Equal("Success", build.Status);
+        var steps = new[] { "Queued: Manual sync", "Building", "Sketch generated", "Installing libraries: PubSubClient, ArduinoJson",
+            "Compiling for esp32:esp32:esp32", $"Pushing firmware to http://127.0.0.1:{_factory.OtaPort}/update", "Board answered: Update OK", "Success" };
+        var positions = steps.Select(s => build.BuildLog.IndexOf(s)).ToList();
+        Assert.DoesNotContain(-1, positions);
+        Assert.Equal(positions.Order(), positions);
+
+        var sketchDir = Path.Combine(_factory.AppDataPath, "firmware", "sketches", $"AHAP_Board_{board.RoleId}");
+        // 7.5 Hz per L/min: the pulses of one telemetry period over its seconds.
+        Assert.Contains("/ FLOW1_PULSES_PER_LMIN) / (TELEMETRY_MS / 1000.0)", File.ReadAllText(Path.Combine(sketchDir, $"AHAP_Board_{board.RoleId}.ino")));
+        var compiled = File.ReadAllBytes(Path.Combine(_factory.AppDataPath, "firmware", "build", $"AHAP_Board_{board.RoleId}", $"AHAP_Board_{board.RoleId}.ino.bin"));
+        var received = Directory.GetFiles(_factory.OtaDir, $"*-AHAP_Board_{board.RoleId}.ino.bin").Single();
+        Assert.Equal(compiled, File.ReadAllBytes(received));
+        Assert.Equal(compiled.Length, build.CompiledBinBytes);
+        Assert.Equal("127.0.0.1", build.PushedToIpAddress);
+        Assert.True(build.CompletedAtUtc >= build.StartedAtUtc && build.StartedAtUtc >= build.QueuedAtUtc);
+
+        await using var check = _factory.CreateDb();
+        var saved = await check.BoardDevices.AsNoTracking().FirstAsync(b => b.BoardId == board.BoardId);
+        Assert.Equal(buildId, saved.LastSuccessfulBuildId);
+        Assert.False(saved.PendingFirmwareBuild);
+
+        var client = await WebClient.SignedInAsync(_factory);
+        var page = await client.GetStringAsync($"/boards/ota?BoardId={board.BoardId}");
+        Assert.Contains($"Build #{buildId}", page);
+        Assert.Contains("Board answered: Update OK", WebUtility.HtmlDecode(page));
+    }
+
+    [Theory]
+    [InlineData(null, true, "Build failed: the board has no IP address yet.")]
+    [InlineData("127.0.0.1", false, "Build failed: the board has no variant selected.")]
+    public async Task Board_without_address_or_variant_fails_with_a_clear_line(string? ipAddress, bool withVariant, string line)
+    {
+        var board = await _factory.AddBoardAsync(ipAddress, withVariant);
+
+        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "try"), "Success", "Failed");
+
+        Assert.Equal("Failed", build.Status);
+        Assert.Contains(line, build.BuildLog);
+    }
+
+    [Fact]
+    public async Task Cancel_stops_the_pushing_build_and_the_queued_one()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.2");
+        var pushing = await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "first");
+        var queued = await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "second");
+        Assert.Equal("Pushing", (await _factory.WaitForBuildAsync(pushing, "Pushing", "Failed")).Status);
+
+        Builds.CancelBuild(board.BoardId);
+
+        var first = await _factory.WaitForBuildAsync(pushing, "Cancelled", "Failed", "Success");
+        var second = await _factory.WaitForBuildAsync(queued, "Cancelled", "Failed", "Success");
+        Assert.Equal(("Cancelled", "Cancelled"), (first.Status, second.Status));
+        Assert.EndsWith("Build cancelled.\n", first.BuildLog);
+        Assert.EndsWith("Cancelled before it started.\n", second.BuildLog);
+        await using var db = _factory.CreateDb();
+        Assert.False((await db.BoardDevices.AsNoTracking().FirstAsync(b => b.BoardId == board.BoardId)).PendingFirmwareBuild);
+    }
+
+    [Fact]
+    public async Task Base_sketch_downloads_with_the_wifi_settings_and_server_address()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        var client = await WebClient.SignedInAsync(_factory);
+
+        var response = await client.GetAsync($"/boards/firmware/{board.RoleId}/base-sketch");
+
+        Assert.Equal($"AHAP_Base_Board{board.RoleId}_esp32-dev-module.ino", response.Content.Headers.ContentDisposition?.FileName);
+        var sketch = await response.Content.ReadAsStringAsync();
+        Assert.Contains("WIFI_SSID        = \"GreenNet\"", sketch);
+        Assert.Contains("WIFI_PASSWORD    = \"s3cret-pw\"", sketch);
+        Assert.Matches("SERVER_HOST      = \"\\d+\\.\\d+\\.\\d+\\.\\d+\"", sketch);
+        Assert.Contains($"MQTT_PORT        = {_factory.MqttPort};", sketch);
+    }
+
+    [Fact]
+    public async Task Build_log_reads_and_downloads()
+    {
+        var board = await _factory.AddBoardAsync(null);
+        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "log check"), "Failed");
+        var client = await WebClient.SignedInAsync(_factory);
+
+        using var log = JsonDocument.Parse(await client.GetStringAsync($"/boards/firmware/build/{build.EspFirmwareBuildId}/log"));
+        var export = await client.GetStringAsync($"/boards/firmware/build/{build.EspFirmwareBuildId}/download-log");
+
+        Assert.Equal(build.BuildLog, log.RootElement.GetProperty("buildLog").GetString());
+        Assert.True(log.RootElement.GetProperty("isTerminal").GetBoolean());
+        Assert.Contains("Status:       Failed", export);
+        Assert.Contains(build.BuildLog.TrimEnd(), export);
+    }
+}
