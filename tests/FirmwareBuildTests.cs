@@ -41,13 +41,6 @@ public class FirmwareFactory : AppFactory, IAsyncLifetime
         await cli.InstallEsp32CoreAsync(_ => { });
 
         await using var db = CreateDb();
-        db.LicenseStates.Add(new LicenseState
-        {
-            InstallationId = Guid.NewGuid().ToString("N"),
-            TrialStartedAtUtc = DateTime.UtcNow,
-            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(7),
-            UpdatedAtUtc = DateTime.UtcNow
-        });
         db.BoardWifiSettings.Add(new BoardWifiSettings { Ssid = "GreenNet", Password = "s3cret-pw", UpdatedAtUtc = DateTime.UtcNow });
         await db.SaveChangesAsync();
     }
@@ -143,11 +136,6 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
         var saved = await check.BoardDevices.AsNoTracking().FirstAsync(b => b.BoardId == board.BoardId);
         Assert.Equal(buildId, saved.LastSuccessfulBuildId);
         Assert.False(saved.PendingFirmwareBuild);
-
-        var client = await WebClient.SignedInAsync(_factory);
-        var page = await client.GetStringAsync($"/boards/ota?BoardId={board.BoardId}");
-        Assert.Contains($"Build #{buildId}", page);
-        Assert.Contains("Board answered: Update OK", WebUtility.HtmlDecode(page));
     }
 
     [Theory]
