@@ -17,9 +17,13 @@ public sealed class EncryptedStringValueConverter : ValueConverter<string, strin
     {
     }
 
+    /// <summary>
+    /// EF Core shares one model, and so this converter, across every context in the process, so the
+    /// first provider handed in stays in use.
+    /// </summary>
     public static void Configure(IDataProtectionProvider provider)
     {
-        _protector = provider.CreateProtector("EvdeLia.Data.EncryptedString");
+        _protector ??= provider.CreateProtector("EvdeLia.Data.EncryptedString");
     }
 
     private static IDataProtector Protector =>
