@@ -67,6 +67,9 @@ builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
+// Records and time-lapses the video feeds; the Video Feeds page captures its images through it too.
+builder.Services.AddSingleton<VideoRecordingService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<VideoRecordingService>());
 
 var app = builder.Build();
 

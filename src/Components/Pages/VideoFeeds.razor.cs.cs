@@ -26,6 +26,8 @@ public class VideoFeeds : ComponentBase, IDisposable
     [Inject] private IHttpClientFactory HttpClientFactory { get; set; } = default!;
     [Inject] private IDbContextFactory<MediaDbContext> MediaDbFactory { get; set; } = default!;
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
+    [Inject] private VideoRecordingService VideoRecording { get; set; } = default!;
+    [Inject] private MqttBrokerService MqttBroker { get; set; } = default!;
 
     private List<Role> Roles = new List<Role>();
     private List<VideoFeed> Feeds = new List<VideoFeed>();
@@ -685,6 +687,8 @@ public class VideoFeeds : ComponentBase, IDisposable
             updateAction(feed);
             feed.UpdatedAtUtc = DateTime.UtcNow;
             await db.SaveChangesAsync();
+            // Flash and recording decide the flash LED pin, so the board gets its outputs again.
+            await MqttBroker.PublishOutputsForBoardAsync(feed.RoleId);
 
             // Forces new preview URLs even if the saved change would not alter the signature.
             RefreshVersion += 1;
@@ -730,7 +734,7 @@ public class VideoFeeds : ComponentBase, IDisposable
             {
                 // The inner finally clears the flash window even when the download or save throws.
                 // The outer catch then reports the error.
-                await CaptureSnapshotToMediaAsync(row, "ImageCapture");
+                await VideoRecording.CaptureSnapshotToMediaAsync(row.Feed, row.SnapshotUrl, "ImageCapture");
                 Message = "Image captured.";
             }
             finally
@@ -777,82 +781,7 @@ public class VideoFeeds : ComponentBase, IDisposable
         // Stamped so that the state signature and any reader of UpdatedAtUtc see the change.
         feed.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync();
-    }
-
-    /// <summary>
-    /// Downloads one still from the board and records it. Only an absolute snapshot URL is
-    /// accepted. Any HTTP error status throws before any file or catalogue row is written.
-    /// </summary>
-    private async Task CaptureSnapshotToMediaAsync(VideoFeedRow row, string frameType)
-    {
-        if (!Uri.TryCreate(row.SnapshotUrl, UriKind.Absolute, out var snapshotUri))
-            throw new InvalidOperationException("Snapshot URL is not valid.");
-
-        Directory.CreateDirectory(MediaOptions.MediaRootPath);
-
-        var client = HttpClientFactory.CreateClient();
-        // The timeout is set on this client before its first request, which is the only point at
-        // which HttpClient accepts a change.
-        client.Timeout = TimeSpan.FromSeconds(12);
-
-        using var request = new HttpRequestMessage(HttpMethod.Get, snapshotUri);
-        request.Headers.TryAddWithoutValidation("User-Agent", "A-HAP-VideoFeeds/1.0");
-
-        // Reads headers first, so the body streams straight to disk instead of being buffered in
-        // memory.
-        using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
-
-        var capturedAtUtc = DateTime.UtcNow;
-        // A missing content type is treated as JPEG. Only PNG and WebP get their own extension,
-        // and everything else is saved as .jpg.
-        var contentType = response.Content.Headers.ContentType?.MediaType ?? "image/jpeg";
-        var extension = GetExtension(contentType);
-
-        // Layout: video/role-<RoleId>/feed-<FeedId>/<frameType
-        // lowercased>/<yyyyMMdd>/<HHmmss_fff><ext>. For example, role 3, feed 7, an image capture
-        // gives .../role-3/feed-7/imagecapture/<day>/<time>.jpg. The day and time use UTC.
-        var relativeFolder = Path.Combine(
-            "video",
-            $"role-{row.Feed.RoleId}",
-            $"feed-{row.Feed.VideoFeedId}",
-            frameType.ToLowerInvariant(),
-            capturedAtUtc.ToString("yyyyMMdd"));
-
-        var absoluteFolder = Path.Combine(MediaOptions.MediaRootPath, relativeFolder);
-        Directory.CreateDirectory(absoluteFolder);
-
-        var fileName = $"{capturedAtUtc:HHmmss_fff}{extension}";
-        var absolutePath = Path.Combine(absoluteFolder, fileName);
-        var relativePath = Path.Combine(relativeFolder, fileName);
-
-        // Both streams are closed before the file is measured, so FileInfo sees the complete
-        // length.
-        await using (var fileStream = File.Create(absolutePath))
-        await using (var sourceStream = await response.Content.ReadAsStreamAsync())
-        {
-            await sourceStream.CopyToAsync(fileStream);
-        }
-
-        // Size falls back to 0 if the file is not found. The row is still marked as a success.
-        var fileInfo = new FileInfo(absolutePath);
-
-        await using var mediaDb = await MediaDbFactory.CreateDbContextAsync();
-        mediaDb.VideoRecordingFrames.Add(new VideoRecordingFrame
-        {
-            VideoFeedId = row.Feed.VideoFeedId,
-            RoleId = row.Feed.RoleId,
-            FeedName = row.Feed.Name,
-            FrameType = frameType,
-            CapturedAtUtc = capturedAtUtc,
-            FilePath = absolutePath,
-            RelativePath = relativePath.Replace('\\', '/'),
-            ContentType = contentType,
-            SizeBytes = fileInfo.Exists ? fileInfo.Length : 0,
-            IsSuccess = true
-        });
-
-        await mediaDb.SaveChangesAsync();
+        await MqttBroker.PublishOutputsForBoardAsync(feed.RoleId);
     }
 
     private void GoToAddRole()
@@ -950,16 +879,6 @@ public class VideoFeeds : ComponentBase, IDisposable
             ? ", latest " + TimeFormat.Format(summary.LatestCaptureUtc.Value, "g")
             : string.Empty;
         return $"video {summary.RecordingFrames}, images {summary.ImageFrames}, timelapse {summary.TimelapseFrames}{latest}";
-    }
-
-    private static string GetExtension(string contentType)
-    {
-        return contentType?.ToLowerInvariant() switch
-        {
-            "image/png" => ".png",
-            "image/webp" => ".webp",
-            _ => ".jpg"
-        };
     }
 
     /// <summary>
