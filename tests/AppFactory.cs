@@ -33,7 +33,7 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("Mqtt:Port", MqttPort.ToString());
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
