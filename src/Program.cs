@@ -59,6 +59,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<IEmailService, EmailService>();
+builder.Services.AddSingleton<IPasswordResetService, PasswordResetService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
 builder.Services.AddScoped<TimeDisplayState>();
@@ -67,6 +68,19 @@ builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());
+builder.Services.AddSingleton<FirmwareTemplateService>();
+builder.Services.AddSingleton<BaseSketchGeneratorService>();
+builder.Services.AddSingleton<ArduinoCliService>();
+// One build service queues the builds for the pages and runs them as the hosted service.
+builder.Services.AddSingleton<FirmwareBuildService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildService>());
+builder.Services.AddSingleton<SensorAlertEvaluator>();
+builder.Services.AddSingleton<SensorConditionEvaluator>();
+builder.Services.AddHostedService<RuleEvaluationWorker>();
+builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
 // Records and time-lapses the video feeds; the Video Feeds page captures its images through it too.
 builder.Services.AddSingleton<VideoRecordingService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<VideoRecordingService>());

@@ -92,7 +92,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
     {
         var feed = await AddFeedAsync();
         var (mqtt, outputs) = await WatchOutputsAsync(feed.RoleId);
-        await using var ctx = NewContext();
+        await using var ctx = PageContext.Create(_f);
         var page = RenderPage(ctx, feed);
 
         await ClickAsync(page, "CAPTURE IMAGE");
@@ -116,7 +116,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
     public async Task Capture_from_an_unreachable_camera_reports_failure_and_stores_nothing()
     {
         var feed = await AddFeedAsync(f => f.SnapshotPort = AppFactory.FreePort());
-        await using var ctx = NewContext();
+        await using var ctx = PageContext.Create(_f);
         var page = RenderPage(ctx, feed);
 
         await ClickAsync(page, "CAPTURE IMAGE");
@@ -131,7 +131,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
     {
         var feed = await AddFeedAsync(f => f.FlashLedGpioPin = 12);
         var (mqtt, outputs) = await WatchOutputsAsync(feed.RoleId);
-        await using var ctx = NewContext();
+        await using var ctx = PageContext.Create(_f);
         var page = RenderPage(ctx, feed);
 
         await ClickAsync(page, "FLASH ON");
@@ -147,7 +147,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
     public async Task Recording_and_timelapse_store_frames_at_their_interval_until_switched_off(string start, string stop, string frameType)
     {
         var feed = await AddFeedAsync(f => f.RecordingIntervalSeconds = f.TimelapseIntervalSeconds = 2);
-        await using var ctx = NewContext();
+        await using var ctx = PageContext.Create(_f);
         var page = RenderPage(ctx, feed);
         await using var mediaDb = _f.Services.GetRequiredService<IDbContextFactory<MediaDbContext>>().CreateDbContext();
         var frames = mediaDb.VideoRecordingFrames.Where(f => f.VideoFeedId == feed.VideoFeedId && f.FrameType == frameType);
@@ -204,14 +204,6 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
         db.VideoFeeds.Add(feed);
         await db.SaveChangesAsync();
         return feed;
-    }
-
-    /// <summary>The Video Feeds page rendered with the program's own services.</summary>
-    private BunitContext NewContext()
-    {
-        var ctx = new BunitContext();
-        ctx.Services.AddFallbackServiceProvider(_f.Services.CreateScope().ServiceProvider);
-        return ctx;
     }
 
     private static IRenderedComponent<VideoFeeds> RenderPage(BunitContext ctx, VideoFeed feed)
