@@ -1,5 +1,4 @@
 using EvdeLia.Data;
-using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -25,12 +24,6 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
 
-    /// <summary>
-    /// EncryptedStringValueConverter holds one static protector (one program per process in use); the
-    /// programs the test classes start in this process share one key ring, so each reads what another wrote.
-    /// </summary>
-    private static readonly IDataProtectionProvider SharedDataProtection = new EphemeralDataProtectionProvider();
-
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
@@ -38,7 +31,6 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("MediaStorage:AppDataPath", AppDataPath);
         builder.UseSetting("MediaStorage:MediaRootPath", Path.Combine(AppDataPath, "media"));
         builder.UseSetting("Mqtt:Port", MqttPort.ToString());
-        builder.ConfigureServices(services => services.AddSingleton(SharedDataProtection));
     }
 
     internal static int FreePort()
