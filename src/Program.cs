@@ -59,6 +59,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<IEmailService, EmailService>();
+builder.Services.AddSingleton<IPasswordResetService, PasswordResetService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
 builder.Services.AddScoped<TimeDisplayState>();
@@ -76,6 +77,13 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildServi
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
 builder.Services.AddHostedService<RuleEvaluationWorker>();
+builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
+// Records and time-lapses the video feeds; the Video Feeds page captures its images through it too.
+builder.Services.AddSingleton<VideoRecordingService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<VideoRecordingService>());
 
 var app = builder.Build();
 
