@@ -19,23 +19,17 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly AppFactory _factory;
-    private readonly BunitContext _ui = new();
-    private readonly IServiceScope _pageScope;
+    private readonly BunitContext _ui;
 
     public RoleBoardTests(AppFactory factory)
     {
         _factory = factory;
-        _pageScope = factory.Services.CreateScope();
-        _ui.Services.AddFallbackServiceProvider(_pageScope.ServiceProvider);
+        _ui = PageContext.Create(factory);
     }
 
     public Task InitializeAsync() => SetTrialAsync(active: true);
 
-    public async Task DisposeAsync()
-    {
-        await _ui.DisposeAsync();
-        _pageScope.Dispose();
-    }
+    public Task DisposeAsync() => _ui.DisposeAsync().AsTask();
 
     [Fact]
     public async Task Pages_create_a_role_and_number_its_outputs()
@@ -222,7 +216,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     private IRenderedComponent<AddOutput> RenderAddOutput(int roleId)
     {
         var add = _ui.Render<AddOutput>(p => p.Add(x => x.RoleId, roleId));
-        var connection = _pageScope.ServiceProvider.GetRequiredService<AppDbContext>().Database.GetDbConnection();
+        var connection = _ui.Services.GetRequiredService<AppDbContext>().Database.GetDbConnection();
         add.WaitForState(() => connection.State == System.Data.ConnectionState.Closed, Wait);
         return add;
     }
