@@ -381,6 +381,8 @@ public class ManageRole : ComponentBase, IDisposable
             await SaveVideoFeedSettingsAsync(db, existingRole.RoleId, existingRole.Name);
 
             await db.SaveChangesAsync();
+            // The board's flash pin follows the saved video feed settings.
+            _ = MqttBroker.PublishOutputsForBoardAsync(existingRole.RoleId);
             // The silent reload refreshes status, board and outputs only; the edited fields
             // already hold the saved values.
             await LoadRoleData(silent: true);
