@@ -49,6 +49,8 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
         options.AccessDeniedPath = "/login";
     });
 builder.Services.AddAuthorization();
+// Pages that change the boards name this policy; every user is an Admin, as the mobile API requires for changes.
+builder.Services.AddAuthorizationBuilder().AddPolicy("ControlAccess", policy => policy.RequireRole("Admin"));
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddHttpClient();
