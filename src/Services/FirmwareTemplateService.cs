@@ -2069,6 +2069,10 @@ namespace EvdeLia.Services
                     else if (prop.Value.ValueKind == System.Text.Json.JsonValueKind.String
                              && int.TryParse(prop.Value.GetString(), out var n))
                         result[prop.Name] = n;
+                    else if (prop.Value.ValueKind == System.Text.Json.JsonValueKind.String
+                             && prop.Value.GetString()!.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                             && int.TryParse(prop.Value.GetString()![2..], System.Globalization.NumberStyles.HexNumber, null, out var h))
+                        result[prop.Name] = h;
                 }
             }
             catch { /* return what was parsed — caller uses GetValueOrDefault */ }
