@@ -21,14 +21,12 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly AppFactory _factory;
-    private readonly BunitContext _ui = new();
-    private readonly IServiceScope _scope;
+    private readonly BunitContext _ui;
 
     public SensorTests(AppFactory factory)
     {
         _factory = factory;
-        _scope = factory.Services.CreateScope();
-        _ui.Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        _ui = PageContext.Create(factory);
     }
 
     public async Task InitializeAsync()
@@ -45,11 +43,7 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
         await db.SaveChangesAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        await _ui.DisposeAsync();
-        _scope.Dispose();
-    }
+    public async Task DisposeAsync() => await _ui.DisposeAsync();
 
     [Fact]
     public async Task Library_lists_the_seeded_types()
