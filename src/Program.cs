@@ -8,6 +8,7 @@ using EvdeLia.Services.Queues;
 using EvdeLia.Services.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -82,6 +83,23 @@ using (var scope = app.Services.CreateScope())
     using var mediaDb = scope.ServiceProvider.GetRequiredService<IDbContextFactory<MediaDbContext>>().CreateDbContext();
     mediaDb.Database.EnsureCreated();
 }
+
+// Unhandled request exceptions go to the bug report service, which mails them while bug reports are on;
+// the client gets a plain error. Active in every environment.
+app.UseExceptionHandler(new ExceptionHandlerOptions
+{
+    ExceptionHandler = async context =>
+    {
+        var error = context.Features.Get<IExceptionHandlerPathFeature>();
+        if (error != null)
+            await context.RequestServices.GetRequiredService<BugReportService>()
+                .TrySendAsync(error.Error, error.Path, context.User.Identity?.Name);
+
+        context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+        context.Response.ContentType = "text/plain";
+        await context.Response.WriteAsync("An unexpected error occurred.");
+    }
+});
 
 app.UseAuthentication();
 app.UseAuthorization();
