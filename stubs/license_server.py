@@ -23,7 +23,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(404, "Not found: " + self.path)
 
         try:
-            body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"null")
+            body = json.loads(self.read_body() or b"null")
         except ValueError:
             return self.reply(400, "The request body is not valid JSON.")
         if not isinstance(body, dict):
@@ -38,6 +38,20 @@ class Handler(BaseHTTPRequestHandler):
         else:
             message = f"License key '{key}' is not activated on installation {installation}; nothing to release."
         self.reply(403, message)
+
+    def read_body(self):
+        # HttpClient posts JSON content chunked, without a Content-Length.
+        if "chunked" not in self.headers.get("Transfer-Encoding", "").lower():
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        data = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+            if size == 0:
+                while self.rfile.readline().strip():
+                    pass
+                return data
+            data += self.rfile.read(size)
+            self.rfile.readline()
 
     def reply(self, status, message):
         data = json.dumps({"success": False, "message": message}).encode()
