@@ -1,0 +1,50 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using EvdeLia.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace EvdeLia.Tests;
+
+public class BugReportTests : IClassFixture<AppFactory>, IDisposable
+{
+    private readonly AppFactory _factory;
+    // Debian's python3-aiosmtpd prints every mail it receives.
+    private readonly StandIn _smtp = new("/usr/bin/python3", "-u", "-m", "aiosmtpd", "-n", "-l", "127.0.0.1:{port}");
+
+    public BugReportTests(AppFactory factory) => _factory = factory;
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_request_that_throws_sends_a_report_mail_only_while_bug_reports_are_on(bool enabled)
+    {
+        await using (var db = _factory.CreateDb())
+        {
+            var mail = await db.EmailSettings.SingleAsync();
+            (mail.IsEnabled, mail.SmtpHost, mail.SmtpPort, mail.EncryptionMode) = (true, "127.0.0.1", _smtp.Port, "None");
+            (mail.SenderEmail, mail.Username, mail.Secret) = ("ahap@test.local", "ahap", "secret");
+            await db.BugReportSettings.ExecuteDeleteAsync();
+            db.BugReportSettings.Add(new BugReportSettings { IsEnabled = enabled, UpdatedAtUtc = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+
+        // A NUL in the user name (sent as multipart, which is not URL-decoded) makes PostgreSQL reject the sign-in query.
+        var client = WebClient.Create(_factory);
+        var token = Regex.Match(await client.GetStringAsync("/login"), "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+        var response = await client.PostAsync("/login", new MultipartFormDataContent
+        {
+            { new StringContent(token), "__RequestVerificationToken" },
+            { new StringContent("ad\0min"), "Username" },
+            { new StringContent("x"), "Password" }
+        });
+
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Equal("An unexpected error occurred.", await response.Content.ReadAsStringAsync());
+        await Task.Delay(500);
+        Assert.Equal(enabled, _smtp.Output.Contains("Subject: A-HAP - Bug Report"));
+        if (enabled)
+            Assert.Contains("Path: /login", _smtp.Output.Replace("=" + Environment.NewLine, "")); // quoted-printable soft breaks
+    }
+
+    public void Dispose() => _smtp.Dispose();
+}
