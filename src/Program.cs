@@ -62,7 +62,15 @@ builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<IEmailService, EmailService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
-builder.Services.AddScoped<TimeDisplayState>();
+// A circuit starts in the saved mode: pages format their times before the layout's own load sets it, and do not
+// re-render when it changes.
+builder.Services.AddScoped(sp =>
+{
+    var state = new TimeDisplayState();
+    using var db = sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+    state.SetMode(db.TimeDisplaySettings.AsNoTracking().Select(s => s.Mode).FirstOrDefault());
+    return state;
+});
 builder.Services.AddScoped<TimeFormattingService>();
 builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
