@@ -40,7 +40,9 @@ public class BugReportTests : IClassFixture<AppFactory>, IDisposable
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("An unexpected error occurred.", await response.Content.ReadAsStringAsync());
-        await Task.Delay(500);
+        // The mail is sent before the answer; give the stand-in's printed output time to arrive.
+        for (var waited = 0; waited < (enabled ? 5000 : 500) && !_smtp.Output.Contains("Subject: A-HAP - Bug Report"); waited += 100)
+            await Task.Delay(100);
         Assert.Equal(enabled, _smtp.Output.Contains("Subject: A-HAP - Bug Report"));
         if (enabled)
             Assert.Contains("Path: /login", _smtp.Output.Replace("=" + Environment.NewLine, "")); // quoted-printable soft breaks

@@ -23,7 +23,8 @@ public class SettingsTests : IClassFixture<AppFactory>
         ctx.Services.AddScoped<AppThemeState>();
         ctx.Services.AddScoped<TimeDisplayState>();
         var settings = ctx.Render<Settings>();
-        settings.WaitForAssertion(() => Assert.Equal(2, settings.FindAll(".theme-choice-btn.selected").Count));
+        // Loading ends with the Arduino CLI check; clicks before then would hit buttons that the last render replaces.
+        settings.WaitForAssertion(() => Assert.Contains("arduino-cli not found", settings.Markup), TimeSpan.FromSeconds(10));
 
         settings.FindAll(".theme-choice-btn").Single(b => b.TextContent.Trim() == "Blue").Click();
         settings.WaitForAssertion(() => Assert.Contains("Colour scheme changed to Blue.", settings.Markup));
