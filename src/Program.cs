@@ -60,6 +60,7 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<IEmailService, EmailService>();
+builder.Services.AddSingleton<IPasswordResetService, PasswordResetService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
 // A circuit starts in the saved mode: pages format their times before the layout's own load sets it, and do not
@@ -82,6 +83,13 @@ builder.Services.AddSingleton<ArduinoCliService>();
 // One build service queues the builds for the pages and runs them as the hosted service.
 builder.Services.AddSingleton<FirmwareBuildService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildService>());
+builder.Services.AddSingleton<SensorAlertEvaluator>();
+builder.Services.AddSingleton<SensorConditionEvaluator>();
+builder.Services.AddHostedService<RuleEvaluationWorker>();
+builder.Services.AddSingleton<WeatherStationService>();
+// One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
+builder.Services.AddSingleton<WeatherPredictionWorker>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
 
 var app = builder.Build();
 

@@ -8,8 +8,7 @@ namespace EvdeLia.Tests;
 public class BugReportTests : IClassFixture<AppFactory>, IDisposable
 {
     private readonly AppFactory _factory;
-    // Debian's python3-aiosmtpd prints every mail it receives.
-    private readonly StandIn _smtp = new("/usr/bin/python3", "-u", "-m", "aiosmtpd", "-n", "-l", "127.0.0.1:{port}");
+    private readonly SmtpSink _smtp = new();
 
     public BugReportTests(AppFactory factory) => _factory = factory;
 
@@ -40,12 +39,10 @@ public class BugReportTests : IClassFixture<AppFactory>, IDisposable
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
         Assert.Equal("An unexpected error occurred.", await response.Content.ReadAsStringAsync());
-        // The mail is sent before the answer; give the stand-in's printed output time to arrive.
-        for (var waited = 0; waited < (enabled ? 5000 : 500) && !_smtp.Output.Contains("Subject: A-HAP - Bug Report"); waited += 100)
-            await Task.Delay(100);
-        Assert.Equal(enabled, _smtp.Output.Contains("Subject: A-HAP - Bug Report"));
+        // The mail is sent before the answer.
+        Assert.Equal(enabled ? new[] { "bugs@reports.example A-HAP - Bug Report" } : Array.Empty<string>(), _smtp.Mails);
         if (enabled)
-            Assert.Contains("Path: /login", _smtp.Output.Replace("=" + Environment.NewLine, "")); // quoted-printable soft breaks
+            Assert.Contains("Path: /login", _smtp.Messages[0].Replace("=\n", "")); // quoted-printable soft breaks
     }
 
     public void Dispose() => _smtp.Dispose();

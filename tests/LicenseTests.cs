@@ -61,10 +61,7 @@ public class LicenseTests : IClassFixture<RefusingLicenseServerFactory>
     public async Task About_refuses_an_empty_key_and_shows_the_licence_servers_refusal(bool activated, string button, string emptyKeyMessage, string refusal)
     {
         await SetLicenseRowAsync(activated, 4);
-        await using var ctx = new BunitContext();
-        ctx.Services.AddSingleton(_factory.Services.GetRequiredService<ILicenseService>());
-        ctx.Services.AddScoped<TimeDisplayState>();
-        ctx.Services.AddScoped<TimeFormattingService>();
+        await using var ctx = PageContext.Create(_factory);
         var about = ctx.Render<About>();
         about.WaitForAssertion(() => Assert.Contains(activated ? "Activated" : "Trial active", about.Find("h3").TextContent));
 

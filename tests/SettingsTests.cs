@@ -1,6 +1,5 @@
 using Bunit;
 using EvdeLia.Components.Pages;
-using EvdeLia.Data;
 using EvdeLia.Models;
 using EvdeLia.Services;
 using Microsoft.EntityFrameworkCore;
@@ -17,11 +16,7 @@ public class SettingsTests : IClassFixture<AppFactory>
     [Fact]
     public async Task Theme_and_time_mode_chosen_on_settings_are_saved_and_shown_by_the_next_page_load()
     {
-        await using var ctx = new BunitContext();
-        ctx.Services.AddSingleton(_factory.Services.GetRequiredService<IDbContextFactory<AppDbContext>>());
-        ctx.Services.AddSingleton(_factory.Services.GetRequiredService<ArduinoCliService>());
-        ctx.Services.AddScoped<AppThemeState>();
-        ctx.Services.AddScoped<TimeDisplayState>();
+        await using var ctx = PageContext.Create(_factory);
         var settings = ctx.Render<Settings>();
         // Loading ends with the Arduino CLI check; clicks before then would hit buttons that the last render replaces.
         settings.WaitForAssertion(() => Assert.Contains("arduino-cli not found", settings.Markup), TimeSpan.FromSeconds(10));
