@@ -1,4 +1,5 @@
 using EvdeLia.Data;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -24,6 +25,12 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// One key ring for every program in this test process: the licence columns' converter is static, so it
+    /// encrypts and decrypts with the keys of the program started last, whichever database it reads.
+    /// </summary>
+    private static readonly IDataProtectionProvider KeyRing = new EphemeralDataProtectionProvider();
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
@@ -31,6 +38,7 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("MediaStorage:AppDataPath", AppDataPath);
         builder.UseSetting("MediaStorage:MediaRootPath", Path.Combine(AppDataPath, "media"));
         builder.UseSetting("Mqtt:Port", MqttPort.ToString());
+        builder.ConfigureServices(services => services.AddSingleton(KeyRing));
     }
 
     private static int FreePort()
