@@ -90,6 +90,9 @@ builder.Services.AddSingleton<WeatherStationService>();
 // One forecast worker runs the hourly forecast and serves the weather station's "Run Forecast Now".
 builder.Services.AddSingleton<WeatherPredictionWorker>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionWorker>());
+// Records and time-lapses the video feeds; the Video Feeds page captures its images through it too.
+builder.Services.AddSingleton<VideoRecordingService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<VideoRecordingService>());
 
 var app = builder.Build();
 

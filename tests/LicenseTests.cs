@@ -12,19 +12,20 @@ namespace EvdeLia.Tests;
 /// <summary>The program with its licence server settings pointed at the refusing stand-in in stubs/.</summary>
 public class RefusingLicenseServerFactory : AppFactory
 {
-    public StandIn LicenseServer { get; } = new("python3", StandIn.StubPath("license_server.py"), "{port}");
+    private readonly StandIns _standIns = new();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         base.ConfigureWebHost(builder);
-        builder.UseSetting("LicenseServer:ActivationUrl", $"http://127.0.0.1:{LicenseServer.Port}/api/license/activate");
-        builder.UseSetting("LicenseServer:ReleaseUrl", $"http://127.0.0.1:{LicenseServer.Port}/api/license/release");
+        var port = _standIns.StartLicenseServer();
+        builder.UseSetting("LicenseServer:ActivationUrl", $"http://127.0.0.1:{port}/api/license/activate");
+        builder.UseSetting("LicenseServer:ReleaseUrl", $"http://127.0.0.1:{port}/api/license/release");
     }
 
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();
-        LicenseServer.Dispose();
+        _standIns.Dispose();
     }
 }
 
