@@ -8,6 +8,7 @@ using EvdeLia.Services.Queues;
 using EvdeLia.Services.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -64,7 +65,15 @@ builder.Services.AddSingleton<IEmailService, EmailService>();
 builder.Services.AddSingleton<IPasswordResetService, PasswordResetService>();
 builder.Services.AddSingleton<BugReportService>();
 builder.Services.AddScoped<AppThemeState>();
-builder.Services.AddScoped<TimeDisplayState>();
+// A circuit starts in the saved mode: pages format their times before the layout's own load sets it, and do not
+// re-render when it changes.
+builder.Services.AddScoped(sp =>
+{
+    var state = new TimeDisplayState();
+    using var db = sp.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
+    state.SetMode(db.TimeDisplaySettings.AsNoTracking().Select(s => s.Mode).FirstOrDefault());
+    return state;
+});
 builder.Services.AddScoped<TimeFormattingService>();
 builder.Services.AddSingleton<RuleEvaluationQueue>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
@@ -101,6 +110,23 @@ using (var scope = app.Services.CreateScope())
     using var mediaDb = scope.ServiceProvider.GetRequiredService<IDbContextFactory<MediaDbContext>>().CreateDbContext();
     mediaDb.Database.EnsureCreated();
 }
+
+// Unhandled request exceptions go to the bug report service, which mails them while bug reports are on;
+// the client gets a plain error. Active in every environment.
+app.UseExceptionHandler(new ExceptionHandlerOptions
+{
+    ExceptionHandler = async context =>
+    {
+        var error = context.Features.Get<IExceptionHandlerPathFeature>();
+        if (error != null)
+            await context.RequestServices.GetRequiredService<BugReportService>()
+                .TrySendAsync(error.Error, error.Path, context.User.Identity?.Name);
+
+        context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+        context.Response.ContentType = "text/plain";
+        await context.Response.WriteAsync("An unexpected error occurred.");
+    }
+});
 
 app.UseAuthentication();
 app.UseAuthorization();

@@ -26,12 +26,15 @@ public sealed class StandIns : IDisposable
     /// <summary>The board OTA server stand-in, storing what it receives in the folder.</summary>
     public int StartOtaBoard(string folder) => Start(Path.Combine(StubsDir, "ota_board.py"), "--dir", folder, "--port");
 
+    /// <summary>The licence server stand-in, which refuses every activation and release.</summary>
+    public int StartLicenseServer() => Start(Path.Combine(StubsDir, "license_server.py"));
+
     private int Start(params string[] args)
     {
         var port = FreePort();
         var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
-        // http.server takes the port as its last positional argument, the OTA stand-in after --port.
+        // http.server and the licence server take the port as their last positional argument, the OTA stand-in after --port.
         psi.ArgumentList.Add(port.ToString());
         var process = Process.Start(psi)!;
         process.OutputDataReceived += (_, _) => { };
