@@ -71,7 +71,9 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
         await PublishTemperatureAsync(roleId, 32);
         await WaitUntilAsync(async () => (await AlertRuleAsync(ruleId)).IsCurrentlyActive, "the rule did not turn active");
 
-        Assert.Equal(Enumerable.Repeat("alerts@example.test A-HAP Sensor Alert: Too hot", mails), _smtp.Mails);
+        // Each evaluation of an active rule past its cooldown mails, and several may fall between two readings.
+        Assert.All(_smtp.Mails, m => Assert.Equal("alerts@example.test A-HAP Sensor Alert: Too hot", m));
+        Assert.True(cooldownSeconds > 0 ? _smtp.Count == mails : _smtp.Count >= mails, $"{_smtp.Count} mails");
         Assert.Contains("Content-Type: text/html", _smtp.Messages[0]);
         var html = await (await WebClient.SignedInAsync(_factory)).GetStringAsync("/sensor-alerts");
         Assert.Contains("Email sent successfully.", html);
@@ -159,32 +161,33 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
             return await db.SensorAlertRules.Include(r => r.Conditions).SingleOrDefaultAsync(r => r.Name == "Page rule");
         }
 
+        // The page refreshes itself while it is open, so each element is found and used in one renderer turn.
         page.WaitForAssertion(() => page.Find($"option[value='{channelId}']"), Wait);
-        await Field("Alert Name").ChangeAsync(new() { Value = "Page rule" });
-        await Field("Warm-up Seconds").ChangeAsync(new() { Value = "5" });
-        await page.Find("input[type=checkbox]").ChangeAsync(new() { Value = true });
-        await Field("Sensor Channel", "select").ChangeAsync(new() { Value = channelId.ToString() });
-        await Field("Operator", "select").ChangeAsync(new() { Value = "GreaterThan" });
-        await Field("Value").ChangeAsync(new() { Value = "30" });
-        await page.Find("button.save-btn").ClickAsync(new());
+        await page.InvokeAsync(() => Field("Alert Name").ChangeAsync(new() { Value = "Page rule" }));
+        await page.InvokeAsync(() => Field("Warm-up Seconds").ChangeAsync(new() { Value = "5" }));
+        await page.InvokeAsync(() => page.Find("input[type=checkbox]").ChangeAsync(new() { Value = true }));
+        await page.InvokeAsync(() => Field("Sensor Channel", "select").ChangeAsync(new() { Value = channelId.ToString() }));
+        await page.InvokeAsync(() => Field("Operator", "select").ChangeAsync(new() { Value = "GreaterThan" }));
+        await page.InvokeAsync(() => Field("Value").ChangeAsync(new() { Value = "30" }));
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor alert rule added.", page.Markup), Wait);
 
         var added = await StoredAsync();
         Assert.Equal((5, "Sunday", 300), (added!.WarmUpSeconds, added.RestrictDaysOfWeek, added.CooldownSeconds));
         Assert.Equal((channelId, "GreaterThan", 30.0), added.Conditions.Select(c => (c.SensorChannelId, c.Operator, c.NumericValue!.Value)).Single());
 
-        await Card().QuerySelector("button.manage-btn")!.ClickAsync(new());
-        await Field("Cooldown Seconds").ChangeAsync(new() { Value = "60" });
-        await Field("Operator", "select").ChangeAsync(new() { Value = "Between" });
-        await Field("Second Value").ChangeAsync(new() { Value = "40" });
-        await page.Find("button.save-btn").ClickAsync(new());
+        await page.InvokeAsync(() => Card().QuerySelector("button.manage-btn")!.ClickAsync(new()));
+        await page.InvokeAsync(() => Field("Cooldown Seconds").ChangeAsync(new() { Value = "60" }));
+        await page.InvokeAsync(() => Field("Operator", "select").ChangeAsync(new() { Value = "Between" }));
+        await page.InvokeAsync(() => Field("Second Value").ChangeAsync(new() { Value = "40" }));
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor alert rule updated.", page.Markup), Wait);
 
         var edited = await StoredAsync();
         Assert.Equal(60, edited!.CooldownSeconds);
         Assert.Equal(("Between", 30.0, 40.0), edited.Conditions.Select(c => (c.Operator, c.NumericValue!.Value, c.SecondNumericValue!.Value)).Single());
 
-        await Card().QuerySelector("button.delete-btn")!.ClickAsync(new());
+        await page.InvokeAsync(() => Card().QuerySelector("button.delete-btn")!.ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor alert rule deleted.", page.Markup), Wait);
         Assert.Null(await StoredAsync());
     }
