@@ -76,6 +76,11 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<FirmwareBuildServi
 builder.Services.AddSingleton<SensorAlertEvaluator>();
 builder.Services.AddSingleton<SensorConditionEvaluator>();
 builder.Services.AddHostedService<RuleEvaluationWorker>();
+builder.Services.AddSingleton(TimeProvider.System);
+// One schedule runner switches the outputs as the hosted service and is woken by the schedule pages.
+builder.Services.AddSingleton<ScheduleRunner>();
+builder.Services.AddSingleton<IScheduleWakeup>(sp => sp.GetRequiredService<ScheduleRunner>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ScheduleRunner>());
 
 var app = builder.Build();
 
