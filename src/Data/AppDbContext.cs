@@ -106,6 +106,13 @@ namespace EvdeLia.Data
                 .HasForeignKey(s => s.OutputId)
                 .OnDelete(DeleteBehavior.Cascade);
 
+            // The schedule pages hold these dates as the server's local time (the mobile API sends
+            // UTC); they are stored as UTC and read back as local time.
+            modelBuilder.Entity<OutputSchedule>().Property(s => s.ScheduleEndsAt)
+                .HasConversion(v => v!.Value.ToUniversalTime(), v => v.ToLocalTime());
+            modelBuilder.Entity<OutputSchedule>().Property(s => s.OneTimeDate)
+                .HasConversion(v => v!.Value.ToUniversalTime(), v => v.ToLocalTime());
+
             // BoardDevice belongs to a Role
             modelBuilder.Entity<BoardDevice>()
                 .HasOne<Role>(b => b.Role)
