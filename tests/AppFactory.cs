@@ -1,6 +1,8 @@
 using EvdeLia.Data;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -24,6 +26,12 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// One key ring for every app of the test run: the encrypted-column converter holds one protector per
+    /// process, set by the app that started last, so apps with their own key rings cannot read each other's rows.
+    /// </summary>
+    private static readonly IDataProtectionProvider SharedDataProtection = new EphemeralDataProtectionProvider();
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
@@ -31,6 +39,7 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("MediaStorage:AppDataPath", AppDataPath);
         builder.UseSetting("MediaStorage:MediaRootPath", Path.Combine(AppDataPath, "media"));
         builder.UseSetting("Mqtt:Port", MqttPort.ToString());
+        builder.ConfigureTestServices(services => services.AddSingleton(SharedDataProtection));
     }
 
     private static int FreePort()
