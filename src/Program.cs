@@ -95,6 +95,11 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<WeatherPredictionW
 // Records and time-lapses the video feeds; the Video Feeds page captures its images through it too.
 builder.Services.AddSingleton<VideoRecordingService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<VideoRecordingService>());
+builder.Services.AddSingleton(TimeProvider.System);
+// One schedule runner switches the outputs as the hosted service and is woken by the schedule pages.
+builder.Services.AddSingleton<ScheduleRunner>();
+builder.Services.AddSingleton<IScheduleWakeup>(sp => sp.GetRequiredService<ScheduleRunner>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ScheduleRunner>());
 
 var app = builder.Build();
 
