@@ -128,10 +128,14 @@ public class MobileApiTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Schedules_are_added_updated_switched_and_deleted()
+    public async Task Schedules_are_added_and_run_at_once_updated_switched_and_deleted()
     {
         var (_, _, outputId) = await AddRoleAsync();
-        var id = (await SendAsync(_admin, HttpMethod.Post, $"outputs/{outputId}/schedules", new { name = "Morning", isEnabled = true, startTime = "06:00", endTime = "07:00" })).GetProperty("scheduleId").GetInt32();
+        var now = DateTime.Now;
+        var id = (await SendAsync(_admin, HttpMethod.Post, $"outputs/{outputId}/schedules",
+            new { name = "Now", isEnabled = true, startTime = now.AddMinutes(-5).ToString("HH:mm"), endTime = now.AddMinutes(30).ToString("HH:mm") })).GetProperty("scheduleId").GetInt32();
+        await WaitUntilAsync(async () => { await using var db = _factory.CreateDb(); return await db.RoleOutputs.AnyAsync(o => o.OutputId == outputId && o.Status); },
+            "the schedule runner did not switch the output on");
         await SendAsync(_admin, HttpMethod.Put, $"schedules/{id}", new { endTime = "07:30" });
         await SendAsync(_admin, HttpMethod.Post, $"schedules/{id}/toggle", new { isEnabled = false });
         var schedule = (await SendAsync(_admin, HttpMethod.Get, $"outputs/{outputId}/schedules")).EnumerateArray().Single();

@@ -303,7 +303,7 @@ namespace EvdeLia.Controllers
         }
 
         [HttpPost("schedules/{id:int}/toggle")]
-        public async Task<IActionResult> ToggleSchedule(int id, [FromBody] ToggleScheduleRequest req)
+        public async Task<IActionResult> ToggleSchedule(int id, [FromBody] ToggleScheduleRequest req, [FromServices] IScheduleWakeup scheduleWakeup)
         {
             await using var db = await _dbFactory.CreateDbContextAsync();
             var schedule = await db.OutputSchedules.FirstOrDefaultAsync(x => x.ScheduleId == id);
@@ -313,12 +313,13 @@ namespace EvdeLia.Controllers
             // needs Admin.
             schedule.IsEnabled = req.IsEnabled;
             await db.SaveChangesAsync();
+            scheduleWakeup.Signal();
             return Ok();
         }
 
         [HttpDelete("schedules/{id:int}")]
         [Authorize(Roles = "Admin")]
-        public async Task<IActionResult> DeleteSchedule(int id)
+        public async Task<IActionResult> DeleteSchedule(int id, [FromServices] IScheduleWakeup scheduleWakeup)
         {
             await using var db = await _dbFactory.CreateDbContextAsync();
             var schedule = await db.OutputSchedules.FirstOrDefaultAsync(x => x.ScheduleId == id);
@@ -326,12 +327,13 @@ namespace EvdeLia.Controllers
 
             db.OutputSchedules.Remove(schedule);
             await db.SaveChangesAsync();
+            scheduleWakeup.Signal();
             return Ok();
         }
 
         [HttpPost("outputs/{outputId:int}/schedules")]
         [Authorize(Roles = "Admin")]
-        public async Task<IActionResult> CreateSchedule(int outputId, [FromBody] CreateScheduleRequest req)
+        public async Task<IActionResult> CreateSchedule(int outputId, [FromBody] CreateScheduleRequest req, [FromServices] IScheduleWakeup scheduleWakeup)
         {
             if (string.IsNullOrWhiteSpace(req.Name))
                 return BadRequest(new { error = "Schedule name is required." });
@@ -361,13 +363,15 @@ namespace EvdeLia.Controllers
 
             db.OutputSchedules.Add(schedule);
             await db.SaveChangesAsync();
+            // As on the schedule pages, the runner reads the change at once instead of at its next minute.
+            scheduleWakeup.Signal();
 
             return Ok(new { scheduleId = schedule.ScheduleId, message = "Schedule created successfully." });
         }
 
         [HttpPut("schedules/{id:int}")]
         [Authorize(Roles = "Admin")]
-        public async Task<IActionResult> UpdateSchedule(int id, [FromBody] UpdateScheduleRequest req)
+        public async Task<IActionResult> UpdateSchedule(int id, [FromBody] UpdateScheduleRequest req, [FromServices] IScheduleWakeup scheduleWakeup)
         {
             await using var db = await _dbFactory.CreateDbContextAsync();
             var schedule = await db.OutputSchedules.FirstOrDefaultAsync(x => x.ScheduleId == id);
@@ -390,6 +394,7 @@ namespace EvdeLia.Controllers
             if (req.MonthOfYear.HasValue) schedule.MonthOfYear = req.MonthOfYear;
 
             await db.SaveChangesAsync();
+            scheduleWakeup.Signal();
             return Ok(new { message = "Schedule updated successfully." });
         }
     }
