@@ -168,6 +168,8 @@ public partial class MobileController : ControllerBase
             f.UpdatedAtUtc = DateTime.UtcNow;
             await db.SaveChangesAsync();
             _ = _mqttBroker.PublishOutputsForBoardAsync(f.RoleId);
+            // Published again once the window is over, so MQTT boards switch the flash off.
+            _ = Task.Delay(f.FlashWarmupMilliseconds + 2100).ContinueWith(_ => _mqttBroker.PublishOutputsForBoardAsync(f.RoleId));
         }
 
         return Ok(new { message = "Snapshot capture triggered." });
