@@ -146,6 +146,9 @@ app.UseExceptionHandler(new ExceptionHandlerOptions
     }
 });
 
+// A page address no endpoint serves shows the NotFound page; API answers keep their own status and body.
+app.UseWhen(context => !context.Request.Path.StartsWithSegments("/api"),
+    branch => branch.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true));
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseAntiforgery();

@@ -67,7 +67,7 @@ public class LicenseTests : IClassFixture<RefusingLicenseServerFactory>
         about.WaitForAssertion(() => Assert.Contains(activated ? "Activated" : "Trial active", about.Find("h3").TextContent));
 
         about.FindAll("button").Single(b => b.TextContent.Trim() == button).Click();
-        Assert.StartsWith(emptyKeyMessage, about.Find(".activation-message").TextContent);
+        about.WaitForAssertion(() => Assert.StartsWith(emptyKeyMessage, about.Find(".activation-message").TextContent));
 
         about.Find("#licenseKeyInput").Input(" KEY-1234 ");
         about.FindAll("button").Single(b => b.TextContent.Trim() == button).Click();
