@@ -35,8 +35,8 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     public async Task Pages_create_a_role_and_number_its_outputs()
     {
         var page = _ui.Render<AddNewRole>();
-        await page.Find("#newRoleName").ChangeAsync(new() { Value = "Greenhouse" });
-        await page.Find("form").SubmitAsync();
+        await page.InvokeAsync(() => page.Find("#newRoleName").ChangeAsync(new() { Value = "Greenhouse" }));
+        await page.InvokeAsync(() => page.Find("form").SubmitAsync());
 
         await using var db = _factory.CreateDb();
         var role = await db.Roles.SingleAsync(r => r.Name == "Greenhouse");
@@ -47,9 +47,9 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         {
             var add = RenderAddOutput(role.RoleId);
             Assert.Equal(no, add.Find(".detail-value").TextContent);
-            await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = name });
-            await add.Find("input[type=number]").ChangeAsync(new() { Value = pin });
-            await add.Find("button.save-btn").ClickAsync(new());
+            await add.InvokeAsync(() => add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = name }));
+            await add.InvokeAsync(() => add.Find("input[type=number]").ChangeAsync(new() { Value = pin }));
+            await add.InvokeAsync(() => add.Find("button.save-btn").ClickAsync(new()));
         }
         Assert.Equal(new[] { 1, 2 }, await db.RoleOutputs.Where(o => o.RoleId == role.RoleId).OrderBy(o => o.GpioPin).Select(o => o.LocalOutputNo).ToListAsync());
 
@@ -69,7 +69,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         var add = RenderAddOutput(roleId);
         Assert.Equal(expected.ToString(), add.Find(".detail-value").TextContent);
         await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = "Added" });
-        await add.Find("button.save-btn").ClickAsync(new());
+        await add.InvokeAsync(() => add.Find("button.save-btn").ClickAsync(new()));
 
         await using var db = _factory.CreateDb();
         Assert.Equal(expected, (await db.RoleOutputs.SingleAsync(o => o.RoleId == roleId && o.Name == "Added")).LocalOutputNo);

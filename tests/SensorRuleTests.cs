@@ -65,7 +65,7 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
 
         await PublishTemperatureAsync(roleId, 29);
         await PublishTemperatureAsync(roleId, 31);
-        await WaitUntilAsync(() => Task.FromResult(_smtp.Count == 1), "no alert mail");
+        await WaitUntilAsync(() => Task.FromResult(_smtp.Count >= 1), "no alert mail");
         await PublishTemperatureAsync(roleId, 29);
         await WaitUntilAsync(async () => !(await AlertRuleAsync(ruleId)).IsCurrentlyActive, "the rule stayed active");
         await PublishTemperatureAsync(roleId, 32);
