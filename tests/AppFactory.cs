@@ -33,13 +33,28 @@ public class AppFactory : WebApplicationFactory<Program>
         builder.UseSetting("Mqtt:Port", MqttPort.ToString());
     }
 
+    private static int _lastPort = 20000 + Random.Shared.Next(10000);
+
+    /// <summary>
+    /// A port free on every interface, below the kernel's ephemeral range and never handed out twice in a run,
+    /// so no other listener of the run or outgoing connection takes it before its user binds it.
+    /// </summary>
     internal static int FreePort()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var port = Interlocked.Increment(ref _lastPort);
+            try
+            {
+                var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+            }
+        }
     }
 
     public AppDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();

@@ -28,17 +28,17 @@ public class DashboardTests : IClassFixture<AppFactory>
         ctx.JSInterop.Setup<bool>("ahapDashboard.renderChart", _ => true).SetResult(true);
         var page = await OpenAsync(ctx);
 
-        await page.Find("button.btn-primary").ClickAsync(new MouseEventArgs());
-        await page.FindAll("select")[0].ChangeAsync(new() { Value = sensor.SensorId.ToString() });
-        await page.FindAll("select")[1].ChangeAsync(new() { Value = channelId.ToString() });
-        await page.FindAll("select")[2].ChangeAsync(new() { Value = type });
-        await page.Find("input[placeholder='Auto from sensor name']").ChangeAsync(new() { Value = "My widget" });
+        await page.InvokeAsync(() => page.Find("button.btn-primary").ClickAsync(new MouseEventArgs()));
+        await page.InvokeAsync(() => page.FindAll("select")[0].ChangeAsync(new() { Value = sensor.SensorId.ToString() }));
+        await page.InvokeAsync(() => page.FindAll("select")[1].ChangeAsync(new() { Value = channelId.ToString() }));
+        await page.InvokeAsync(() => page.FindAll("select")[2].ChangeAsync(new() { Value = type }));
+        await page.InvokeAsync(() => page.Find("input[placeholder='Auto from sensor name']").ChangeAsync(new() { Value = "My widget" }));
         if (chartType == null)
         {
-            await page.FindAll("input[type=number]")[0].ChangeAsync(new() { Value = "21" });
-            await page.FindAll("input[type=number]")[1].ChangeAsync(new() { Value = "30" });
+            await page.InvokeAsync(() => page.FindAll("input[type=number]")[0].ChangeAsync(new() { Value = "21" }));
+            await page.InvokeAsync(() => page.FindAll("input[type=number]")[1].ChangeAsync(new() { Value = "30" }));
         }
-        await page.Find("button.btn-success").ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.Find("button.btn-success").ClickAsync(new MouseEventArgs()));
 
         await using var db = _factory.CreateDb();
         var config = await db.DashboardWidgetConfigs.SingleAsync();
@@ -65,8 +65,8 @@ public class DashboardTests : IClassFixture<AppFactory>
         using var ctx = SensorRows.PageContext(_factory);
         var page = await OpenAsync(ctx);
 
-        await page.Find("button.btn-primary").ClickAsync(new MouseEventArgs());
-        await page.FindAll("select")[0].ChangeAsync(new() { Value = sensor.SensorId.ToString() });
+        await page.InvokeAsync(() => page.Find("button.btn-primary").ClickAsync(new MouseEventArgs()));
+        await page.InvokeAsync(() => page.FindAll("select")[0].ChangeAsync(new() { Value = sensor.SensorId.ToString() }));
         var save = page.Find("button.btn-success");
         Assert.True(save.HasAttribute("disabled"));
         await save.ClickAsync(new MouseEventArgs());
@@ -93,14 +93,14 @@ public class DashboardTests : IClassFixture<AppFactory>
         using var ctx = SensorRows.PageContext(_factory);
         var page = await OpenAsync(ctx);
 
-        await page.FindAll("button[title='Edit widget']")[0].ClickAsync(new MouseEventArgs());
-        await page.Find("input[placeholder='Auto from sensor name']").ChangeAsync(new() { Value = "A edited" });
-        await page.Find("button.btn-success").ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.FindAll("button[title='Edit widget']")[0].ClickAsync(new MouseEventArgs()));
+        await page.InvokeAsync(() => page.Find("input[placeholder='Auto from sensor name']").ChangeAsync(new() { Value = "A edited" }));
+        await page.InvokeAsync(() => page.Find("button.btn-success").ClickAsync(new MouseEventArgs()));
         // Drag A's header over C's card and drop it there: B, C, A.
         await page.FindAll(".card-header[draggable]")[0].DragStartAsync(new DragEventArgs());
         await page.FindAll(".card.h-100")[2].DragOverAsync(new DragEventArgs());
         await page.FindAll(".card.h-100")[2].DropAsync(new DragEventArgs());
-        await page.FindAll("button[title='Remove widget']")[0].ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.FindAll("button[title='Remove widget']")[0].ClickAsync(new MouseEventArgs()));
 
         using var reloadCtx = SensorRows.PageContext(_factory);
         var reloaded = await OpenAsync(reloadCtx);
@@ -128,7 +128,7 @@ public class DashboardTests : IClassFixture<AppFactory>
 
         // Captured ten minutes ago (after the last point, before the page loaded), stored only now.
         await SensorRows.AddReadingsAsync(_factory, sensor, "temperature", (DateTime.UtcNow.AddMinutes(-10), 22));
-        await page.Find("button[title='Refresh now']").ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.Find("button[title='Refresh now']").ClickAsync(new MouseEventArgs()));
 
         var update = page.WaitForInvocation(ctx, "ahapDashboard.updateChartData");
         Assert.Equal(new[] { 20.0, 21, 22 }, (double[])update.Arguments[2]!);

@@ -172,15 +172,15 @@ public class ScheduleTests : ScheduleTestBase, IClassFixture<ScheduleAppFactory>
         var output = await AddOutputAsync();
         var page = _ui.Render<AddSchedule>(p => p.Add(x => x.OutputId, output.OutputId));
         page.WaitForAssertion(() => page.Find("input[type=time]"));
-        await Field(page, "Schedule Name").ChangeAsync(new() { Value = "Refused" });
-        await Field(page, "Schedule Mode", "select").ChangeAsync(new() { Value = mode });
+        await page.InvokeAsync(() => Field(page, "Schedule Name").ChangeAsync(new() { Value = "Refused" }));
+        await page.InvokeAsync(() => Field(page, "Schedule Mode", "select").ChangeAsync(new() { Value = mode }));
         if (interval != null)
         {
-            await Field(page, "Anchor Start Time").ChangeAsync(new() { Value = "10:00:00" });
-            await Field(page, "Interval (Minutes)").ChangeAsync(new() { Value = interval });
-            await Field(page, "Run Duration (Minutes)").ChangeAsync(new() { Value = "5" });
+            await page.InvokeAsync(() => Field(page, "Anchor Start Time").ChangeAsync(new() { Value = "10:00:00" }));
+            await page.InvokeAsync(() => Field(page, "Interval (Minutes)").ChangeAsync(new() { Value = interval }));
+            await page.InvokeAsync(() => Field(page, "Run Duration (Minutes)").ChangeAsync(new() { Value = "5" }));
         }
-        await page.Find("button.save-btn").ClickAsync(new());
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
 
         Assert.Equal(message, page.Find(".message").TextContent);
         await using var db = _factory.CreateDb();
@@ -215,21 +215,21 @@ public class ScheduleTests : ScheduleTestBase, IClassFixture<ScheduleAppFactory>
         }
 
         page.WaitForAssertion(() => page.Find($"option[value='{channelId}']"));
-        await Field(page, "Schedule Name").ChangeAsync(new() { Value = "Edited" });
-        await Field(page, "End Time").ChangeAsync(new() { Value = "12:15:00" });
-        await Button("SAVE CHANGES").ClickAsync(new());
+        await page.InvokeAsync(() => Field(page, "Schedule Name").ChangeAsync(new() { Value = "Edited" }));
+        await page.InvokeAsync(() => Field(page, "End Time").ChangeAsync(new() { Value = "12:15:00" }));
+        await page.InvokeAsync(() => Button("SAVE CHANGES").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Schedule updated successfully.", page.Markup));
         var edited = await StoredAsync();
         Assert.Equal(("Edited", "12:15"), (edited!.Name, edited.EndTime));
 
-        await Button("ENABLED").ClickAsync(new());
+        await page.InvokeAsync(() => Button("ENABLED").ClickAsync(new()));
         page.WaitForAssertion(() => Button("DISABLED"));
         Assert.False((await StoredAsync())!.IsEnabled);
 
-        await Field(page, "Add Condition - Sensor Channel", "select").ChangeAsync(new() { Value = channelId.ToString() });
-        await Field(page, "Operator", "select").ChangeAsync(new() { Value = "GreaterThan" });
-        await Field(page, "Value").ChangeAsync(new() { Value = "30" });
-        await Button("ADD SENSOR CONDITION").ClickAsync(new());
+        await page.InvokeAsync(() => Field(page, "Add Condition - Sensor Channel", "select").ChangeAsync(new() { Value = channelId.ToString() }));
+        await page.InvokeAsync(() => Field(page, "Operator", "select").ChangeAsync(new() { Value = "GreaterThan" }));
+        await page.InvokeAsync(() => Field(page, "Value").ChangeAsync(new() { Value = "30" }));
+        await page.InvokeAsync(() => Button("ADD SENSOR CONDITION").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor condition added.", page.Markup));
         await using (var db = _factory.CreateDb())
         {
@@ -237,10 +237,10 @@ public class ScheduleTests : ScheduleTestBase, IClassFixture<ScheduleAppFactory>
             Assert.Equal(("GreaterThan", 30.0), (condition.Operator, condition.NumericValue!.Value));
         }
 
-        await Button("DELETE").ClickAsync(new());
+        await page.InvokeAsync(() => Button("DELETE").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor condition deleted.", page.Markup));
-        await Button("DELETE SCHEDULE").ClickAsync(new());
-        await Button("CONFIRM DELETE").ClickAsync(new());
+        await page.InvokeAsync(() => Button("DELETE SCHEDULE").ClickAsync(new()));
+        await page.InvokeAsync(() => Button("CONFIRM DELETE").ClickAsync(new()));
         Assert.EndsWith($"/manage-output/{output.OutputId}", _ui.Services.GetRequiredService<NavigationManager>().Uri);
         Assert.Null(await StoredAsync());
         await using (var db = _factory.CreateDb())
@@ -348,11 +348,11 @@ public class ScheduleRunTests : ScheduleTestBase, IClassFixture<ScheduleAppFacto
 
         var page = _ui.Render<AddSchedule>(p => p.Add(x => x.OutputId, output.OutputId));
         page.WaitForAssertion(() => page.Find("input[type=time]"));
-        await Field(page, "Schedule Name").ChangeAsync(new() { Value = "Morning" });
-        await Field(page, "Start Time").ChangeAsync(new() { Value = "10:00:00" });
-        await Field(page, "End Time").ChangeAsync(new() { Value = "11:00:00" });
-        await Field(page, "End Schedule At (Optional)").ChangeAsync(new() { Value = DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss") });
-        await page.Find("button.save-btn").ClickAsync(new());
+        await page.InvokeAsync(() => Field(page, "Schedule Name").ChangeAsync(new() { Value = "Morning" }));
+        await page.InvokeAsync(() => Field(page, "Start Time").ChangeAsync(new() { Value = "10:00:00" }));
+        await page.InvokeAsync(() => Field(page, "End Time").ChangeAsync(new() { Value = "11:00:00" }));
+        await page.InvokeAsync(() => Field(page, "End Schedule At (Optional)").ChangeAsync(new() { Value = DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss") }));
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
 
         Assert.EndsWith($"/manage-output/{output.OutputId}", _ui.Services.GetRequiredService<NavigationManager>().Uri);
         await WaitUntilAsync(() => Published(published, "\"16\":1"), "the start was not published");

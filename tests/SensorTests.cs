@@ -89,9 +89,9 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
 
         var edit = _ui.Render<EditSensor>(p => p.Add(x => x.SensorId, air.SensorId));
         edit.WaitForAssertion(() => Field(edit, "Sensor Alias Name"), Wait);
-        await Field(edit, "Sensor Alias Name").ChangeAsync("Greenhouse air");
-        await Field(edit, "Poll Interval (seconds)").ChangeAsync("120");
-        await edit.Find("form").SubmitAsync();
+        await edit.InvokeAsync(() => Field(edit, "Sensor Alias Name").ChangeAsync("Greenhouse air"));
+        await edit.InvokeAsync(() => Field(edit, "Poll Interval (seconds)").ChangeAsync("120"));
+        await edit.InvokeAsync(() => edit.Find("form").SubmitAsync());
 
         Assert.EndsWith("/sensors", _ui.Services.GetRequiredService<NavigationManager>().Uri);
         await using var db = _factory.CreateDb();
@@ -106,9 +106,9 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
     {
         var roleId = await CreateRoleAsync();
         var cut = await OpenAddPageAsync(roleId, missing == "type" ? null : "DHT22 / AM2302");
-        await Field(cut, "Sensor Alias Name").ChangeAsync(missing == "alias" ? " " : "Porch");
+        await cut.InvokeAsync(() => Field(cut, "Sensor Alias Name").ChangeAsync(missing == "alias" ? " " : "Porch"));
 
-        await cut.Find("form").SubmitAsync();
+        await cut.InvokeAsync(() => cut.Find("form").SubmitAsync());
 
         cut.WaitForAssertion(() => Assert.Contains(message, cut.Find(".alert-danger").TextContent), Wait);
         await using var db = _factory.CreateDb();
@@ -232,20 +232,20 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
     {
         var cut = _ui.Render<AddSensor>();
         cut.WaitForAssertion(() => Field(cut, "Sensor Type"), Wait);
-        await Field(cut, "Automation Role / ESP Board").ChangeAsync(roleId.ToString());
+        await cut.InvokeAsync(() => Field(cut, "Automation Role / ESP Board").ChangeAsync(roleId.ToString()));
         if (typeName != null)
-            await Field(cut, "Sensor Type").ChangeAsync(cut.FindAll("option").First(o => o.TextContent == typeName).GetAttribute("value"));
+            await cut.InvokeAsync(() => Field(cut, "Sensor Type").ChangeAsync(cut.FindAll("option").First(o => o.TextContent == typeName).GetAttribute("value")));
         return cut;
     }
 
     private async Task<Sensor> AddSensorAsync(int roleId, string typeName, string alias, Func<IRenderedComponent<AddSensor>, Task>? more = null)
     {
         var cut = await OpenAddPageAsync(roleId, typeName);
-        await Field(cut, "Sensor Alias Name").ChangeAsync(alias);
+        await cut.InvokeAsync(() => Field(cut, "Sensor Alias Name").ChangeAsync(alias));
         if (more != null)
             await more(cut);
 
-        await cut.Find("form").SubmitAsync();
+        await cut.InvokeAsync(() => cut.Find("form").SubmitAsync());
 
         cut.WaitForAssertion(() => Assert.Contains("Build #", cut.Markup), Wait);
         await using var db = _factory.CreateDb();
@@ -254,9 +254,9 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
 
     private static Func<IRenderedComponent<AddSensor>, Task> WaterTankAsync(double empty, double full) => async cut =>
     {
-        await Field(cut, "Sensor purpose").ChangeAsync("WaterTank");
-        await Field(cut, "Distance when EMPTY (cm)").ChangeAsync(empty.ToString());
-        await Field(cut, "Distance when FULL (cm)").ChangeAsync(full.ToString());
+        await cut.InvokeAsync(() => Field(cut, "Sensor purpose").ChangeAsync("WaterTank"));
+        await cut.InvokeAsync(() => Field(cut, "Distance when EMPTY (cm)").ChangeAsync(empty.ToString()));
+        await cut.InvokeAsync(() => Field(cut, "Distance when FULL (cm)").ChangeAsync(full.ToString()));
     };
 
     private async Task PublishAsync(int roleId, string json)

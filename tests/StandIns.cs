@@ -11,15 +11,6 @@ public sealed class StandIns : IDisposable
 
     public static string StubsDir { get; } = FindStubsDir();
 
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>Serves the folder over HTTP (python3 -m http.server), as the README does for the arduino-cli archive.</summary>
     public int ServeFolder(string folder) => Start("-m", "http.server", "-b", "127.0.0.1", "-d", folder);
 
@@ -31,7 +22,7 @@ public sealed class StandIns : IDisposable
 
     private int Start(params string[] args)
     {
-        var port = FreePort();
+        var port = AppFactory.FreePort();
         var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) psi.ArgumentList.Add(arg);
         // http.server and the licence server take the port as their last positional argument, the OTA stand-in after --port.

@@ -25,12 +25,9 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
 
         public Fixture()
         {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "camera_board.py")))
-                dir = dir.Parent!;
             _camera = Process.Start(new ProcessStartInfo("python3",
-                $"stubs/camera_board.py --capture-port {CapturePort} --stream-port {StreamPort}")
-            { WorkingDirectory = dir.FullName, RedirectStandardOutput = true })!;
+                $"camera_board.py --capture-port {CapturePort} --stream-port {StreamPort}")
+            { WorkingDirectory = StandIns.StubsDir, RedirectStandardOutput = true })!;
             _camera.StandardOutput.ReadLine();
 
             using var db = CreateDb();

@@ -37,7 +37,7 @@ public class WeatherStationTests : IClassFixture<AppFactory>
         Assert.Contains("Altitude saved", page.Markup);
 
         await PublishTelemetryAsync(sensor, """{"values":{"pressure":1000,"temperature":20,"humidity":50}}""");
-        await page.FindAll("button").First(b => b.TextContent.Contains("Refresh")).ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Refresh")).ClickAsync(new MouseEventArgs()));
 
         // 1000 hPa measured 100 m up is 1011.94 hPa at sea level.
         var pressureCard = page.FindAll(".card").Last(c => c.QuerySelector(".card-header")?.TextContent.Contains("Pressure") == true);
@@ -97,7 +97,7 @@ public class WeatherStationTests : IClassFixture<AppFactory>
         var page = await OpenAsync(ctx);
         Assert.Contains("12 / 48 hours", page.Markup);
 
-        await page.FindAll("button").Single(b => b.TextContent.Contains("Run Forecast Now")).ClickAsync(new MouseEventArgs());
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Run Forecast Now")).ClickAsync(new MouseEventArgs()));
 
         Assert.Contains("Not enough pressure history yet: 12 of 48 hourly readings collected.", page.Markup);
         await using var check = _factory.CreateDb();
