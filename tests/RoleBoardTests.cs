@@ -46,7 +46,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         foreach (var (name, pin, no) in new[] { ("Pump", "16", "1"), ("Fan", "17", "2") })
         {
             var add = RenderAddOutput(role.RoleId);
-            Assert.Equal(no, add.Find(".detail-value").TextContent);
+            add.WaitForAssertion(() => Assert.Equal(no, add.Find(".detail-value").TextContent), Wait);
             await add.InvokeAsync(() => add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = name }));
             await add.InvokeAsync(() => add.Find("input[type=number]").ChangeAsync(new() { Value = pin }));
             await add.InvokeAsync(() => add.Find("button.save-btn").ClickAsync(new()));
