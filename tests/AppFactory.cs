@@ -57,6 +57,19 @@ public class AppFactory : WebApplicationFactory<Program>
         }
     }
 
+    /// <summary>Replaces the licence row with a running trial, as tries and tests begin behind the licence check.</summary>
+    public async Task StartTrialAsync()
+    {
+        await using var db = CreateDb();
+        await db.LicenseStates.ExecuteDeleteAsync();
+        db.LicenseStates.Add(new EvdeLia.Models.LicenseState
+        {
+            InstallationId = Guid.NewGuid().ToString("N"), TrialStartedAtUtc = DateTime.UtcNow.AddDays(-1),
+            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6), UpdatedAtUtc = DateTime.UtcNow
+        });
+        await db.SaveChangesAsync();
+    }
+
     public AppDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();
 
     public override async ValueTask DisposeAsync()

@@ -23,14 +23,7 @@ public class MobileApiTests : IClassFixture<AppFactory>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await using var db = _factory.CreateDb();
-        await db.LicenseStates.ExecuteDeleteAsync();
-        db.LicenseStates.Add(new LicenseState
-        {
-            InstallationId = Guid.NewGuid().ToString("N"), TrialStartedAtUtc = DateTime.UtcNow.AddDays(-1),
-            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6), UpdatedAtUtc = DateTime.UtcNow
-        });
-        await db.SaveChangesAsync();
+        await _factory.StartTrialAsync();
         _admin = await LoginAsync("admin", AppFactory.AdminPassword);
     }
 

@@ -52,22 +52,7 @@ public abstract class ScheduleTestBase : IAsyncLifetime
 
     protected ScheduleRunner Runner => _factory.Services.GetRequiredService<ScheduleRunner>();
 
-    public async Task InitializeAsync()
-    {
-        await using var db = _factory.CreateDb();
-        if (!await db.LicenseStates.AnyAsync(l => l.TrialExpiresAtUtc > DateTime.UtcNow))
-        {
-            await db.LicenseStates.ExecuteDeleteAsync();
-            db.LicenseStates.Add(new LicenseState
-            {
-                InstallationId = Guid.NewGuid().ToString("N"),
-                TrialStartedAtUtc = DateTime.UtcNow.AddDays(-1),
-                TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6),
-                UpdatedAtUtc = DateTime.UtcNow
-            });
-            await db.SaveChangesAsync();
-        }
-    }
+    public Task InitializeAsync() => _factory.StartTrialAsync();
 
     public async Task DisposeAsync() => await _ui.DisposeAsync();
 

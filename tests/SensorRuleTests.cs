@@ -30,16 +30,8 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        await _factory.StartTrialAsync();
         await using var db = _factory.CreateDb();
-        await db.LicenseStates.ExecuteDeleteAsync();
-        db.LicenseStates.Add(new LicenseState
-        {
-            InstallationId = Guid.NewGuid().ToString("N"),
-            TrialStartedAtUtc = DateTime.UtcNow.AddDays(-1),
-            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6),
-            UpdatedAtUtc = DateTime.UtcNow
-        });
-        await db.SaveChangesAsync();
         await db.EmailSettings.ExecuteUpdateAsync(s => s
             .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, _smtp.Port)
             .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")

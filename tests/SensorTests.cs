@@ -31,14 +31,10 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        await _factory.StartTrialAsync();
         await using var db = _factory.CreateDb();
-        if (await db.LicenseStates.AnyAsync())
+        if (await db.WeatherStationSettings.AnyAsync())
             return;
-        db.LicenseStates.Add(new LicenseState
-        {
-            InstallationId = Guid.NewGuid().ToString("N"), TrialStartedAtUtc = DateTime.UtcNow,
-            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(7), UpdatedAtUtc = DateTime.UtcNow
-        });
         db.WeatherStationSettings.Add(new WeatherStationSettings { KnownAltitudeMetres = 100, UpdatedAtUtc = DateTime.UtcNow });
         await db.SaveChangesAsync();
     }

@@ -29,18 +29,7 @@ public class SettingsTests : IClassFixture<AppFactory>
         Assert.Equal("theme-blue", ctx.Services.GetRequiredService<AppThemeState>().CssClass);
         Assert.True(ctx.Services.GetRequiredService<TimeDisplayState>().IsUtc);
 
-        await using (var db = _factory.CreateDb())
-        {
-            await db.LicenseStates.ExecuteDeleteAsync();
-            db.LicenseStates.Add(new LicenseState
-            {
-                InstallationId = Guid.NewGuid().ToString("N"),
-                TrialStartedAtUtc = DateTime.UtcNow,
-                TrialExpiresAtUtc = DateTime.UtcNow.AddDays(7),
-                UpdatedAtUtc = DateTime.UtcNow
-            });
-            await db.SaveChangesAsync();
-        }
+        await _factory.StartTrialAsync();
         var html = await (await WebClient.SignedInAsync(_factory)).GetStringAsync("/");
         Assert.Contains("class=\"page theme-blue\"", html);
         Assert.Contains("UTC Time", html);

@@ -29,16 +29,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
                 $"camera_board.py --capture-port {CapturePort} --stream-port {StreamPort}")
             { WorkingDirectory = StandIns.StubsDir, RedirectStandardOutput = true })!;
             _camera.StandardOutput.ReadLine();
-
-            using var db = CreateDb();
-            db.LicenseStates.Add(new LicenseState
-            {
-                InstallationId = Guid.NewGuid().ToString("N"),
-                TrialStartedAtUtc = DateTime.UtcNow,
-                TrialExpiresAtUtc = DateTime.UtcNow.AddDays(7),
-                UpdatedAtUtc = DateTime.UtcNow
-            });
-            db.SaveChanges();
+            StartTrialAsync().GetAwaiter().GetResult();
         }
 
         public override async ValueTask DisposeAsync()
