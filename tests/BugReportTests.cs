@@ -17,11 +17,9 @@ public class BugReportTests : IClassFixture<AppFactory>, IDisposable
     [InlineData(false)]
     public async Task A_request_that_throws_sends_a_report_mail_only_while_bug_reports_are_on(bool enabled)
     {
+        await _smtp.UseForAsync(_factory);
         await using (var db = _factory.CreateDb())
         {
-            var mail = await db.EmailSettings.SingleAsync();
-            (mail.IsEnabled, mail.SmtpHost, mail.SmtpPort, mail.EncryptionMode) = (true, "127.0.0.1", _smtp.Port, "None");
-            (mail.SenderEmail, mail.Username, mail.Secret) = ("ahap@test.local", "ahap", "secret");
             await db.BugReportSettings.ExecuteDeleteAsync();
             db.BugReportSettings.Add(new BugReportSettings { IsEnabled = enabled, UpdatedAtUtc = DateTime.UtcNow });
             await db.SaveChangesAsync();

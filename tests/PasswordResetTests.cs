@@ -22,7 +22,7 @@ public class PasswordResetTests : IClassFixture<AppFactory>
     public async Task Mailed_reset_link_sets_the_password_once_and_an_unknown_email_is_not_revealed()
     {
         using var smtp = new SmtpSink();
-        await UseSmtpAsync(smtp.Port);
+        await smtp.UseForAsync(_factory);
         await AddUserAsync(_factory, "ivan", "ivan-pass");
         using var ctx = Create(_factory);
 
@@ -48,7 +48,7 @@ public class PasswordResetTests : IClassFixture<AppFactory>
     public async Task Token_is_stored_only_as_its_hash_and_refused_once_expired()
     {
         using var smtp = new SmtpSink();
-        await UseSmtpAsync(smtp.Port);
+        await smtp.UseForAsync(_factory);
         var jane = await AddUserAsync(_factory, "jane", "jane-pass");
         var service = _factory.Services.GetRequiredService<IPasswordResetService>();
 
@@ -105,13 +105,4 @@ public class PasswordResetTests : IClassFixture<AppFactory>
 
     /// <summary>Undoes the quoted-printable soft line breaks and '=' escapes of a mail body.</summary>
     private static string Decode(string message) => message.Replace("=\n", "").Replace("=3D", "=");
-
-    private async Task UseSmtpAsync(int port)
-    {
-        await using var db = _factory.CreateDb();
-        await db.EmailSettings.ExecuteUpdateAsync(s => s
-            .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, port)
-            .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")
-            .SetProperty(e => e.EncryptionMode, "None"));
-    }
 }

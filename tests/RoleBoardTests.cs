@@ -155,13 +155,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     public async Task Each_status_change_mails_the_notification_mailbox_once()
     {
         using var smtp = new SmtpSink();
-        await using (var db = _factory.CreateDb())
-        {
-            await db.EmailSettings.ExecuteUpdateAsync(s => s
-                .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, smtp.Port)
-                .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")
-                .SetProperty(e => e.EncryptionMode, "None").SetProperty(e => e.NotificationEmail, "owner@example.test"));
-        }
+        await smtp.UseForAsync(_factory, "owner@example.test");
         var roleId = await AddRoleAsync("Barn", true);
         using var board = await ConnectMqttAsync($"ahap-board-{roleId}");
         var http = _factory.CreateClient();

@@ -31,11 +31,7 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _factory.StartTrialAsync();
-        await using var db = _factory.CreateDb();
-        await db.EmailSettings.ExecuteUpdateAsync(s => s
-            .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, _smtp.Port)
-            .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")
-            .SetProperty(e => e.EncryptionMode, "None"));
+        await _smtp.UseForAsync(_factory);
         await _mqtt.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort)
             .WithClientId("sensor-" + Guid.NewGuid().ToString("N")).Build());
     }

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.EntityFrameworkCore;
 using System.Net.Sockets;
 
 namespace EvdeLia.Tests;
@@ -18,6 +19,16 @@ public sealed class SmtpSink : IDisposable
     }
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    /// <summary>Points the program's email settings row at this sink, sending enabled.</summary>
+    public async Task UseForAsync(AppFactory factory, string? notificationEmail = null)
+    {
+        await using var db = factory.CreateDb();
+        await db.EmailSettings.ExecuteUpdateAsync(s => s
+            .SetProperty(e => e.IsEnabled, true).SetProperty(e => e.SmtpHost, "127.0.0.1").SetProperty(e => e.SmtpPort, Port)
+            .SetProperty(e => e.SenderEmail, "ahap@example.test").SetProperty(e => e.Username, "ahap").SetProperty(e => e.Secret, "secret")
+            .SetProperty(e => e.EncryptionMode, "None").SetProperty(e => e.NotificationEmail, notificationEmail));
+    }
 
     public List<string> Mails { get; } = new();
 
