@@ -146,9 +146,15 @@ app.UseExceptionHandler(new ExceptionHandlerOptions
     }
 });
 
-// A page address no endpoint serves shows the NotFound page; API answers keep their own status and body.
-app.UseWhen(context => !context.Request.Path.StartsWithSegments("/api"),
-    branch => branch.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true));
+// A page address no endpoint serves shows the NotFound page; API answers keep their own status and body,
+// as the status code pages are switched off for their requests.
+app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
+app.Use((context, next) =>
+{
+    if (context.Request.Path.StartsWithSegments("/api"))
+        context.Features.Get<IStatusCodePagesFeature>()!.Enabled = false;
+    return next();
+});
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseAntiforgery();

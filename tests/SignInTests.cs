@@ -1,3 +1,4 @@
+using System.Net;
 using EvdeLia.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -20,6 +21,20 @@ public class SignInTests : IClassFixture<AppFactory>
         // Signed out, a page sends the user back to the sign-in form.
         var page = await client.GetAsync("/");
         Assert.StartsWith("/login", page.Headers.Location?.PathAndQuery);
+    }
+
+    [Fact]
+    public async Task An_unknown_page_address_shows_the_NotFound_page_while_the_API_keeps_its_own_answer()
+    {
+        var client = await WebClient.SignedInAsync(_factory);
+
+        var page = await client.GetAsync("/no-such-page");
+        Assert.Equal(HttpStatusCode.NotFound, page.StatusCode);
+        Assert.Contains("Go to Home", await page.Content.ReadAsStringAsync());
+
+        var api = await WebClient.Create(_factory).GetAsync("/api/mobile/roles");
+        Assert.Equal(HttpStatusCode.Unauthorized, api.StatusCode);
+        Assert.Empty(await api.Content.ReadAsStringAsync());
     }
 
     [Fact]
