@@ -111,15 +111,7 @@ public class DashboardTests : IClassFixture<AppFactory>
     public async Task A_reading_captured_before_the_page_opened_but_stored_later_reaches_the_chart()
     {
         var (sensor, channelId) = await SensorWithTemperaturesAsync("Late reading", 20, 21);
-        await using (var db = _factory.CreateDb())
-        {
-            db.DashboardWidgetConfigs.Add(new DashboardWidgetConfig
-            {
-                SensorId = sensor.SensorId, SensorChannelId = channelId, WidgetType = WidgetType.LineChart,
-                Title = "Chart", Hours = 24, AccentColor = "#0d6efd", CreatedAtUtc = DateTime.UtcNow
-            });
-            await db.SaveChangesAsync();
-        }
+        await AddWidgetAsync(sensor, channelId, WidgetType.LineChart, "Chart");
         using var ctx = SensorRows.PageContext(_factory);
         ctx.JSInterop.Setup<bool>("ahapDashboard.renderChart", _ => true).SetResult(true);
         ctx.JSInterop.Setup<bool>("ahapDashboard.updateChartData", _ => true).SetResult(true);
@@ -132,6 +124,31 @@ public class DashboardTests : IClassFixture<AppFactory>
 
         var update = page.WaitForInvocation(ctx, "ahapDashboard.updateChartData");
         Assert.Equal(new[] { 20.0, 21, 22 }, (double[])update.Arguments[2]!);
+    }
+
+    [Fact]
+    public async Task A_gauge_at_the_middle_of_its_range_points_straight_up()
+    {
+        // The gauge's range is the recent readings' 0 to 100; the latest is 50.
+        var (sensor, channelId) = await SensorWithTemperaturesAsync("Gauge", 0, 100, 50);
+        await AddWidgetAsync(sensor, channelId, WidgetType.Gauge, "Gauge");
+        using var ctx = SensorRows.PageContext(_factory);
+        var page = await OpenAsync(ctx);
+
+        var needle = page.Find(".dashboard-gauge-wrap line");
+        Assert.Equal(("100.0", "30.0"), (needle.GetAttribute("x2"), needle.GetAttribute("y2")));
+    }
+
+    /// <summary>A widget of the type on the sensor's channel, over the last 24 hours.</summary>
+    private async Task AddWidgetAsync(Sensor sensor, int channelId, string type, string title)
+    {
+        await using var db = _factory.CreateDb();
+        db.DashboardWidgetConfigs.Add(new DashboardWidgetConfig
+        {
+            SensorId = sensor.SensorId, SensorChannelId = channelId, WidgetType = type,
+            Title = title, Hours = 24, AccentColor = "#0d6efd", CreatedAtUtc = DateTime.UtcNow
+        });
+        await db.SaveChangesAsync();
     }
 
     /// <summary>A new sensor whose temperature channel has the given readings, the last 30 minutes ago.</summary>
