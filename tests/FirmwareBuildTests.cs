@@ -139,6 +139,29 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
     }
 
     [Theory]
+    [InlineData(true, "Installing libraries: PubSubClient, ArduinoJson, Adafruit GFX Library, Adafruit SSD1306.")]
+    [InlineData(false, "Installing libraries: PubSubClient, ArduinoJson.")]
+    public async Task Build_installs_the_libraries_of_an_enabled_display(bool enabled, string line)
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        await using (var db = _factory.CreateDb())
+        {
+            db.BoardLcdConfigs.Add(new BoardLcdConfig
+            {
+                BoardId = board.BoardId, IsEnabled = enabled, Driver = LcdDriver.SSD1306, ConnectionType = "I2C", I2cAddress = 0x3C,
+                ScreenWidth = 128, ScreenHeight = 64, Theme = "Dark", RefreshRateMs = 1000, CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "Display"), "Success", "Failed");
+
+        Assert.Contains(line, build.BuildLog);
+        if (enabled)
+            Assert.True(File.Exists(Path.Combine(_factory.AppDataPath, "arduino-cli", "user", "libraries", "Adafruit_SSD1306", "library.properties")));
+    }
+
+    [Theory]
     [InlineData(null, true, "Build failed: the board has no IP address yet.")]
     [InlineData("127.0.0.1", false, "Build failed: the board has no variant selected.")]
     public async Task Board_without_address_or_variant_fails_with_a_clear_line(string? ipAddress, bool withVariant, string line)

@@ -20,6 +20,17 @@ public class FirmwareBuildService : BackgroundService
 {
     private static readonly string[] UnfinishedStatuses = { "Queued", "Building", "Pushing" };
     private static readonly string[] BaseLibraries = { "PubSubClient", "ArduinoJson" };
+    /// <summary>Arduino library index names of the includes FirmwareTemplateService writes for each display driver.</summary>
+    private static readonly Dictionary<string, string[]> LcdLibraries = new()
+    {
+        [LcdDriver.SSD1306] = new[] { "Adafruit GFX Library", "Adafruit SSD1306" },
+        [LcdDriver.SH1106] = new[] { "Adafruit GFX Library", "Adafruit SH110X" },
+        [LcdDriver.ST7789] = new[] { "Adafruit GFX Library", "Adafruit ST7735 and ST7789 Library" },
+        [LcdDriver.ST7735] = new[] { "Adafruit GFX Library", "Adafruit ST7735 and ST7789 Library" },
+        [LcdDriver.ILI9341] = new[] { "Adafruit GFX Library", "Adafruit ILI9341" },
+        [LcdDriver.SSD1327] = new[] { "U8g2" },
+        [LcdDriver.MAX7219] = new[] { "MD_MAX72XX", "MD_Parola" }
+    };
 
     private readonly IDbContextFactory<AppDbContext> _dbFactory;
     private readonly FirmwareTemplateService _templates;
@@ -210,7 +221,9 @@ public class FirmwareBuildService : BackgroundService
             Log($"Sketch generated: {sketchPath} ({sensors.Count} sensor(s), server {serverHost}:{serverPort}).");
             await SaveAsync();
 
-            var libraries = BaseLibraries.Concat(sensors.SelectMany(s => ParseLibraries(s.SensorType?.RequiredLibrariesJson))).Distinct().ToList();
+            var lcdLibraries = lcd is { IsEnabled: true } && LcdLibraries.TryGetValue(lcd.Driver, out var names) ? names : Array.Empty<string>();
+            var libraries = BaseLibraries.Concat(lcdLibraries)
+                .Concat(sensors.SelectMany(s => ParseLibraries(s.SensorType?.RequiredLibrariesJson))).Distinct().ToList();
             Log($"Installing libraries: {string.Join(", ", libraries)}.");
             if (!await WithLiveLogAsync(_cli.InstallLibrariesAsync(libraries, Log, ct)))
                 throw new InvalidOperationException("the libraries could not be installed.");
