@@ -53,7 +53,8 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
 
         await PublishTemperatureAsync(roleId, 29);
         await PublishTemperatureAsync(roleId, 31);
-        await WaitUntilAsync(() => Task.FromResult(_smtp.Count >= 1), "no alert mail");
+        // A pass mails before it saves the rule, so both are waited for.
+        await WaitUntilAsync(async () => _smtp.Count >= 1 && (await AlertRuleAsync(ruleId)).IsCurrentlyActive, "no alert mail");
         await PublishTemperatureAsync(roleId, 29);
         await WaitUntilAsync(async () => !(await AlertRuleAsync(ruleId)).IsCurrentlyActive, "the rule stayed active");
         await PublishTemperatureAsync(roleId, 32);
@@ -101,7 +102,7 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
         await PublishTemperatureAsync(roleId, 31);
         await WaitUntilAsync(async () => (await AlertRuleAsync(ruleId)).IsCurrentlyActive, "the rule did not turn active");
         Assert.Equal(0, _smtp.Count);
-        await WaitUntilAsync(() => Task.FromResult(_smtp.Count == 1), "no mail after the warm-up");
+        await WaitUntilAsync(async () => _smtp.Count == 1 && (await AlertRuleAsync(ruleId)).LastTriggeredAtUtc != null, "no mail after the warm-up");
 
         var rule = await AlertRuleAsync(ruleId);
         Assert.True(rule.LastTriggeredAtUtc >= rule.LastConditionChangedAtUtc!.Value.AddSeconds(2));
