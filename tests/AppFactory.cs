@@ -62,6 +62,9 @@ public class AppFactory : WebApplicationFactory<Program>
     public async Task StartTrialAsync()
     {
         await using var db = CreateDb();
+        // In one transaction, so a licence check running meanwhile (an output publish) never finds no row and adds
+        // one without a trial, which as the lowest id would win over the trial added here.
+        await using var transaction = await db.Database.BeginTransactionAsync();
         await db.LicenseStates.ExecuteDeleteAsync();
         db.LicenseStates.Add(new EvdeLia.Models.LicenseState
         {
@@ -69,6 +72,7 @@ public class AppFactory : WebApplicationFactory<Program>
             TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6), UpdatedAtUtc = DateTime.UtcNow
         });
         await db.SaveChangesAsync();
+        await transaction.CommitAsync();
     }
 
     public AppDbContext CreateDb() => Services.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContext();

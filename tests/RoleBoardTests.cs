@@ -265,6 +265,8 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     private async Task SetTrialAsync(bool active)
     {
         await using var db = _factory.CreateDb();
+        // In one transaction, for the reason given at AppFactory.StartTrialAsync.
+        await using var transaction = await db.Database.BeginTransactionAsync();
         await db.LicenseStates.ExecuteDeleteAsync();
         var now = DateTime.UtcNow;
         db.LicenseStates.Add(new LicenseState
@@ -275,5 +277,6 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
             UpdatedAtUtc = now
         });
         await db.SaveChangesAsync();
+        await transaction.CommitAsync();
     }
 }
