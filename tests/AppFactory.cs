@@ -58,8 +58,11 @@ public class AppFactory : WebApplicationFactory<Program>
         }
     }
 
-    /// <summary>Replaces the licence row with a running trial, as tries and tests begin behind the licence check.</summary>
-    public async Task StartTrialAsync()
+    /// <summary>
+    /// Replaces the licence row with a running trial, as tries and tests begin behind the licence check, or with
+    /// one that expired yesterday.
+    /// </summary>
+    public async Task StartTrialAsync(bool active = true)
     {
         await using var db = CreateDb();
         // In one transaction, so a licence check running meanwhile (an output publish) never finds no row and adds
@@ -69,7 +72,7 @@ public class AppFactory : WebApplicationFactory<Program>
         db.LicenseStates.Add(new EvdeLia.Models.LicenseState
         {
             InstallationId = Guid.NewGuid().ToString("N"), TrialStartedAtUtc = DateTime.UtcNow.AddDays(-1),
-            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(6), UpdatedAtUtc = DateTime.UtcNow
+            TrialExpiresAtUtc = DateTime.UtcNow.AddDays(active ? 6 : -1), UpdatedAtUtc = DateTime.UtcNow
         });
         await db.SaveChangesAsync();
         await transaction.CommitAsync();

@@ -27,7 +27,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         _ui = PageContext.Create(factory);
     }
 
-    public Task InitializeAsync() => SetTrialAsync(active: true);
+    public Task InitializeAsync() => _factory.StartTrialAsync();
 
     public Task DisposeAsync() => _ui.DisposeAsync().AsTask();
 
@@ -180,7 +180,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     {
         // Pump on (active high), fan on (active low), light off (active low).
         var roleId = await AddRoleAsync("Levels", false, (1, true, false), (2, true, true), (3, false, true));
-        await SetTrialAsync(licensed);
+        await _factory.StartTrialAsync(licensed);
         var received = new List<string>();
         using var watcher = await ConnectMqttAsync("watcher-" + Guid.NewGuid().ToString("N"));
         watcher.ApplicationMessageReceivedAsync += e => { lock (received) received.Add(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
@@ -260,23 +260,5 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         var client = new MqttClientFactory().CreateMqttClient();
         await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId(clientId).Build());
         return client;
-    }
-
-    private async Task SetTrialAsync(bool active)
-    {
-        await using var db = _factory.CreateDb();
-        // In one transaction, for the reason given at AppFactory.StartTrialAsync.
-        await using var transaction = await db.Database.BeginTransactionAsync();
-        await db.LicenseStates.ExecuteDeleteAsync();
-        var now = DateTime.UtcNow;
-        db.LicenseStates.Add(new LicenseState
-        {
-            InstallationId = Guid.NewGuid().ToString("N"),
-            TrialStartedAtUtc = now.AddDays(-3),
-            TrialExpiresAtUtc = active ? now.AddDays(4) : now.AddDays(-1),
-            UpdatedAtUtc = now
-        });
-        await db.SaveChangesAsync();
-        await transaction.CommitAsync();
     }
 }
