@@ -164,7 +164,7 @@ public class MqttBrokerService : IHostedService, IDisposable
         {
             try
             {
-                var json = JsonDocument.Parse(payload);
+                using var json = JsonDocument.Parse(payload);
                 if (json.RootElement.TryGetProperty("ip", out var ipEl))
                     ipAddress = ipEl.GetString();
                 if (json.RootElement.TryGetProperty("firmware", out var fwEl))
