@@ -89,6 +89,7 @@ builder.Services.AddScoped(sp =>
 });
 builder.Services.AddScoped<TimeFormattingService>();
 builder.Services.AddSingleton<RuleEvaluationQueue>();
+builder.Services.AddSingleton<BoardKeyService>();
 // One broker instance serves both as the hosted service and as the publisher the pages call.
 builder.Services.AddSingleton<MqttBrokerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<MqttBrokerService>());

@@ -1,9 +1,11 @@
 using EvdeLia.Data;
+using EvdeLia.Services;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using MQTTnet;
 
 namespace EvdeLia.Tests;
 
@@ -24,6 +26,10 @@ public class AppFactory : WebApplicationFactory<Program>
     public int MqttPort { get; } = FreePort();
 
     public string AppDataPath { get; } = Path.Combine(Path.GetTempPath(), "ahap-test-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>Options of an MQTT client that signs in to this instance's broker with the board key, as a board does.</summary>
+    public MqttClientOptions MqttOptions(string clientId) => new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", MqttPort)
+        .WithClientId(clientId).WithCredentials(BoardKeyService.UserName, Services.GetRequiredService<BoardKeyService>().Key).Build();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {

@@ -308,7 +308,7 @@ public class MobileApiTests : IClassFixture<AppFactory>, IAsyncLifetime
     private async Task PublishTelemetryAsync(int roleId, string values)
     {
         using var mqtt = new MqttClientFactory().CreateMqttClient();
-        await mqtt.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("board-" + Guid.NewGuid().ToString("N")).Build());
+        await mqtt.ConnectAsync(_factory.MqttOptions("board-" + Guid.NewGuid().ToString("N")));
         await mqtt.PublishStringAsync($"ahap/board/{roleId}/telemetry", $"{{\"sensors\":[{{\"localSensorNo\":1,\"values\":{values}}}]}}");
         await Task.Delay(300);
         await mqtt.DisconnectAsync();
@@ -320,7 +320,7 @@ public class MobileApiTests : IClassFixture<AppFactory>, IAsyncLifetime
         var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
         var watcher = new MqttClientFactory().CreateMqttClient();
         _watchers.Add(watcher);
-        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("watcher-" + Guid.NewGuid().ToString("N")).Build());
+        await watcher.ConnectAsync(_factory.MqttOptions("watcher-" + Guid.NewGuid().ToString("N")));
         watcher.ApplicationMessageReceivedAsync += e => { received.Enqueue(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
         await watcher.SubscribeAsync(topic);
         return received;

@@ -152,6 +152,17 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Broker_refuses_a_client_without_the_board_key()
+    {
+        using var client = new MqttClientFactory().CreateMqttClient();
+
+        var result = await client.ConnectAsync(
+            new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("ahap-board-1").Build());
+
+        Assert.Equal(MqttClientConnectResultCode.BadUserNameOrPassword, result.ResultCode);
+    }
+
+    [Fact]
     public async Task Each_status_change_mails_the_notification_mailbox_once()
     {
         using var smtp = new SmtpSink();
@@ -258,7 +269,7 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     private async Task<IMqttClient> ConnectMqttAsync(string clientId)
     {
         var client = new MqttClientFactory().CreateMqttClient();
-        await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId(clientId).Build());
+        await client.ConnectAsync(_factory.MqttOptions(clientId));
         return client;
     }
 }

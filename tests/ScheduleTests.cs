@@ -327,7 +327,7 @@ public class ScheduleRunTests : ScheduleTestBase, IClassFixture<ScheduleAppFacto
         var output = await AddOutputAsync();
         var published = new List<string>();
         using var watcher = new MqttClientFactory().CreateMqttClient();
-        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("watcher-" + output.RoleId).Build());
+        await watcher.ConnectAsync(_factory.MqttOptions("watcher-" + output.RoleId));
         watcher.ApplicationMessageReceivedAsync += e => { lock (published) published.Add(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
         await watcher.SubscribeAsync($"ahap/board/{output.RoleId}/outputs");
 

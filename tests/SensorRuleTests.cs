@@ -32,8 +32,7 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
     {
         await _factory.StartTrialAsync();
         await _smtp.UseForAsync(_factory);
-        await _mqtt.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort)
-            .WithClientId("sensor-" + Guid.NewGuid().ToString("N")).Build());
+        await _mqtt.ConnectAsync(_factory.MqttOptions("sensor-" + Guid.NewGuid().ToString("N")));
     }
 
     public async Task DisposeAsync()
@@ -122,7 +121,7 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
         await AddTriggerRuleAsync(roleId, channelId, 17, "TurnOn", "LiveCondition", 0, false);
         var published = new List<string>();
         using var watcher = new MqttClientFactory().CreateMqttClient();
-        await watcher.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("watcher-" + roleId).Build());
+        await watcher.ConnectAsync(_factory.MqttOptions("watcher-" + roleId));
         watcher.ApplicationMessageReceivedAsync += e => { lock (published) published.Add(e.ApplicationMessage.ConvertPayloadToString()); return Task.CompletedTask; };
         await watcher.SubscribeAsync($"ahap/board/{roleId}/outputs");
 

@@ -258,8 +258,7 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
     private async Task PublishAsync(int roleId, string json)
     {
         using var client = new MqttClientFactory().CreateMqttClient();
-        await client.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _factory.MqttPort)
-            .WithClientId("test-" + Guid.NewGuid().ToString("N")).Build());
+        await client.ConnectAsync(_factory.MqttOptions("test-" + Guid.NewGuid().ToString("N")));
         await client.PublishStringAsync($"ahap/board/{roleId}/telemetry", json);
         await client.DisconnectAsync();
     }

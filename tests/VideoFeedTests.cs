@@ -213,7 +213,7 @@ public class VideoFeedTests : IClassFixture<VideoFeedTests.Fixture>
             outputs.Enqueue(e.ApplicationMessage.ConvertPayloadToString());
             return Task.CompletedTask;
         };
-        await mqtt.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", _f.MqttPort).WithClientId("watcher-" + roleId).Build());
+        await mqtt.ConnectAsync(_f.MqttOptions("watcher-" + roleId));
         await mqtt.SubscribeAsync($"ahap/board/{roleId}/outputs");
         return (mqtt, outputs);
     }

@@ -130,8 +130,7 @@ public class WeatherStationTests : IClassFixture<AppFactory>
     private async Task PublishTelemetryAsync(Sensor sensor, string payload)
     {
         using var client = new MqttClientFactory().CreateMqttClient();
-        await client.ConnectAsync(new MqttClientOptionsBuilder()
-            .WithTcpServer("127.0.0.1", _factory.MqttPort).WithClientId("weather-test").Build());
+        await client.ConnectAsync(_factory.MqttOptions("weather-test"));
         await client.PublishStringAsync($"ahap/board/{sensor.Board!.RoleId}/telemetry", payload);
         await client.DisconnectAsync();
 

@@ -12,6 +12,10 @@ namespace EvdeLia.Services;
 /// </summary>
 public class BaseSketchGeneratorService
 {
+    private readonly BoardKeyService _boardKey;
+
+    public BaseSketchGeneratorService(BoardKeyService boardKey) => _boardKey = boardKey;
+
     public string GenerateBaseSketch(
         BoardDevice board,
         BoardVariant variant,
@@ -74,6 +78,8 @@ public class BaseSketchGeneratorService
         sb.AppendLine($"const int   SERVER_PORT      = {serverPort};");
         sb.AppendLine($"const int   MQTT_PORT        = {mqttPort};");
         sb.AppendLine($"const char* FIRMWARE_VERSION = \"{firmwareVer}\";");
+        sb.AppendLine($"const char* BOARD_USER       = \"{BoardKeyService.UserName}\";  // MQTT and OTA sign-in");
+        sb.AppendLine($"const char* BOARD_KEY        = \"{_boardKey.Key}\";");
         sb.AppendLine();
 
         // ── WiFi credentials ──────────────────────────────────────────────────
@@ -329,7 +335,7 @@ bool connectMqtt() {
   snprintf(clientId, sizeof(clientId), "ahap-board-%d", BOARD_ID);
 
   Serial.print("Connecting to MQTT broker...");
-  if (mqttClient.connect(clientId, TOPIC_STATUS, 1, true, "offline")) {
+  if (mqttClient.connect(clientId, BOARD_USER, BOARD_KEY, TOPIC_STATUS, 1, true, "offline")) {
     mqttClient.publish(TOPIC_STATUS, "online", true);
     mqttClient.subscribe(TOPIC_OUTPUTS, 1);
     Serial.println(" connected.");

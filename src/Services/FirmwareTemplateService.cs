@@ -7,10 +7,12 @@ namespace EvdeLia.Services
     public class FirmwareTemplateService
     {
         private readonly ILogger<FirmwareTemplateService> _logger;
+        private readonly BoardKeyService _boardKey;
 
-        public FirmwareTemplateService(ILogger<FirmwareTemplateService> logger)
+        public FirmwareTemplateService(ILogger<FirmwareTemplateService> logger, BoardKeyService boardKey)
         {
             _logger = logger;
+            _boardKey = boardKey;
         }
 
         // -----------------------------------------------------------------------
@@ -38,7 +40,7 @@ namespace EvdeLia.Services
             EmitIncludes(sb, sensors, videoFeed, lcdConfig);
             EmitCameraPinDefines(sb, videoFeed, variant);
             EmitWifiConfig(sb, wifiSettings, board);
-            EmitServerConfig(sb, serverHost, serverPort, mqttPort, board);
+            EmitServerConfig(sb, serverHost, serverPort, mqttPort, board, _boardKey.Key);
             EmitSensorObjects(sb, sensors);
             EmitLcdObject(sb, lcdConfig);
             EmitOutputSection(sb, variant);
@@ -293,7 +295,7 @@ namespace EvdeLia.Services
             return string.Join(", ", parts.Select(p => int.TryParse(p, out var octet) ? octet.ToString() : "0"));
         }
 
-        private static void EmitServerConfig(StringBuilder sb, string serverHost, int serverPort, int mqttPort, BoardDevice board)
+        private static void EmitServerConfig(StringBuilder sb, string serverHost, int serverPort, int mqttPort, BoardDevice board, string boardKey)
         {
             sb.AppendLine($$"""
                 // =======================
@@ -304,6 +306,8 @@ namespace EvdeLia.Services
                 const int   MQTT_PORT        = {{mqttPort}};
                 const int   BOARD_ID         = {{board.RoleId}};
                 const char* FIRMWARE_VERSION = "ahap-gen-{{DateTime.UtcNow:yyyyMMddHHmm}}";
+                const char* BOARD_USER       = "{{BoardKeyService.UserName}}";  // MQTT and OTA sign-in
+                const char* BOARD_KEY        = "{{boardKey}}";
 
                 // MQTT topic buffers — populated by connectMqtt()
                 char TOPIC_HEARTBEAT[64];
@@ -901,7 +905,7 @@ namespace EvdeLia.Services
                   snprintf(clientId, sizeof(clientId), "ahap-board-%d", BOARD_ID);
 
                   Serial.print("MQTT connecting...");
-                  if (mqttClient.connect(clientId, TOPIC_STATUS, 1, true, "offline")) {
+                  if (mqttClient.connect(clientId, BOARD_USER, BOARD_KEY, TOPIC_STATUS, 1, true, "offline")) {
                     mqttClient.publish(TOPIC_STATUS, "online", true);
                     mqttClient.subscribe(TOPIC_OUTPUTS, 1);
                     Serial.println(" connected.");

@@ -15,7 +15,7 @@ namespace EvdeLia.Services;
 
 /// <summary>
 /// Embedded MQTT broker (IHostedService). Starts MQTTnet MQTT server on port 1883.
-/// Boards connect and publish heartbeats/telemetry on structured topics:
+/// Boards connect with the board key (<see cref="BoardKeyService"/>) and publish heartbeats/telemetry on structured topics:
 ///   ahap/board/{roleId}/heartbeat
 ///   ahap/board/{roleId}/telemetry
 ///   ahap/board/{roleId}/status
@@ -27,6 +27,7 @@ public class MqttBrokerService : IHostedService, IDisposable
     private readonly IHubContext<AutomationHub> _hubContext;
     private readonly ILogger<MqttBrokerService> _logger;
     private readonly IConfiguration _config;
+    private readonly BoardKeyService _boardKey;
     private MqttServer? _server;
     private IMqttClient? _internalClient;
     private bool _disposed;
@@ -38,13 +39,15 @@ public class MqttBrokerService : IHostedService, IDisposable
         RuleEvaluationQueue ruleEvaluationQueue,
         IHubContext<AutomationHub> hubContext,
         ILogger<MqttBrokerService> logger,
-        IConfiguration config)
+        IConfiguration config,
+        BoardKeyService boardKey)
     {
         _scopeFactory = scopeFactory;
         _ruleEvaluationQueue = ruleEvaluationQueue;
         _hubContext = hubContext;
         _logger = logger;
         _config = config;
+        _boardKey = boardKey;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
@@ -57,6 +60,7 @@ public class MqttBrokerService : IHostedService, IDisposable
             .Build();
 
         _server = new MqttServerFactory().CreateMqttServer(serverOptions);
+        _server.ValidatingConnectionAsync += OnValidatingConnectionAsync;
         _server.ClientConnectedAsync += OnClientConnectedAsync;
         _server.ClientDisconnectedAsync += OnClientDisconnectedAsync;
 
@@ -67,6 +71,7 @@ public class MqttBrokerService : IHostedService, IDisposable
         var clientOptions = new MqttClientOptionsBuilder()
             .WithTcpServer("127.0.0.1", MqttPort)
             .WithClientId("ahap-server-internal")
+            .WithCredentials(BoardKeyService.UserName, _boardKey.Key)
             .WithCleanSession()
             .Build();
 
@@ -92,6 +97,14 @@ public class MqttBrokerService : IHostedService, IDisposable
             await _internalClient.DisconnectAsync(cancellationToken: cancellationToken);
         if (_server != null)
             await _server.StopAsync();
+    }
+
+    /// <summary>Refuses clients that do not sign in with the board user name and the installation's board key.</summary>
+    private Task OnValidatingConnectionAsync(ValidatingConnectionEventArgs e)
+    {
+        if (e.UserName != BoardKeyService.UserName || e.Password != _boardKey.Key)
+            e.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
+        return Task.CompletedTask;
     }
 
     private async Task OnClientConnectedAsync(ClientConnectedEventArgs e)
