@@ -1,10 +1,12 @@
 #!/usr/bin/env python3
 """Stand-in for a board's OTA HTTP server, as the generated sketch runs it (ESP32 WebServer + Update):
 POST /update with a multipart/form-data file upload; the image must start with the ESP magic byte 0xE9,
-as Update.begin/Update.end check. Answers "Update OK — rebooting" or "Update FAILED" (HTTP 200, like the
-sketch). Each accepted image is stored in --dir as <n>-<filename> and its size and SHA-256 printed.
-Usage: python3 stubs/ota_board.py --port 8180 [--host 127.0.0.1] [--dir /tmp/ota-received]"""
-import argparse, hashlib, os, sys
+as Update.begin/Update.end check. The request must carry the HTTP Basic credentials ahap-board:<board key>, the key
+read at each request from --key-file (the server's {AppDataPath}/board-key), else it is refused with 401 as the
+sketch does. Answers "Update OK — rebooting" or "Update FAILED" (HTTP 200, like the sketch).
+Each accepted image is stored in --dir as <n>-<filename> and its size and SHA-256 printed.
+Usage: python3 stubs/ota_board.py --port 8180 --key-file App_Data/board-key [--host 127.0.0.1] [--dir /tmp/ota-received]"""
+import argparse, base64, hashlib, os, sys
 from email.parser import BytesParser
 from email.policy import HTTP
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -13,6 +15,7 @@ args_parser = argparse.ArgumentParser()
 args_parser.add_argument("--host", default="127.0.0.1")
 args_parser.add_argument("--port", type=int, default=80)
 args_parser.add_argument("--dir", default="ota-received")
+args_parser.add_argument("--key-file", required=True)
 args = args_parser.parse_args()
 os.makedirs(args.dir, exist_ok=True)
 
@@ -32,6 +35,16 @@ class Handler(BaseHTTPRequestHandler):
             self.send_error(404)
             return
         raw = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        with open(args.key_file) as f:
+            expected = "Basic " + base64.b64encode(f"ahap-board:{f.read().strip()}".encode()).decode()
+        if self.headers.get("Authorization") != expected:
+            print("refused upload: no or wrong board key", flush=True)
+            self.send_response(401)
+            self.send_header("WWW-Authenticate", 'Basic realm="Login Required"')
+            self.send_header("Content-Length", "0")
+            self.send_header("Connection", "close")
+            self.end_headers()
+            return
         message = BytesParser(policy=HTTP).parsebytes(
             b"Content-Type: " + self.headers.get("Content-Type", "").encode() + b"\r\n\r\n" + raw)
         upload = next((p for p in message.iter_parts() if p.get_filename()), None) if message.is_multipart() else None

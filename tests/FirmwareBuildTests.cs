@@ -22,7 +22,7 @@ public class FirmwareFactory : AppFactory, IAsyncLifetime
 
     public FirmwareFactory()
     {
-        OtaPort = StandIns.StartOtaBoard(OtaDir);
+        OtaPort = StandIns.StartOtaBoard(OtaDir, Path.Combine(AppDataPath, "board-key"));
         _hangingBoard = new TcpListener(IPAddress.Parse("127.0.0.2"), OtaPort);
         _hangingBoard.Start();
     }
@@ -207,6 +207,25 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
         Assert.Contains("WIFI_PASSWORD    = \"s3cret-pw\"", sketch);
         Assert.Matches("SERVER_HOST      = \"\\d+\\.\\d+\\.\\d+\\.\\d+\"", sketch);
         Assert.Contains($"MQTT_PORT        = {_factory.MqttPort};", sketch);
+    }
+
+    [Fact]
+    public async Task Both_sketches_sign_in_with_the_board_key_and_the_push_carries_it()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        var key = _factory.Services.GetRequiredService<BoardKeyService>().Key;
+        var baseSketch = await (await WebClient.SignedInAsync(_factory)).GetStringAsync($"/boards/firmware/{board.RoleId}/base-sketch");
+
+        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "key"), "Success", "Failed");
+
+        Assert.Equal("Success", build.Status);
+        var sketch = File.ReadAllText(Path.Combine(_factory.AppDataPath, "firmware", "sketches", $"AHAP_Board_{board.RoleId}", $"AHAP_Board_{board.RoleId}.ino"));
+        foreach (var generated in new[] { baseSketch, sketch })
+        {
+            Assert.Contains($"BOARD_KEY        = \"{key}\";", generated);
+            Assert.Contains("mqttClient.connect(clientId, BOARD_USER, BOARD_KEY, TOPIC_STATUS", generated);
+            Assert.Equal(2, generated.Split("if (!otaServer.authenticate(BOARD_USER, BOARD_KEY))").Length - 1);
+        }
     }
 
     [Fact]

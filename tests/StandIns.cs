@@ -14,8 +14,8 @@ public sealed class StandIns : IDisposable
     /// <summary>Serves the folder over HTTP (python3 -m http.server), as the README does for the arduino-cli archive.</summary>
     public int ServeFolder(string folder) => Start("-m", "http.server", "-b", "127.0.0.1", "-d", folder);
 
-    /// <summary>The board OTA server stand-in, storing what it receives in the folder.</summary>
-    public int StartOtaBoard(string folder) => Start(Path.Combine(StubsDir, "ota_board.py"), "--dir", folder, "--port");
+    /// <summary>The board OTA server stand-in, storing what it receives in the folder; it requires the key in the key file.</summary>
+    public int StartOtaBoard(string folder, string keyFile) => Start(Path.Combine(StubsDir, "ota_board.py"), "--dir", folder, "--key-file", keyFile, "--port");
 
     /// <summary>The licence server stand-in, which refuses every activation and release.</summary>
     public int StartLicenseServer() => Start(Path.Combine(StubsDir, "license_server.py"));

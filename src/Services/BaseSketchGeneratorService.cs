@@ -225,6 +225,7 @@ void setupOtaServer() {
   });
 
   otaServer.on("/update", HTTP_POST, []() {
+    if (!otaServer.authenticate(BOARD_USER, BOARD_KEY)) { otaServer.requestAuthentication(); return; }
     otaInProgress = false;
     otaServer.sendHeader("Connection", "close");
     bool ok = !Update.hasError();
@@ -232,6 +233,8 @@ void setupOtaServer() {
     delay(500);
     if (ok) ESP.restart();
   }, []() {
+    // Runs before the handler above: nothing is flashed without the board key.
+    if (!otaServer.authenticate(BOARD_USER, BOARD_KEY)) return;
     HTTPUpload& upload = otaServer.upload();
     if (upload.status == UPLOAD_FILE_START) {
       otaInProgress = true;

@@ -12,7 +12,8 @@ namespace EvdeLia.Services;
 /// <summary>
 /// Firmware builds of the boards. A queued build runs in the background, one at a time: it generates the
 /// board's sketch, compiles it with arduino-cli for the board variant and pushes the .bin to the OTA server
-/// of the running firmware (multipart POST to http://{board ip}/update; <c>Firmware:OtaPort</c>, default 80).
+/// of the running firmware (multipart POST to http://{board ip}/update with the board key as HTTP Basic credentials;
+/// <c>Firmware:OtaPort</c>, default 80).
 /// Status moves Queued, Building, Pushing, then Success, Failed or Cancelled, and every step is appended
 /// to BuildLog. The board's PendingFirmwareBuild stays set while it has an unfinished build.
 /// </summary>
@@ -38,6 +39,7 @@ public class FirmwareBuildService : BackgroundService
     private readonly MqttBrokerService _mqttBroker;
     private readonly IHttpClientFactory _httpFactory;
     private readonly IConfiguration _config;
+    private readonly BoardKeyService _boardKey;
     private readonly ILogger<FirmwareBuildService> _logger;
     private readonly string _workDir;
     private readonly Channel<int> _queue = Channel.CreateUnbounded<int>();
@@ -51,6 +53,7 @@ public class FirmwareBuildService : BackgroundService
         IHttpClientFactory httpFactory,
         IConfiguration config,
         MediaStorageOptions media,
+        BoardKeyService boardKey,
         ILogger<FirmwareBuildService> logger)
     {
         _dbFactory = dbFactory;
@@ -59,6 +62,7 @@ public class FirmwareBuildService : BackgroundService
         _mqttBroker = mqttBroker;
         _httpFactory = httpFactory;
         _config = config;
+        _boardKey = boardKey;
         _logger = logger;
         _workDir = Path.Combine(media.AppDataPath, "firmware");
     }
@@ -245,6 +249,8 @@ public class FirmwareBuildService : BackgroundService
 
             using var http = _httpFactory.CreateClient();
             http.Timeout = TimeSpan.FromMinutes(5);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes($"{BoardKeyService.UserName}:{_boardKey.Key}")));
             await using var binStream = File.OpenRead(binPath);
             using var file = new StreamContent(binStream);
             file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");

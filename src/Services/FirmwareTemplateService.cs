@@ -932,6 +932,7 @@ namespace EvdeLia.Services
                   });
 
                   otaServer.on("/update", HTTP_POST, []() {
+                    if (!otaServer.authenticate(BOARD_USER, BOARD_KEY)) { otaServer.requestAuthentication(); return; }
                     otaInProgress = false;
                     otaServer.sendHeader("Connection", "close");
                     bool success = !Update.hasError();
@@ -939,6 +940,8 @@ namespace EvdeLia.Services
                     delay(500);
                     if (success) ESP.restart();
                   }, []() {
+                    // Runs before the handler above: nothing is flashed without the board key.
+                    if (!otaServer.authenticate(BOARD_USER, BOARD_KEY)) return;
                     HTTPUpload& upload = otaServer.upload();
                     if (upload.status == UPLOAD_FILE_START) {
                       otaInProgress = true;
