@@ -245,6 +245,9 @@ void setupOtaServer() {
     } else if (upload.status == UPLOAD_FILE_END) {
       if (Update.end(true)) Serial.printf("OTA complete: %u bytes\n", upload.totalSize);
       else Update.printError(Serial);
+    } else if (upload.status == UPLOAD_FILE_ABORTED) {
+      Update.abort();
+      otaInProgress = false;
     }
   });
 

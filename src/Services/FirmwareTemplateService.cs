@@ -956,6 +956,9 @@ namespace EvdeLia.Services
                         Serial.printf("OTA update complete: %u bytes\n", upload.totalSize);
                       else
                         Update.printError(Serial);
+                    } else if (upload.status == UPLOAD_FILE_ABORTED) {
+                      Update.abort();
+                      otaInProgress = false;
                     }
                   });
 
