@@ -1126,8 +1126,16 @@ namespace EvdeLia.Services
                         sb.AppendLine($"  display.println(\"A-HAP Starting...\");");
                         sb.AppendLine($"  display.display();");
                         break;
+                    case "SH1106":
+                        sb.AppendLine($"  display.begin(0x{lcdConfig.I2cAddress:X2}, true);");
+                        break;
                     case "ST7789":
                         sb.AppendLine($"  display.init({lcdConfig.ScreenHeight}, {lcdConfig.ScreenWidth});");
+                        sb.AppendLine($"  display.setRotation({lcdConfig.Rotation / 90});");
+                        sb.AppendLine($"  display.fillScreen(0x0000);");
+                        break;
+                    case "ST7735":
+                        sb.AppendLine($"  display.initR(INITR_BLACKTAB);");
                         sb.AppendLine($"  display.setRotation({lcdConfig.Rotation / 90});");
                         sb.AppendLine($"  display.fillScreen(0x0000);");
                         break;
@@ -1919,7 +1927,7 @@ namespace EvdeLia.Services
             {
                 sb.AppendLine("  display.clearDisplay();");
                 sb.AppendLine("  display.setTextSize(1);");
-                sb.AppendLine("  display.setTextColor(SSD1306_WHITE);");
+                sb.AppendLine($"  display.setTextColor({(lcdConfig.Driver == "SH1106" ? "SH110X_WHITE" : "SSD1306_WHITE")});");
                 var row = 0;
                 foreach (var slot in lcdConfig.ContentSlots.OrderBy(s => s.SlotIndex))
                 {
