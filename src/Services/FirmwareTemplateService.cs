@@ -1987,15 +1987,15 @@ namespace EvdeLia.Services
                         var channel = allChannels.FirstOrDefault(c => c.SensorChannelId == slot.SensorChannelId.Value);
                         if (channel != null)
                         {
-                            var label = string.IsNullOrWhiteSpace(slot.Label) ? channel.DisplayName + ": " : slot.Label;
-                            var readingCode = GetLcdReadingCode(channel.ChannelKey);
+                            var label = EscapeCString(string.IsNullOrWhiteSpace(slot.Label) ? channel.DisplayName + ": " : slot.Label);
+                            var readingCode = GetLcdReadingCode(channel.ChannelKey, $"readings{sensors.First(s => s.SensorId == channel.SensorId).LocalSensorNo}");
                             sb.AppendLine($"  {printFn}(\"{label}\");");
                             sb.AppendLine($"  {printFn}({readingCode});");
                         }
                     }
                     break;
                 case "CustomText":
-                    var escaped = slot.CustomText.Replace("\"", "\\\"");
+                    var escaped = EscapeCString(slot.CustomText ?? string.Empty);
                     sb.AppendLine($"  {printFn}(\"{escaped}\");");
                     break;
                 case "Empty":
@@ -2005,60 +2005,60 @@ namespace EvdeLia.Services
         }
 
         // Maps a telemetry ChannelKey (e.g. "temperature", "open_closed", "co2_ppm") to the correct
-        // SensorReadings struct field for sensor slot 1 — must stay in sync with the field names each
+        // field of the channel's SensorReadings struct r (readingsN) — must stay in sync with the field names each
         // sensor type's read/emit code actually writes (simple sensors all share the generic
         // rawValue/percent/estimate/flag slots, while compound types use their own named fields).
-        private static string GetLcdReadingCode(string channelKey)
+        private static string GetLcdReadingCode(string channelKey, string r)
         {
             return channelKey switch
             {
-                "temperature" => "String(readings1.temperature, 1) + \" C\"",
-                "humidity" => "String(readings1.humidity, 1) + \"%\"",
-                "pressure" => "String(readings1.pressure, 1) + \" hPa\"",
-                "altitude_estimate" => "String(readings1.altitude, 1) + \" m\"",
-                "distance_cm" => "String(readings1.distance, 1) + \" cm\"",
-                "lux" => "String(readings1.lux, 0) + \" lux\"",
-                "co2_ppm" => "String(readings1.co2, 0) + \" ppm\"",
-                "motion_detected" => "readings1.motionDetected ? \"Motion!\" : \"Clear\"",
-                "open_closed" => "readings1.openClosed ? \"Open\" : \"Closed\"",
-                "voltage" => "String(readings1.voltage, 1) + \" V\"",
-                "current" => "String(readings1.current, 2) + \" A\"",
-                "power" => "String(readings1.power, 1) + \" W\"",
-                "weight_kg" => "String(readings1.weightKg, 2) + \" kg\"",
-                "raw_gas" or "raw_air_quality" or "raw_light" or "raw_value" or "raw_force" or "raw_moisture" or "raw_co" => "String(readings1.rawValue, 0)",
-                "flame_intensity" or "load_percent" or "light_percent" or "wetness_level" or "force_percent" or "moisture_percent" or "vibration_intensity" or "percentage" or "air_quality_estimate" => "String(readings1.percent, 1) + \"%\"",
-                "dry_wet_state" => "readings1.flag ? \"Wet\" : \"Dry\"",
-                "rain_detected" => "readings1.flag ? \"Rain\" : \"Dry\"",
-                "full_empty_state" or "leak_state" or "water_detected" => "readings1.flag ? \"Yes\" : \"No\"",
-                "vibration_detected" => "readings1.flag ? \"Vibrating\" : \"Still\"",
-                "flame_detected" => "readings1.flag ? \"FLAME!\" : \"Clear\"",
-                "pressed" => "readings1.flag ? \"Pressed\" : \"Idle\"",
-                "overload" => "readings1.flag ? \"OVERLOAD\" : \"OK\"",
-                "state" => "readings1.flag ? \"ON\" : \"OFF\"",
-                "smoke_estimate" => "String(readings1.estimate2, 0)",
-                "force_n" => "String(readings1.estimate2, 1) + \" N\"",
-                "co2_estimate" => "String(readings1.estimate2, 0) + \" ppm\"",
-                "lpg_estimate" or "gas_estimate" => "String(readings1.estimate3, 0)",
-                "co_estimate" => "String(readings1.estimate2, 0) + \" ppm\"",
-                "accel_x" => "String(readings1.accelX, 2) + \" g\"",
-                "accel_y" => "String(readings1.accelY, 2) + \" g\"",
-                "accel_z" => "String(readings1.accelZ, 2) + \" g\"",
-                "gyro_x" => "String(readings1.gyroX, 1) + \" deg/s\"",
-                "gyro_y" => "String(readings1.gyroY, 1) + \" deg/s\"",
-                "gyro_z" => "String(readings1.gyroZ, 1) + \" deg/s\"",
-                "tilt_angle" => "String(readings1.tiltAngle, 1) + \" deg\"",
-                "tvoc" => "String(readings1.tvoc, 0) + \" ppb\"",
-                "eco2" => "String(readings1.eco2, 0) + \" ppm\"",
-                "pm1_0" => "String(readings1.pm1_0, 0) + \" ug/m3\"",
-                "pm2_5" => "String(readings1.pm2_5, 0) + \" ug/m3\"",
-                "pm10" => "String(readings1.pm10, 0) + \" ug/m3\"",
-                "flow_rate" => "String(readings1.flowRate, 1) + \" L/min\"",
-                "total_volume" => "String(readings1.totalVolume, 1) + \" L\"",
-                "pulse_count" => "String(readings1.pulseCount)",
-                "wind_speed_kmh" => "String(readings1.rawValue, 1) + \" km/h\"",
-                "wind_direction_deg" => "String(readings1.windDirectionDeg, 0) + \" deg\"",
-                "precipitation_mm" => "String(readings1.totalVolume, 1) + \" mm\"",
-                "rain_rate_mm_hr" => "String(readings1.rawValue, 1) + \" mm/h\"",
+                "temperature" => $"String({r}.temperature, 1) + \" C\"",
+                "humidity" => $"String({r}.humidity, 1) + \"%\"",
+                "pressure" => $"String({r}.pressure, 1) + \" hPa\"",
+                "altitude_estimate" => $"String({r}.altitude, 1) + \" m\"",
+                "distance_cm" => $"String({r}.distance, 1) + \" cm\"",
+                "lux" => $"String({r}.lux, 0) + \" lux\"",
+                "co2_ppm" => $"String({r}.co2, 0) + \" ppm\"",
+                "motion_detected" => $"{r}.motionDetected ? \"Motion!\" : \"Clear\"",
+                "open_closed" => $"{r}.openClosed ? \"Open\" : \"Closed\"",
+                "voltage" => $"String({r}.voltage, 1) + \" V\"",
+                "current" => $"String({r}.current, 2) + \" A\"",
+                "power" => $"String({r}.power, 1) + \" W\"",
+                "weight_kg" => $"String({r}.weightKg, 2) + \" kg\"",
+                "raw_gas" or "raw_air_quality" or "raw_light" or "raw_value" or "raw_force" or "raw_moisture" or "raw_co" => $"String({r}.rawValue, 0)",
+                "flame_intensity" or "load_percent" or "light_percent" or "wetness_level" or "force_percent" or "moisture_percent" or "vibration_intensity" or "percentage" or "air_quality_estimate" => $"String({r}.percent, 1) + \"%\"",
+                "dry_wet_state" => $"{r}.flag ? \"Wet\" : \"Dry\"",
+                "rain_detected" => $"{r}.flag ? \"Rain\" : \"Dry\"",
+                "full_empty_state" or "leak_state" or "water_detected" => $"{r}.flag ? \"Yes\" : \"No\"",
+                "vibration_detected" => $"{r}.flag ? \"Vibrating\" : \"Still\"",
+                "flame_detected" => $"{r}.flag ? \"FLAME!\" : \"Clear\"",
+                "pressed" => $"{r}.flag ? \"Pressed\" : \"Idle\"",
+                "overload" => $"{r}.flag ? \"OVERLOAD\" : \"OK\"",
+                "state" => $"{r}.flag ? \"ON\" : \"OFF\"",
+                "smoke_estimate" => $"String({r}.estimate2, 0)",
+                "force_n" => $"String({r}.estimate2, 1) + \" N\"",
+                "co2_estimate" => $"String({r}.estimate2, 0) + \" ppm\"",
+                "lpg_estimate" or "gas_estimate" => $"String({r}.estimate3, 0)",
+                "co_estimate" => $"String({r}.estimate2, 0) + \" ppm\"",
+                "accel_x" => $"String({r}.accelX, 2) + \" g\"",
+                "accel_y" => $"String({r}.accelY, 2) + \" g\"",
+                "accel_z" => $"String({r}.accelZ, 2) + \" g\"",
+                "gyro_x" => $"String({r}.gyroX, 1) + \" deg/s\"",
+                "gyro_y" => $"String({r}.gyroY, 1) + \" deg/s\"",
+                "gyro_z" => $"String({r}.gyroZ, 1) + \" deg/s\"",
+                "tilt_angle" => $"String({r}.tiltAngle, 1) + \" deg\"",
+                "tvoc" => $"String({r}.tvoc, 0) + \" ppb\"",
+                "eco2" => $"String({r}.eco2, 0) + \" ppm\"",
+                "pm1_0" => $"String({r}.pm1_0, 0) + \" ug/m3\"",
+                "pm2_5" => $"String({r}.pm2_5, 0) + \" ug/m3\"",
+                "pm10" => $"String({r}.pm10, 0) + \" ug/m3\"",
+                "flow_rate" => $"String({r}.flowRate, 1) + \" L/min\"",
+                "total_volume" => $"String({r}.totalVolume, 1) + \" L\"",
+                "pulse_count" => $"String({r}.pulseCount)",
+                "wind_speed_kmh" => $"String({r}.rawValue, 1) + \" km/h\"",
+                "wind_direction_deg" => $"String({r}.windDirectionDeg, 0) + \" deg\"",
+                "precipitation_mm" => $"String({r}.totalVolume, 1) + \" mm\"",
+                "rain_rate_mm_hr" => $"String({r}.rawValue, 1) + \" mm/h\"",
                 _ => "\"--\""
             };
         }
