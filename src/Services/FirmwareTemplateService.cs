@@ -1032,43 +1032,44 @@ namespace EvdeLia.Services
                   esp_camera_fb_return(fb);
                 }
 
+                // Sends the open stream client one frame per loop() pass, so MQTT, OTA, telemetry,
+                // outputs and the LCD keep running while a client watches.
                 void handleStreamClients() {
-                  WiFiClient client = streamServer.available();
-                  if (!client) return;
+                  static WiFiClient client;
+                  if (!client.connected()) {
+                    client = streamServer.available();
+                    if (!client) return;
 
-                  Serial.println("MJPEG stream client connected");
+                    Serial.println("MJPEG stream client connected");
 
-                  // Drain the incoming HTTP request — we don't care about the path, only that a
-                  // client asked to connect on the stream port.
-                  unsigned long drainDeadline = millis() + 1000;
-                  while (client.connected() && millis() < drainDeadline) {
-                    if (client.available()) {
-                      String line = client.readStringUntil('\n');
-                      if (line.length() <= 1) break;
+                    // Drain the incoming HTTP request — we don't care about the path, only that a
+                    // client asked to connect on the stream port.
+                    unsigned long drainDeadline = millis() + 1000;
+                    while (client.connected() && millis() < drainDeadline) {
+                      if (client.available()) {
+                        String line = client.readStringUntil('\n');
+                        if (line.length() <= 1) break;
+                      }
                     }
+
+                    client.println("HTTP/1.1 200 OK");
+                    client.println("Content-Type: multipart/x-mixed-replace; boundary=frame");
+                    client.println();
                   }
 
-                  client.println("HTTP/1.1 200 OK");
-                  client.println("Content-Type: multipart/x-mixed-replace; boundary=frame");
+                  camera_fb_t *fb = esp_camera_fb_get();
+                  if (!fb) return;
+
+                  client.println("--frame");
+                  client.println("Content-Type: image/jpeg");
+                  client.print("Content-Length: "); client.println(fb->len);
+                  client.println();
+                  client.write(fb->buf, fb->len);
                   client.println();
 
-                  while (client.connected()) {
-                    camera_fb_t *fb = esp_camera_fb_get();
-                    if (!fb) { delay(50); continue; }
+                  esp_camera_fb_return(fb);
 
-                    client.println("--frame");
-                    client.println("Content-Type: image/jpeg");
-                    client.print("Content-Length: "); client.println(fb->len);
-                    client.println();
-                    client.write(fb->buf, fb->len);
-                    client.println();
-
-                    esp_camera_fb_return(fb);
-
-                    if (!client.connected()) break;
-                    delay(30);
-                  }
-
+                  if (client.connected()) { delay(30); return; }
                   client.stop();
                   Serial.println("MJPEG stream client disconnected");
                 }
