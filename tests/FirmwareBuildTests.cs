@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using EvdeLia.Models;
 using EvdeLia.Services;
 using Microsoft.AspNetCore.Hosting;
@@ -162,6 +163,66 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
     }
 
     [Theory]
+    [InlineData(LcdDriver.SH1106, "display.begin(0x3C, true);", new[] { 21, 22 })]
+    [InlineData(LcdDriver.ST7735, "display.initR(INITR_BLACKTAB);", new[] { 5, 16, 4, 18, 23 })]
+    public async Task Display_starts_shows_the_reading_of_its_sensor_under_its_label_and_keeps_its_pins_from_the_outputs(string driver, string init, int[] busPins)
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        await using (var db = _factory.CreateDb())
+        {
+            var probe = new Sensor
+            {
+                BoardId = board.BoardId, SensorTypeId = (await db.SensorTypes.FirstAsync(t => t.Name == "DS18B20 Waterproof Temperature Sensor")).SensorTypeId,
+                LocalSensorNo = 2, AliasName = "Tank water", PinConfigJson = "{\"dataPin\":27}", PollIntervalSeconds = 5, IsEnabled = true,
+                CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow,
+                Channels = { new SensorChannel { ChannelKey = "temperature", DisplayName = "Temperature", DataType = "Number", IsEnabled = true } }
+            };
+            db.Sensors.Add(probe);
+            await db.SaveChangesAsync();
+            var (width, height) = LcdDriver.DefaultResolution(driver);
+            db.BoardLcdConfigs.Add(new BoardLcdConfig
+            {
+                BoardId = board.BoardId, IsEnabled = true, Driver = driver, ConnectionType = LcdDriver.IsSpi(driver) ? "SPI" : "I2C", I2cAddress = 0x3C,
+                ScreenWidth = width, ScreenHeight = height, Theme = "Dark", RefreshRateMs = 1000, CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow,
+                ContentSlots = { new BoardLcdContentSlot { ContentType = LcdSlotContent.SensorReading, SensorChannelId = probe.Channels[0].SensorChannelId, Label = "Tank \"A\": " } }
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var sketch = await BuildSketchAsync(board);
+
+        Assert.Contains(init, sketch);
+        Assert.DoesNotContain("SSD1306_", sketch);
+        Assert.Contains("display.print(\"Tank \\\"A\\\": \");\n  display.print(String(readings2.temperature, 1) + \" C\");", sketch);
+        Assert.DoesNotContain("readings1", sketch);
+        Assert.Empty(OutputPins(sketch).Intersect(busPins));
+    }
+
+    [Fact]
+    public async Task Camera_stream_lets_the_loop_go_on_and_the_camera_pins_stay_out_of_the_outputs()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.1");
+        await using (var db = _factory.CreateDb())
+        {
+            db.VideoFeeds.Add(new VideoFeed
+            {
+                RoleId = board.RoleId, Name = "Yard", FeedType = VideoFeedTypes.Mjpeg, StreamPort = 81, StreamPath = "/stream", SnapshotPort = 80,
+                SnapshotPath = "/capture", IsEnabled = true, CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var sketch = await BuildSketchAsync(board);
+
+        // Each wait of the stream handler ends at a deadline, so loop() goes back to MQTT, OTA and telemetry.
+        var stream = Regex.Match(sketch, @"void handleStreamClients\(\) \{.*?\n\}", RegexOptions.Singleline).Value;
+        Assert.NotEmpty(stream);
+        Assert.All(Regex.Matches(stream, @"while \((.*)\)").Select(m => m.Groups[1].Value), condition => Assert.Contains("Deadline", condition));
+        // The AI-Thinker pins that the sketch gives the camera on this board, less the input-only ones.
+        Assert.Empty(OutputPins(sketch).Intersect(new[] { 0, 5, 18, 19, 21, 22, 23, 25, 26, 27, 32 }));
+    }
+
+    [Theory]
     [InlineData(null, true, "Build failed: the board has no IP address yet.")]
     [InlineData("127.0.0.1", false, "Build failed: the board has no variant selected.")]
     public async Task Board_without_address_or_variant_fails_with_a_clear_line(string? ipAddress, bool withVariant, string line)
@@ -224,4 +285,15 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
         Assert.Contains("Status:       Failed", export);
         Assert.Contains(build.BuildLog.TrimEnd(), export);
     }
+
+    /// <summary>Builds the board's firmware and returns the sketch it generated.</summary>
+    private async Task<string> BuildSketchAsync(BoardDevice board)
+    {
+        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "Sketch"), "Success", "Failed");
+        Assert.Equal("Success", build.Status);
+        return await File.ReadAllTextAsync(Path.Combine(_factory.AppDataPath, "firmware", "sketches", $"AHAP_Board_{board.RoleId}", $"AHAP_Board_{board.RoleId}.ino"));
+    }
+
+    private static IEnumerable<int> OutputPins(string sketch) =>
+        Regex.Match(sketch, @"const int OUTPUT_PINS\[\] = \{ ([\d, ]*) \};").Groups[1].Value.Split(", ").Select(int.Parse);
 }

@@ -41,7 +41,7 @@ namespace EvdeLia.Services
             EmitServerConfig(sb, serverHost, serverPort, mqttPort, board);
             EmitSensorObjects(sb, sensors);
             EmitLcdObject(sb, lcdConfig);
-            EmitOutputSection(sb, variant);
+            EmitOutputSection(sb, variant, lcdConfig, videoFeed);
             EmitTimingSection(sb, sensors);
             EmitHelperFunctions(sb, variant, sensors);
             EmitCameraSection(sb, videoFeed);
@@ -593,10 +593,21 @@ namespace EvdeLia.Services
             sb.AppendLine();
         }
 
-        private static void EmitOutputSection(StringBuilder sb, BoardVariant variant)
+        private static void EmitOutputSection(StringBuilder sb, BoardVariant variant, BoardLcdConfig? lcd, VideoFeed? videoFeed)
         {
             // Build a safe output pin array: use variant GPIO range minus reserved pins
             var reserved = ParseReservedGpios(variant.ReservedGpiosCsv);
+            // The display's bus pins (as EmitLcdObject and EmitSetup use them) and the camera's pins
+            // (as EmitCameraPinDefines gives them) are reserved too
+            if (lcd != null && lcd.IsEnabled)
+                reserved.UnionWith(lcd.ConnectionType == "I2C"
+                    ? new[] { lcd.I2cSdaPin.GetValueOrDefault(21), lcd.I2cSclPin.GetValueOrDefault(22) }
+                    : new[] { lcd.SpiCsPin.GetValueOrDefault(5), lcd.SpiDcPin.GetValueOrDefault(16), lcd.SpiRstPin.GetValueOrDefault(lcd.Driver == "ST7789" ? 23 : lcd.Driver == "ST7735" ? 4 : -1),
+                        lcd.SpiSclPin.GetValueOrDefault(18), lcd.SpiMosiPin.GetValueOrDefault(23) });
+            if (videoFeed != null && videoFeed.IsEnabled)
+                reserved.UnionWith(variant.Fqbn == "esp32:esp32:XIAO_ESP32S3"
+                    ? new[] { 10, 40, 39, 48, 11, 12, 14, 16, 18, 17, 15, 38, 47, 13 }
+                    : new[] { 32, 0, 26, 27, 35, 34, 39, 36, 21, 19, 18, 5, 25, 23, 22 });
             // Input-only ADC pins (34–39) must not be used as outputs even if not in Reserved list
             var inputOnlyPins = new HashSet<int> { 34, 35, 36, 37, 38, 39 };
             var safePins = Enumerable.Range(variant.GpioMin, variant.GpioMax - variant.GpioMin + 1)
