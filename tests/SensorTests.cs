@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Net;
+using System.Text.Json;
 using AngleSharp.Dom;
 using Bunit;
 using EvdeLia.Components.Pages;
@@ -193,6 +195,30 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
         var values = await LatestValuesAsync(baro.SensorId, packets: 2);
         Assert.Equal(1011.94, values["sea_level_pressure"]);
         Assert.Equal(trend, values.GetValueOrDefault("pressure_trend_3h"));
+    }
+
+    [Fact]
+    public async Task Reading_sent_as_text_keeps_its_decimal_point_on_a_server_with_a_decimal_comma()
+    {
+        var porch = await SensorRows.AddBme280Async(_factory, "Porch");
+        var values = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("{\"temperature\":\"21.5\"}")!;
+        await using (var db = _factory.CreateDb())
+        {
+            var sensor = await db.Sensors.Include(s => s.Channels).SingleAsync(s => s.SensorId == porch.SensorId);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                await SensorTelemetrySaver.SaveAsync(db, sensor, values, DateTime.UtcNow, "{}");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(21.5, (await LatestValuesAsync(porch.SensorId))["temperature"]);
     }
 
     [Fact]

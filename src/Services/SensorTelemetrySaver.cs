@@ -14,8 +14,8 @@ public static class SensorTelemetrySaver
     {
         v = 0;
         if (e.ValueKind == JsonValueKind.Number) return e.TryGetDouble(out v);
-        // Strings are parsed with the current culture's number format.
-        if (e.ValueKind == JsonValueKind.String) return double.TryParse(e.GetString(), out v);
+        // Strings are parsed with the invariant culture's number format (a decimal point), as devices send them.
+        if (e.ValueKind == JsonValueKind.String) return double.TryParse(e.GetString(), System.Globalization.CultureInfo.InvariantCulture, out v);
         return false;
     }
 
