@@ -102,8 +102,9 @@ public sealed class FileLoggerProvider : ILoggerProvider
         lock (_writeLock)
         {
             // Taken under the lock so a write in progress cannot use a writer that has already
-            // been disposed.
+            // been disposed; nulled so a later write opens the file again instead of using it.
             _writer?.Dispose();
+            _writer = null;
         }
         _loggers.Clear();
     }
