@@ -43,7 +43,7 @@ namespace EvdeLia.Services
             EmitServerConfig(sb, serverHost, serverPort, mqttPort, board, _boardKey.Key);
             EmitSensorObjects(sb, sensors);
             EmitLcdObject(sb, lcdConfig);
-            EmitOutputSection(sb, variant);
+            EmitOutputSection(sb, variant, lcdConfig, videoFeed);
             EmitTimingSection(sb, sensors);
             EmitHelperFunctions(sb, variant, sensors);
             EmitCameraSection(sb, videoFeed);
@@ -597,10 +597,21 @@ namespace EvdeLia.Services
             sb.AppendLine();
         }
 
-        private static void EmitOutputSection(StringBuilder sb, BoardVariant variant)
+        private static void EmitOutputSection(StringBuilder sb, BoardVariant variant, BoardLcdConfig? lcd, VideoFeed? videoFeed)
         {
             // Build a safe output pin array: use variant GPIO range minus reserved pins
             var reserved = ParseReservedGpios(variant.ReservedGpiosCsv);
+            // The display's bus pins (as EmitLcdObject and EmitSetup use them) and the camera's pins
+            // (as EmitCameraPinDefines gives them) are reserved too
+            if (lcd != null && lcd.IsEnabled)
+                reserved.UnionWith(lcd.ConnectionType == "I2C"
+                    ? new[] { lcd.I2cSdaPin.GetValueOrDefault(21), lcd.I2cSclPin.GetValueOrDefault(22) }
+                    : new[] { lcd.SpiCsPin.GetValueOrDefault(5), lcd.SpiDcPin.GetValueOrDefault(16), lcd.SpiRstPin.GetValueOrDefault(lcd.Driver == "ST7789" ? 23 : lcd.Driver == "ST7735" ? 4 : -1),
+                        lcd.SpiSclPin.GetValueOrDefault(18), lcd.SpiMosiPin.GetValueOrDefault(23) });
+            if (videoFeed != null && videoFeed.IsEnabled)
+                reserved.UnionWith(variant.Fqbn == "esp32:esp32:XIAO_ESP32S3"
+                    ? new[] { 10, 40, 39, 48, 11, 12, 14, 16, 18, 17, 15, 38, 47, 13 }
+                    : new[] { 32, 0, 26, 27, 35, 34, 39, 36, 21, 19, 18, 5, 25, 23, 22 });
             // Input-only ADC pins (34–39) must not be used as outputs even if not in Reserved list
             var inputOnlyPins = new HashSet<int> { 34, 35, 36, 37, 38, 39 };
             var safePins = Enumerable.Range(variant.GpioMin, variant.GpioMax - variant.GpioMin + 1)
@@ -1042,43 +1053,44 @@ namespace EvdeLia.Services
                   esp_camera_fb_return(fb);
                 }
 
+                // Sends the open stream client one frame per loop() pass, so MQTT, OTA, telemetry,
+                // outputs and the LCD keep running while a client watches.
                 void handleStreamClients() {
-                  WiFiClient client = streamServer.available();
-                  if (!client) return;
+                  static WiFiClient client;
+                  if (!client.connected()) {
+                    client = streamServer.available();
+                    if (!client) return;
 
-                  Serial.println("MJPEG stream client connected");
+                    Serial.println("MJPEG stream client connected");
 
-                  // Drain the incoming HTTP request — we don't care about the path, only that a
-                  // client asked to connect on the stream port.
-                  unsigned long drainDeadline = millis() + 1000;
-                  while (client.connected() && millis() < drainDeadline) {
-                    if (client.available()) {
-                      String line = client.readStringUntil('\n');
-                      if (line.length() <= 1) break;
+                    // Drain the incoming HTTP request — we don't care about the path, only that a
+                    // client asked to connect on the stream port.
+                    unsigned long drainDeadline = millis() + 1000;
+                    while (client.connected() && millis() < drainDeadline) {
+                      if (client.available()) {
+                        String line = client.readStringUntil('\n');
+                        if (line.length() <= 1) break;
+                      }
                     }
+
+                    client.println("HTTP/1.1 200 OK");
+                    client.println("Content-Type: multipart/x-mixed-replace; boundary=frame");
+                    client.println();
                   }
 
-                  client.println("HTTP/1.1 200 OK");
-                  client.println("Content-Type: multipart/x-mixed-replace; boundary=frame");
+                  camera_fb_t *fb = esp_camera_fb_get();
+                  if (!fb) return;
+
+                  client.println("--frame");
+                  client.println("Content-Type: image/jpeg");
+                  client.print("Content-Length: "); client.println(fb->len);
+                  client.println();
+                  client.write(fb->buf, fb->len);
                   client.println();
 
-                  while (client.connected()) {
-                    camera_fb_t *fb = esp_camera_fb_get();
-                    if (!fb) { delay(50); continue; }
+                  esp_camera_fb_return(fb);
 
-                    client.println("--frame");
-                    client.println("Content-Type: image/jpeg");
-                    client.print("Content-Length: "); client.println(fb->len);
-                    client.println();
-                    client.write(fb->buf, fb->len);
-                    client.println();
-
-                    esp_camera_fb_return(fb);
-
-                    if (!client.connected()) break;
-                    delay(30);
-                  }
-
+                  if (client.connected()) { delay(30); return; }
                   client.stop();
                   Serial.println("MJPEG stream client disconnected");
                 }
@@ -1136,8 +1148,16 @@ namespace EvdeLia.Services
                         sb.AppendLine($"  display.println(\"A-HAP Starting...\");");
                         sb.AppendLine($"  display.display();");
                         break;
+                    case "SH1106":
+                        sb.AppendLine($"  display.begin(0x{lcdConfig.I2cAddress:X2}, true);");
+                        break;
                     case "ST7789":
                         sb.AppendLine($"  display.init({lcdConfig.ScreenHeight}, {lcdConfig.ScreenWidth});");
+                        sb.AppendLine($"  display.setRotation({lcdConfig.Rotation / 90});");
+                        sb.AppendLine($"  display.fillScreen(0x0000);");
+                        break;
+                    case "ST7735":
+                        sb.AppendLine($"  display.initR(INITR_BLACKTAB);");
                         sb.AppendLine($"  display.setRotation({lcdConfig.Rotation / 90});");
                         sb.AppendLine($"  display.fillScreen(0x0000);");
                         break;
@@ -1929,7 +1949,7 @@ namespace EvdeLia.Services
             {
                 sb.AppendLine("  display.clearDisplay();");
                 sb.AppendLine("  display.setTextSize(1);");
-                sb.AppendLine("  display.setTextColor(SSD1306_WHITE);");
+                sb.AppendLine($"  display.setTextColor({(lcdConfig.Driver == "SH1106" ? "SH110X_WHITE" : "SSD1306_WHITE")});");
                 var row = 0;
                 foreach (var slot in lcdConfig.ContentSlots.OrderBy(s => s.SlotIndex))
                 {
@@ -1989,15 +2009,15 @@ namespace EvdeLia.Services
                         var channel = allChannels.FirstOrDefault(c => c.SensorChannelId == slot.SensorChannelId.Value);
                         if (channel != null)
                         {
-                            var label = string.IsNullOrWhiteSpace(slot.Label) ? channel.DisplayName + ": " : slot.Label;
-                            var readingCode = GetLcdReadingCode(channel.ChannelKey);
+                            var label = EscapeCString(string.IsNullOrWhiteSpace(slot.Label) ? channel.DisplayName + ": " : slot.Label);
+                            var readingCode = GetLcdReadingCode(channel.ChannelKey, $"readings{sensors.First(s => s.SensorId == channel.SensorId).LocalSensorNo}");
                             sb.AppendLine($"  {printFn}(\"{label}\");");
                             sb.AppendLine($"  {printFn}({readingCode});");
                         }
                     }
                     break;
                 case "CustomText":
-                    var escaped = slot.CustomText.Replace("\"", "\\\"");
+                    var escaped = EscapeCString(slot.CustomText ?? string.Empty);
                     sb.AppendLine($"  {printFn}(\"{escaped}\");");
                     break;
                 case "Empty":
@@ -2007,60 +2027,60 @@ namespace EvdeLia.Services
         }
 
         // Maps a telemetry ChannelKey (e.g. "temperature", "open_closed", "co2_ppm") to the correct
-        // SensorReadings struct field for sensor slot 1 — must stay in sync with the field names each
+        // field of the channel's SensorReadings struct r (readingsN) — must stay in sync with the field names each
         // sensor type's read/emit code actually writes (simple sensors all share the generic
         // rawValue/percent/estimate/flag slots, while compound types use their own named fields).
-        private static string GetLcdReadingCode(string channelKey)
+        private static string GetLcdReadingCode(string channelKey, string r)
         {
             return channelKey switch
             {
-                "temperature" => "String(readings1.temperature, 1) + \" C\"",
-                "humidity" => "String(readings1.humidity, 1) + \"%\"",
-                "pressure" => "String(readings1.pressure, 1) + \" hPa\"",
-                "altitude_estimate" => "String(readings1.altitude, 1) + \" m\"",
-                "distance_cm" => "String(readings1.distance, 1) + \" cm\"",
-                "lux" => "String(readings1.lux, 0) + \" lux\"",
-                "co2_ppm" => "String(readings1.co2, 0) + \" ppm\"",
-                "motion_detected" => "readings1.motionDetected ? \"Motion!\" : \"Clear\"",
-                "open_closed" => "readings1.openClosed ? \"Open\" : \"Closed\"",
-                "voltage" => "String(readings1.voltage, 1) + \" V\"",
-                "current" => "String(readings1.current, 2) + \" A\"",
-                "power" => "String(readings1.power, 1) + \" W\"",
-                "weight_kg" => "String(readings1.weightKg, 2) + \" kg\"",
-                "raw_gas" or "raw_air_quality" or "raw_light" or "raw_value" or "raw_force" or "raw_moisture" or "raw_co" => "String(readings1.rawValue, 0)",
-                "flame_intensity" or "load_percent" or "light_percent" or "wetness_level" or "force_percent" or "moisture_percent" or "vibration_intensity" or "percentage" or "air_quality_estimate" => "String(readings1.percent, 1) + \"%\"",
-                "dry_wet_state" => "readings1.flag ? \"Wet\" : \"Dry\"",
-                "rain_detected" => "readings1.flag ? \"Rain\" : \"Dry\"",
-                "full_empty_state" or "leak_state" or "water_detected" => "readings1.flag ? \"Yes\" : \"No\"",
-                "vibration_detected" => "readings1.flag ? \"Vibrating\" : \"Still\"",
-                "flame_detected" => "readings1.flag ? \"FLAME!\" : \"Clear\"",
-                "pressed" => "readings1.flag ? \"Pressed\" : \"Idle\"",
-                "overload" => "readings1.flag ? \"OVERLOAD\" : \"OK\"",
-                "state" => "readings1.flag ? \"ON\" : \"OFF\"",
-                "smoke_estimate" => "String(readings1.estimate2, 0)",
-                "force_n" => "String(readings1.estimate2, 1) + \" N\"",
-                "co2_estimate" => "String(readings1.estimate2, 0) + \" ppm\"",
-                "lpg_estimate" or "gas_estimate" => "String(readings1.estimate3, 0)",
-                "co_estimate" => "String(readings1.estimate2, 0) + \" ppm\"",
-                "accel_x" => "String(readings1.accelX, 2) + \" g\"",
-                "accel_y" => "String(readings1.accelY, 2) + \" g\"",
-                "accel_z" => "String(readings1.accelZ, 2) + \" g\"",
-                "gyro_x" => "String(readings1.gyroX, 1) + \" deg/s\"",
-                "gyro_y" => "String(readings1.gyroY, 1) + \" deg/s\"",
-                "gyro_z" => "String(readings1.gyroZ, 1) + \" deg/s\"",
-                "tilt_angle" => "String(readings1.tiltAngle, 1) + \" deg\"",
-                "tvoc" => "String(readings1.tvoc, 0) + \" ppb\"",
-                "eco2" => "String(readings1.eco2, 0) + \" ppm\"",
-                "pm1_0" => "String(readings1.pm1_0, 0) + \" ug/m3\"",
-                "pm2_5" => "String(readings1.pm2_5, 0) + \" ug/m3\"",
-                "pm10" => "String(readings1.pm10, 0) + \" ug/m3\"",
-                "flow_rate" => "String(readings1.flowRate, 1) + \" L/min\"",
-                "total_volume" => "String(readings1.totalVolume, 1) + \" L\"",
-                "pulse_count" => "String(readings1.pulseCount)",
-                "wind_speed_kmh" => "String(readings1.rawValue, 1) + \" km/h\"",
-                "wind_direction_deg" => "String(readings1.windDirectionDeg, 0) + \" deg\"",
-                "precipitation_mm" => "String(readings1.totalVolume, 1) + \" mm\"",
-                "rain_rate_mm_hr" => "String(readings1.rawValue, 1) + \" mm/h\"",
+                "temperature" => $"String({r}.temperature, 1) + \" C\"",
+                "humidity" => $"String({r}.humidity, 1) + \"%\"",
+                "pressure" => $"String({r}.pressure, 1) + \" hPa\"",
+                "altitude_estimate" => $"String({r}.altitude, 1) + \" m\"",
+                "distance_cm" => $"String({r}.distance, 1) + \" cm\"",
+                "lux" => $"String({r}.lux, 0) + \" lux\"",
+                "co2_ppm" => $"String({r}.co2, 0) + \" ppm\"",
+                "motion_detected" => $"{r}.motionDetected ? \"Motion!\" : \"Clear\"",
+                "open_closed" => $"{r}.openClosed ? \"Open\" : \"Closed\"",
+                "voltage" => $"String({r}.voltage, 1) + \" V\"",
+                "current" => $"String({r}.current, 2) + \" A\"",
+                "power" => $"String({r}.power, 1) + \" W\"",
+                "weight_kg" => $"String({r}.weightKg, 2) + \" kg\"",
+                "raw_gas" or "raw_air_quality" or "raw_light" or "raw_value" or "raw_force" or "raw_moisture" or "raw_co" => $"String({r}.rawValue, 0)",
+                "flame_intensity" or "load_percent" or "light_percent" or "wetness_level" or "force_percent" or "moisture_percent" or "vibration_intensity" or "percentage" or "air_quality_estimate" => $"String({r}.percent, 1) + \"%\"",
+                "dry_wet_state" => $"{r}.flag ? \"Wet\" : \"Dry\"",
+                "rain_detected" => $"{r}.flag ? \"Rain\" : \"Dry\"",
+                "full_empty_state" or "leak_state" or "water_detected" => $"{r}.flag ? \"Yes\" : \"No\"",
+                "vibration_detected" => $"{r}.flag ? \"Vibrating\" : \"Still\"",
+                "flame_detected" => $"{r}.flag ? \"FLAME!\" : \"Clear\"",
+                "pressed" => $"{r}.flag ? \"Pressed\" : \"Idle\"",
+                "overload" => $"{r}.flag ? \"OVERLOAD\" : \"OK\"",
+                "state" => $"{r}.flag ? \"ON\" : \"OFF\"",
+                "smoke_estimate" => $"String({r}.estimate2, 0)",
+                "force_n" => $"String({r}.estimate2, 1) + \" N\"",
+                "co2_estimate" => $"String({r}.estimate2, 0) + \" ppm\"",
+                "lpg_estimate" or "gas_estimate" => $"String({r}.estimate3, 0)",
+                "co_estimate" => $"String({r}.estimate2, 0) + \" ppm\"",
+                "accel_x" => $"String({r}.accelX, 2) + \" g\"",
+                "accel_y" => $"String({r}.accelY, 2) + \" g\"",
+                "accel_z" => $"String({r}.accelZ, 2) + \" g\"",
+                "gyro_x" => $"String({r}.gyroX, 1) + \" deg/s\"",
+                "gyro_y" => $"String({r}.gyroY, 1) + \" deg/s\"",
+                "gyro_z" => $"String({r}.gyroZ, 1) + \" deg/s\"",
+                "tilt_angle" => $"String({r}.tiltAngle, 1) + \" deg\"",
+                "tvoc" => $"String({r}.tvoc, 0) + \" ppb\"",
+                "eco2" => $"String({r}.eco2, 0) + \" ppm\"",
+                "pm1_0" => $"String({r}.pm1_0, 0) + \" ug/m3\"",
+                "pm2_5" => $"String({r}.pm2_5, 0) + \" ug/m3\"",
+                "pm10" => $"String({r}.pm10, 0) + \" ug/m3\"",
+                "flow_rate" => $"String({r}.flowRate, 1) + \" L/min\"",
+                "total_volume" => $"String({r}.totalVolume, 1) + \" L\"",
+                "pulse_count" => $"String({r}.pulseCount)",
+                "wind_speed_kmh" => $"String({r}.rawValue, 1) + \" km/h\"",
+                "wind_direction_deg" => $"String({r}.windDirectionDeg, 0) + \" deg\"",
+                "precipitation_mm" => $"String({r}.totalVolume, 1) + \" mm\"",
+                "rain_rate_mm_hr" => $"String({r}.rawValue, 1) + \" mm/h\"",
                 _ => "\"--\""
             };
         }
