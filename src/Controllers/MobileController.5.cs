@@ -173,7 +173,9 @@ public partial class MobileController : ControllerBase
         if (user == null)
             return NotFound(new { error = "User not found." });
 
-        // The new password is not checked for blank input before hashing.
+        // As on the My Security page, a blank new password is refused.
+        if (string.IsNullOrWhiteSpace(req.NewPassword))
+            return BadRequest(new { error = "New password is required." });
         if (!PasswordService.VerifyPassword(req.CurrentPassword, user.PasswordHash))
             return BadRequest(new { error = "Current password is incorrect." });
 
