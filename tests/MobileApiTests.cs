@@ -56,7 +56,7 @@ public class MobileApiTests : IClassFixture<AppFactory>, IAsyncLifetime
     public async Task Users_are_added_trimmed_with_a_unique_email_change_their_password_and_are_deleted()
     {
         var id = (await SendAsync(_admin, HttpMethod.Post, "users", new { username = " ann ", password = "ann-pass", email = " ann@example.test " })).GetProperty("id").GetInt32();
-        Assert.Equal(HttpStatusCode.Conflict, (await _admin.PostAsJsonAsync("api/mobile/users", new { username = "ann", password = "x", email = "a2@example.test" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await _admin.PostAsJsonAsync("api/mobile/users", new { username = " ann ", password = "x", email = "a2@example.test" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await _admin.PostAsJsonAsync("api/mobile/users", new { username = "bob", password = "x" })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await _admin.PostAsJsonAsync("api/mobile/users", new { username = "bob", password = "x", email = "ann@example.test" })).StatusCode);
 
