@@ -76,6 +76,24 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AddOutput_saves_one_output_on_a_double_click()
+    {
+        var roleId = await AddRoleAsync("Double", false);
+
+        var add = RenderAddOutput(roleId);
+        await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = "Added" });
+        // The second click arrives before the disabled button has reached the browser.
+        await add.InvokeAsync(() =>
+        {
+            var save = add.Find("button.save-btn");
+            return Task.WhenAll(save.ClickAsync(new()), save.ClickAsync(new()));
+        });
+
+        await using var db = _factory.CreateDb();
+        Assert.Equal(1, await db.RoleOutputs.CountAsync(o => o.RoleId == roleId));
+    }
+
+    [Fact]
     public async Task ManageRole_switches_outputs_and_the_board_gets_each_level_active_low_inverted()
     {
         // Pump active high on GPIO 16, fan active low on GPIO 17, both off.

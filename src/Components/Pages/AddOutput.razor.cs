@@ -226,8 +226,8 @@ namespace EvdeLia.Components.Pages
             builder.OpenElement(115, "button");
             builder.AddAttribute(116, "class", "save-btn");
             builder.AddAttribute(117, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveOutput));
-            // Disables the button while a save is in flight. This is the only guard against a
-            // double click adding the output twice.
+            // Disables the button while a save is in flight. SaveOutput drops a second click that
+            // arrives before this render has reached the browser.
             builder.AddAttribute(118, "disabled", IsSaving);
             builder.AddAttribute(119, CssScope);
             builder.AddContent(120, IsSaving ? "SAVING..." : "CREATE OUTPUT");
@@ -264,6 +264,9 @@ namespace EvdeLia.Components.Pages
         /// </summary>
         private async Task SaveOutput()
         {
+            if (IsSaving)
+                return;
+
             if (string.IsNullOrWhiteSpace(Output.Name))
             {
                 Message = "Output name is required.";
