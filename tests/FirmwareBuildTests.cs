@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using Bunit;
+using EvdeLia.Components.Pages;
+using EvdeLia.Data;
 using EvdeLia.Models;
 using EvdeLia.Services;
 using Microsoft.AspNetCore.Hosting;
@@ -194,6 +197,28 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
     }
 
     [Fact]
+    public async Task Ota_page_keeps_polling_after_a_poll_that_fails()
+    {
+        var board = await _factory.AddBoardAsync("127.0.0.2");
+        var pushing = await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "poll");
+        Assert.Equal("Pushing", (await _factory.WaitForBuildAsync(pushing, "Pushing", "Failed")).Status);
+        var database = new FailingDbFactory(_factory.Services.GetRequiredService<IDbContextFactory<AppDbContext>>());
+        await using var ui = PageContext.Create(_factory);
+        ui.Services.AddSingleton<IDbContextFactory<AppDbContext>>(database);
+        var page = ui.Render<BoardOta>();
+        string BuildStatus() => page.FindAll("tbody tr").Single(r => r.TextContent.Contains(board.DeviceName)).QuerySelectorAll("td")[2].QuerySelector(".badge")!.TextContent;
+        page.WaitForAssertion(() => Assert.Equal("Pushing", BuildStatus()), TimeSpan.FromSeconds(10));
+
+        // A poll fails while the database is down; a later one shows the cancelled build.
+        database.Down = true;
+        await database.Failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        database.Down = false;
+        Builds.CancelBuild(board.BoardId);
+
+        page.WaitForAssertion(() => Assert.Equal("Cancelled", BuildStatus()), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task Base_sketch_downloads_with_the_wifi_settings_and_server_address()
     {
         var board = await _factory.AddBoardAsync("127.0.0.1");
@@ -223,5 +248,19 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
         Assert.True(log.RootElement.GetProperty("isTerminal").GetBoolean());
         Assert.Contains("Status:       Failed", export);
         Assert.Contains(build.BuildLog.TrimEnd(), export);
+    }
+
+    /// <summary>The program's database factory, or a database that cannot be reached while Down is set.</summary>
+    private sealed class FailingDbFactory(IDbContextFactory<AppDbContext> inner) : IDbContextFactory<AppDbContext>
+    {
+        public volatile bool Down;
+        public TaskCompletionSource Failed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public AppDbContext CreateDbContext()
+        {
+            if (!Down) return inner.CreateDbContext();
+            Failed.TrySetResult();
+            throw new InvalidOperationException("The database cannot be reached.");
+        }
     }
 }

@@ -489,21 +489,32 @@ public class BoardOta : ComponentBase, IDisposable
             if (!boardRows.Any(r => r.LatestBuild != null && IsCancellable(r.LatestBuild.Status)))
                 return;
 
-            await InvokeAsync(async () =>
+            // As a TimerCallback this lambda is async void, so an exception escaping it would end
+            // the process. A failed reload, or a tick that reaches the disposed lock, is caught
+            // here and the next tick tries again.
+            try
             {
-                await LoadBoardsAsync();
-                // LoadBoardsAsync replaces boardRows with new objects, so selectedRow has to be
-                // looked up again by id. Otherwise the detail pane would keep showing the row from
-                // the earlier load.
-                selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == selectedBoardId);
-                StateHasChanged();
-            });
+                await InvokeAsync(async () =>
+                {
+                    await LoadBoardsAsync();
+                    // LoadBoardsAsync replaces boardRows with new objects, so selectedRow has to be
+                    // looked up again by id. Otherwise the detail pane would keep showing the row from
+                    // the earlier load.
+                    selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == selectedBoardId);
+                    StateHasChanged();
+                });
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"BoardOta build log poll error: {ex}");
+            }
         }, null, TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(1.5));
     }
 
     /// <summary>
     /// Dispose the timer first so that no tick starts on the semaphore after it has been disposed.
-    /// A tick that is already running can still reach it.
+    /// A tick that is already running can still reach it, and its exception ends in the timer
+    /// callback's catch.
     /// </summary>
     public void Dispose()
     {
