@@ -376,7 +376,8 @@ public class BoardOta : ComponentBase, IDisposable
         {
             await FirmwareBuildSvc.QueueBuildAsync(boardId, "ManualSync", "Force push from OTA Manager");
             await LoadBoardsAsync();
-            selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == boardId);
+            // The row's button does not select its board, so the pane stays on the selected one.
+            selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == selectedBoardId);
         }
         finally
         {
