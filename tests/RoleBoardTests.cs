@@ -146,6 +146,29 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task ManageRole_saves_the_video_feed_that_its_form_shows()
+    {
+        var roleId = await AddRoleAsync("Cameras", false);
+        await using var db = _factory.CreateDb();
+        foreach (var (name, sortOrder) in new[] { ("Front door", 1), ("Back yard", 0) })
+        {
+            db.VideoFeeds.Add(new VideoFeed { RoleId = roleId, Name = name, SortOrder = sortOrder, FeedType = VideoFeedTypes.Mjpeg, IsEnabled = true,
+                CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        // Both feeds at sort order 0: the form shows the one with the lower id, now stored after the other.
+        await db.VideoFeeds.Where(v => v.Name == "Front door" && v.RoleId == roleId).ExecuteUpdateAsync(s => s.SetProperty(v => v.SortOrder, 0));
+        var page = _ui.Render<ManageRole>(p => p.Add(x => x.Id, roleId));
+        page.WaitForAssertion(() => Assert.Equal("Front door", page.Find("#videoName").GetAttribute("value")), Wait);
+
+        await page.InvokeAsync(() => page.Find("#videoName").ChangeAsync(new() { Value = "Front gate" }));
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
+
+        Assert.Equal(new[] { "Front gate", "Back yard" },
+            await db.VideoFeeds.Where(v => v.RoleId == roleId).OrderBy(v => v.VideoFeedId).Select(v => v.Name).ToListAsync());
+    }
+
+    [Fact]
     public async Task Heartbeats_by_mqtt_and_http_mark_the_role_online_with_its_ip()
     {
         var roleId = await AddRoleAsync("Pond", false);

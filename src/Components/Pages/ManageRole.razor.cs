@@ -404,7 +404,10 @@ public class ManageRole : ComponentBase, IDisposable
     /// </summary>
     private async Task SaveVideoFeedSettingsAsync(AppDbContext db, int roleId, string roleName)
     {
+        // The same order as LoadRoleData, so this is the feed the form loaded and shows.
         var existing = await db.VideoFeeds
+            .OrderBy(v => v.SortOrder)
+            .ThenBy(v => v.VideoFeedId)
             .FirstOrDefaultAsync(v => v.RoleId == roleId);
 
         if (!VideoForm.IsEnabled)
