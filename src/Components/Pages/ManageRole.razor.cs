@@ -86,10 +86,6 @@ public class ManageRole : ComponentBase, IDisposable
         // thread-pool thread.
         _refreshTimer = new System.Threading.Timer(async _ =>
         {
-            // Ticks are skipped while a load, save, delete or output toggle is in progress, so the
-            // refresh does not replace state those operations are changing. The flags are read on
-            // the timer thread, outside InvokeAsync.
-            if (IsLoading || IsSaving || IsDeleting || IsTogglingOutput) return;
             // As a TimerCallback this lambda is async void, and an exception escaping it would be
             // unhandled on the thread pool. Everything is caught here, including failures from a
             // tick that runs after the component is disposed.
@@ -99,6 +95,10 @@ public class ManageRole : ComponentBase, IDisposable
                 // StateHasChanged must be called there too.
                 await InvokeAsync(async () =>
                 {
+                    // Ticks are skipped while a load, save, delete or output toggle is in progress,
+                    // so the refresh does not replace state those operations are changing. The
+                    // flags are read here, on the circuit's context where those operations set them.
+                    if (IsLoading || IsSaving || IsDeleting || IsTogglingOutput) return;
                     await LoadRoleData(silent: true);
                     StateHasChanged();
                 });
@@ -169,6 +169,14 @@ public class ManageRole : ComponentBase, IDisposable
                 // I2C, with four default slots.
                 LcdForm = LcdConfigForm.FromModel(lcdConfig);
             }
+            else
+            {
+                // No board row: no sensors and the default LCD form, not those of a role shown before.
+                BoardSensors = [];
+                LcdForm = new LcdConfigForm();
+            }
+            // The preset select shows the loaded size.
+            LcdResolutionPreset = $"{LcdForm.ScreenWidth}x{LcdForm.ScreenHeight}";
 
             // Outputs with a positive LocalOutputNo sort by it. The others use OutputId as the
             // sort key, and ties are broken by OutputId. Example: (id 7, no 2), (id 3, no 0), (id
@@ -508,16 +516,22 @@ public class ManageRole : ComponentBase, IDisposable
         IsDeleting = true;
         Message = string.Empty;
 
-        await using var db = await DbFactory.CreateDbContextAsync();
-
-        var existingRole = await db.Roles.FirstOrDefaultAsync(r => r.RoleId == Role.RoleId);
-        if (existingRole is not null)
+        try
         {
-            db.Roles.Remove(existingRole);
-            await db.SaveChangesAsync();
-        }
+            await using var db = await DbFactory.CreateDbContextAsync();
 
-        IsDeleting = false;
+            var existingRole = await db.Roles.FirstOrDefaultAsync(r => r.RoleId == Role.RoleId);
+            if (existingRole is not null)
+            {
+                db.Roles.Remove(existingRole);
+                await db.SaveChangesAsync();
+            }
+        }
+        finally
+        {
+            // Reset even when SaveChanges throws, so the buttons and the timer refresh come back.
+            IsDeleting = false;
+        }
         // Navigates within the running app without a full page reload.
         Nav.NavigateTo("/all-roles", forceLoad: false);
     }
@@ -531,25 +545,31 @@ public class ManageRole : ComponentBase, IDisposable
         IsTogglingOutput = true;
         Message = string.Empty;
 
-        await using var db = await DbFactory.CreateDbContextAsync();
-
-        var output = await db.RoleOutputs.FirstOrDefaultAsync(o => o.OutputId == outputId);
-        if (output is not null)
+        try
         {
-            output.Status = !output.Status;
-            output.LastStatusWrittenAt = DateTime.UtcNow;
-            await db.SaveChangesAsync();
-            // Not awaited: the page does not wait for the broker, and a failed publish is not
-            // observed here. The publish starts only after SaveChanges has committed the new
-            // state.
-            _ = MqttBroker.PublishOutputsForBoardAsync(output.RoleId);
+            await using var db = await DbFactory.CreateDbContextAsync();
+
+            var output = await db.RoleOutputs.FirstOrDefaultAsync(o => o.OutputId == outputId);
+            if (output is not null)
+            {
+                output.Status = !output.Status;
+                output.LastStatusWrittenAt = DateTime.UtcNow;
+                await db.SaveChangesAsync();
+                // Not awaited: the page does not wait for the broker, and a failed publish is not
+                // observed here. The publish starts only after SaveChanges has committed the new
+                // state.
+                _ = MqttBroker.PublishOutputsForBoardAsync(output.RoleId);
+            }
+
+            // A silent reload makes the button show the committed state. The flag is cleared
+            // afterwards, so timer ticks are skipped for the whole operation.
+            await LoadRoleData(silent: true);
         }
-
-        // A silent reload makes the button show the committed state. The flag is cleared
-        // afterwards, so timer ticks are skipped for the whole operation.
-        await LoadRoleData(silent: true);
-
-        IsTogglingOutput = false;
+        finally
+        {
+            // Reset even when a query or SaveChanges throws.
+            IsTogglingOutput = false;
+        }
     }
 
     private void AddNewOutput()
