@@ -625,10 +625,11 @@ public class VideoFeeds : ComponentBase, IDisposable
 
     private async Task ToggleRecording(VideoFeedRow row)
     {
-        await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.RecordingEnabled = !feed.RecordingEnabled);
+        // A feed that was not found keeps the message set by UpdateFeedAsync.
+        if (!await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.RecordingEnabled = !feed.RecordingEnabled))
+            return;
         // row.Feed is the object from before the toggle, since LoadAsync swapped in new lists. So
-        // true here means recording was on and is now stopped. If the feed was not found, this
-        // message overwrites the one set by UpdateFeedAsync.
+        // true here means recording was on and is now stopped.
         Message = row.Feed.RecordingEnabled
             ? "Video recording stopped."
             : "Video recording started.";
@@ -636,7 +637,8 @@ public class VideoFeeds : ComponentBase, IDisposable
 
     private async Task ToggleTimelapse(VideoFeedRow row)
     {
-        await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.TimelapseEnabled = !feed.TimelapseEnabled);
+        if (!await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.TimelapseEnabled = !feed.TimelapseEnabled))
+            return;
         // Same pre-toggle reading as recording: a true value means time-lapse has just been turned
         // off.
         Message = row.Feed.TimelapseEnabled
@@ -653,7 +655,8 @@ public class VideoFeeds : ComponentBase, IDisposable
             return;
         }
 
-        await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.FlashLedManualState = !feed.FlashLedManualState);
+        if (!await UpdateFeedAsync(row.Feed.VideoFeedId, feed => feed.FlashLedManualState = !feed.FlashLedManualState))
+            return;
         // Reads the pre-toggle state, so true means the flash has just been switched off.
         Message = row.Feed.FlashLedManualState
             ? "Flash turned off."
@@ -664,9 +667,9 @@ public class VideoFeeds : ComponentBase, IDisposable
     /// Loads a tracked copy, applies the change, and stamps UpdatedAtUtc. The stamp is part of the
     /// feed signature, so the following load bumps the version. The busy flag is cleared in finally
     /// even when the feed is missing or saving throws. Exceptions are not caught here and reach the
-    /// caller.
+    /// caller. Returns false when the feed was not found.
     /// </summary>
-    private async Task UpdateFeedAsync(int videoFeedId, Action<VideoFeed> updateAction)
+    private async Task<bool> UpdateFeedAsync(int videoFeedId, Action<VideoFeed> updateAction)
     {
         _isActionRunning = true;
         Message = string.Empty;
@@ -681,7 +684,7 @@ public class VideoFeeds : ComponentBase, IDisposable
             if (feed == null)
             {
                 Message = "Video feed was not found.";
-                return;
+                return false;
             }
 
             updateAction(feed);
@@ -693,6 +696,7 @@ public class VideoFeeds : ComponentBase, IDisposable
             // Forces new preview URLs even if the saved change would not alter the signature.
             RefreshVersion += 1;
             await LoadAsync(silent: true);
+            return true;
         }
         finally
         {
