@@ -76,6 +76,24 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task AddOutput_saves_one_output_on_a_double_click()
+    {
+        var roleId = await AddRoleAsync("Double", false);
+
+        var add = RenderAddOutput(roleId);
+        await add.FindAll("input.form-input")[0].ChangeAsync(new() { Value = "Added" });
+        // The second click arrives before the disabled button has reached the browser.
+        await add.InvokeAsync(() =>
+        {
+            var save = add.Find("button.save-btn");
+            return Task.WhenAll(save.ClickAsync(new()), save.ClickAsync(new()));
+        });
+
+        await using var db = _factory.CreateDb();
+        Assert.Equal(1, await db.RoleOutputs.CountAsync(o => o.RoleId == roleId));
+    }
+
+    [Fact]
     public async Task ManageRole_switches_outputs_and_the_board_gets_each_level_active_low_inverted()
     {
         // Pump active high on GPIO 16, fan active low on GPIO 17, both off.
@@ -125,6 +143,29 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
         await page.InvokeAsync(() => page.Find("button.delete-confirm-btn").ClickAsync(new()));
         Assert.False(await db.Roles.AnyAsync(r => r.RoleId == roleId));
         Assert.EndsWith("/all-roles", _ui.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task ManageRole_saves_the_video_feed_that_its_form_shows()
+    {
+        var roleId = await AddRoleAsync("Cameras", false);
+        await using var db = _factory.CreateDb();
+        foreach (var (name, sortOrder) in new[] { ("Front door", 1), ("Back yard", 0) })
+        {
+            db.VideoFeeds.Add(new VideoFeed { RoleId = roleId, Name = name, SortOrder = sortOrder, FeedType = VideoFeedTypes.Mjpeg, IsEnabled = true,
+                CreatedAtUtc = DateTime.UtcNow, UpdatedAtUtc = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        // Both feeds at sort order 0: the form shows the one with the lower id, now stored after the other.
+        await db.VideoFeeds.Where(v => v.Name == "Front door" && v.RoleId == roleId).ExecuteUpdateAsync(s => s.SetProperty(v => v.SortOrder, 0));
+        var page = _ui.Render<ManageRole>(p => p.Add(x => x.Id, roleId));
+        page.WaitForAssertion(() => Assert.Equal("Front door", page.Find("#videoName").GetAttribute("value")), Wait);
+
+        await page.InvokeAsync(() => page.Find("#videoName").ChangeAsync(new() { Value = "Front gate" }));
+        await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
+
+        Assert.Equal(new[] { "Front gate", "Back yard" },
+            await db.VideoFeeds.Where(v => v.RoleId == roleId).OrderBy(v => v.VideoFeedId).Select(v => v.Name).ToListAsync());
     }
 
     [Fact]
