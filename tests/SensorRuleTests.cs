@@ -181,6 +181,41 @@ public class SensorRuleTests : IClassFixture<AppFactory>, IAsyncLifetime
         Assert.Null(await StoredAsync());
     }
 
+    [Fact]
+    public async Task Fractional_thresholds_typed_under_a_comma_culture_are_saved_and_shown_as_typed()
+    {
+        var (_, channelId) = await AddSensorAsync();
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var page = _ui.Render<SensorAlerts>();
+            IElement Field(string label, string tag = "input") =>
+                page.FindAll(".detail-box").Last(b => b.Children.FirstOrDefault()?.TextContent == label).QuerySelector(tag)!;
+
+            // Number inputs send their value with a dot, whatever the server's culture.
+            page.WaitForAssertion(() => page.Find($"option[value='{channelId}']"), Wait);
+            await page.InvokeAsync(() => Field("Alert Name").ChangeAsync(new() { Value = "Comma rule" }));
+            await page.InvokeAsync(() => Field("Sensor Channel", "select").ChangeAsync(new() { Value = channelId.ToString() }));
+            await page.InvokeAsync(() => Field("Operator", "select").ChangeAsync(new() { Value = "Between" }));
+            await page.InvokeAsync(() => Field("Value").ChangeAsync(new() { Value = "30.5" }));
+            await page.InvokeAsync(() => Field("Second Value").ChangeAsync(new() { Value = "40.25" }));
+            await page.InvokeAsync(() => page.Find("button.save-btn").ClickAsync(new()));
+            page.WaitForAssertion(() => Assert.Contains("Sensor alert rule added.", page.Markup), Wait);
+
+            await using var db = _factory.CreateDb();
+            var stored = await db.SensorAlertConditions.SingleAsync(c => c.Rule!.Name == "Comma rule");
+            Assert.Equal((30.5, 40.25), (stored.NumericValue!.Value, stored.SecondNumericValue!.Value));
+            await page.InvokeAsync(() => page.FindAll(".schedule-card").Single(c => c.QuerySelector(".schedule-name")!.TextContent == "Comma rule")
+                .QuerySelector("button.manage-btn")!.ClickAsync(new()));
+            Assert.Equal(("30.5", "40.25"), (Field("Value").GetAttribute("value"), Field("Second Value").GetAttribute("value")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     /// <summary>A role with a board and one sensor with a temperature channel.</summary>
     private async Task<(int RoleId, int ChannelId)> AddSensorAsync()
     {

@@ -1562,8 +1562,8 @@ namespace EvdeLia.Components.Pages
             builder.AddAttribute(i++, "type", "number");
             builder.AddAttribute(i++, "step", "0.01");
             builder.AddAttribute(i++, "class", "form-input");
-            builder.AddAttribute(i++, "value", condition.NumericValue);
-            builder.AddAttribute(i++, "onchange", EventCallback.Factory.CreateBinder(this, (double? value) => condition.NumericValue = value, condition.NumericValue));
+            builder.AddAttribute(i++, "value", BindConverter.FormatValue(condition.NumericValue, CultureInfo.InvariantCulture));
+            builder.AddAttribute(i++, "onchange", EventCallback.Factory.CreateBinder(this, (double? value) => condition.NumericValue = value, condition.NumericValue, CultureInfo.InvariantCulture));
             builder.CloseElement();
             builder.CloseElement();
 
@@ -1580,8 +1580,8 @@ namespace EvdeLia.Components.Pages
                 builder.AddAttribute(i++, "type", "number");
                 builder.AddAttribute(i++, "step", "0.01");
                 builder.AddAttribute(i++, "class", "form-input");
-                builder.AddAttribute(i++, "value", condition.SecondNumericValue);
-                builder.AddAttribute(i++, "onchange", EventCallback.Factory.CreateBinder(this, (double? value) => condition.SecondNumericValue = value, condition.SecondNumericValue));
+                builder.AddAttribute(i++, "value", BindConverter.FormatValue(condition.SecondNumericValue, CultureInfo.InvariantCulture));
+                builder.AddAttribute(i++, "onchange", EventCallback.Factory.CreateBinder(this, (double? value) => condition.SecondNumericValue = value, condition.SecondNumericValue, CultureInfo.InvariantCulture));
                 builder.CloseElement();
                 builder.CloseElement();
             }
