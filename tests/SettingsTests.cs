@@ -34,4 +34,34 @@ public class SettingsTests : IClassFixture<AppFactory>
         Assert.Contains("class=\"page theme-blue\"", html);
         Assert.Contains("UTC Time", html);
     }
+
+    [Fact]
+    public async Task Core_install_output_reaches_the_log_only_through_the_renderer()
+    {
+        var cliDir = Path.Combine(_factory.AppDataPath, "arduino-cli");
+        Directory.CreateDirectory(cliDir);
+        File.Copy(Path.Combine(StandIns.StubsDir, "arduino-cli"), Path.Combine(cliDir, "arduino-cli"));
+        try
+        {
+            await using var ctx = PageContext.Create(_factory);
+            var settings = ctx.Render<Settings>();
+            settings.WaitForAssertion(() => Assert.Contains("ESP32 core not installed", settings.Markup), TimeSpan.FromSeconds(10));
+
+            // The tool's output lines arrive on another thread while the renderer is busy with this turn,
+            // in which a status refresh renders the log: they must wait for the renderer, not change the log under it.
+            await settings.InvokeAsync(() =>
+            {
+                settings.FindAll("button").Single(b => b.TextContent.Contains("Install ESP32 Core")).Click();
+                Thread.Sleep(2000);
+                settings.FindAll("button").Single(b => b.TextContent.Contains("Refresh Status")).Click();
+                Assert.DoesNotContain("Downloading index", settings.Find("pre").TextContent);
+            });
+            settings.WaitForAssertion(() => Assert.Contains("Downloading index", settings.Find("pre").TextContent), TimeSpan.FromSeconds(10));
+            settings.WaitForAssertion(() => Assert.Contains("ESP32 core installed.", settings.Find("pre").TextContent), TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            Directory.Delete(cliDir, recursive: true);
+        }
+    }
 }

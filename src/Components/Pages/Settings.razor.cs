@@ -373,11 +373,11 @@ namespace EvdeLia.Components.Pages
             // download starts.
             StateHasChanged();
             // The progress callback returns void, so it cannot await. InvokeAsync moves each
-            // re-render onto the renderer's context, because the service may raise messages from
-            // another thread.
+            // log line and re-render onto the renderer's context, because the service may raise
+            // messages from another thread.
             bool success = await ArduinoCli.DownloadAndInstallAsync(msg =>
             {
-                cliLog.Add(msg);
+                InvokeAsync(() => cliLog.Add(msg));
                 InvokeAsync(StateHasChanged);
             });
             // The core is only installed after a successful download. On failure the log keeps the
@@ -388,7 +388,7 @@ namespace EvdeLia.Components.Pages
                 await InvokeAsync(StateHasChanged);
                 await ArduinoCli.InstallEsp32CoreAsync(msg =>
                 {
-                    cliLog.Add(msg);
+                    InvokeAsync(() => cliLog.Add(msg));
                     InvokeAsync(StateHasChanged);
                 });
             }
@@ -407,7 +407,7 @@ namespace EvdeLia.Components.Pages
             StateHasChanged();
             await ArduinoCli.InstallEsp32CoreAsync(msg =>
             {
-                cliLog.Add(msg);
+                InvokeAsync(() => cliLog.Add(msg));
                 InvokeAsync(StateHasChanged);
             });
             await CheckCli();
