@@ -1,5 +1,6 @@
 using System.Security.Claims;
 using Bunit;
+using EvdeLia.Data;
 using EvdeLia.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
@@ -51,4 +52,36 @@ public static class PageContext
 
     public static async Task<bool> SignsInAsync(AppFactory factory, string username, string password) =>
         (await WebClient.PostLoginAsync(WebClient.Create(factory), username, password)).Headers.Location?.OriginalString == "/";
+}
+
+/// <summary>
+/// The program's context factory for a page, holding each context until <see cref="Open"/> is set, as a slow database
+/// would, and counting the contexts made.
+/// </summary>
+public sealed class HeldDbFactory(IDbContextFactory<AppDbContext> inner) : IDbContextFactory<AppDbContext>
+{
+    private int _made;
+
+    public TaskCompletionSource Open { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public int Made => _made;
+
+    public static HeldDbFactory For(BunitContext ctx, AppFactory factory)
+    {
+        var held = new HeldDbFactory(factory.Services.GetRequiredService<IDbContextFactory<AppDbContext>>());
+        ctx.Services.AddSingleton<IDbContextFactory<AppDbContext>>(held);
+        return held;
+    }
+
+    public AppDbContext CreateDbContext()
+    {
+        Interlocked.Increment(ref _made);
+        return inner.CreateDbContext();
+    }
+
+    public async Task<AppDbContext> CreateDbContextAsync(CancellationToken cancellationToken = default)
+    {
+        await Open.Task;
+        return CreateDbContext();
+    }
 }

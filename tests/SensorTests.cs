@@ -141,6 +141,22 @@ public class SensorTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Details_page_left_during_its_first_load_polls_no_more()
+    {
+        var sensor = await SensorRows.AddBme280Async(_factory, "Left early");
+        using var ctx = SensorRows.PageContext(_factory);
+        var db = HeldDbFactory.For(ctx, _factory);
+        ctx.Render<SensorDetails>(p => p.Add(x => x.SensorId, sensor.SensorId));
+
+        await ctx.DisposeComponentsAsync();
+        db.Open.SetResult();
+
+        // Past the first two-second tick: the first load's context is the only one.
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
+        Assert.Equal(1, db.Made);
+    }
+
+    [Fact]
     public async Task Board_level_key_of_two_sensors_goes_to_neither_while_the_sensors_array_names_one()
     {
         var roleId = await CreateRoleAsync();

@@ -30,6 +30,7 @@ namespace EvdeLia.Components.Pages
         private SensorReadingPacket? latestPacket;
         private bool isLoading = true;
         private Timer? _refreshTimer;
+        private bool _disposed;
 
         /// <summary>
         /// Only enabled channels not calculated on the server; these are the names the board is
@@ -466,6 +467,11 @@ namespace EvdeLia.Components.Pages
             // isLoading is cleared only after the first load finishes, so the "Loading sensor..."
             // branch is shown until sensor is either found or known to be null.
             isLoading = false;
+            // The page may have been left while the load ran; then no timer is started.
+            if (_disposed)
+            {
+                return;
+            }
 
             // The timer callback runs on a thread-pool thread, so the refresh is marshalled onto
             // the component's dispatcher with InvokeAsync; touching state or calling
@@ -515,6 +521,7 @@ namespace EvdeLia.Components.Pages
         {
             // Stopping the timer here keeps it from queueing refreshes against a component that
             // has left the page; without it the callback would keep firing every two seconds.
+            _disposed = true;
             _refreshTimer?.Dispose();
         }
 
