@@ -152,6 +152,21 @@ public class RoleBoardTests : IClassFixture<AppFactory>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task Home_left_during_its_first_load_reloads_no_more()
+    {
+        using var ctx = PageContext.Create(_factory);
+        var db = HeldDbFactory.For(ctx, _factory);
+        ctx.Render<Home>();
+
+        await ctx.DisposeComponentsAsync();
+        db.Open.SetResult();
+
+        // Past the first five-second tick: the first load's context is the only one.
+        await Task.Delay(TimeSpan.FromSeconds(6.5));
+        Assert.Equal(1, db.Made);
+    }
+
+    [Fact]
     public async Task Each_status_change_mails_the_notification_mailbox_once()
     {
         using var smtp = new SmtpSink();

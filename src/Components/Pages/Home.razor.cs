@@ -80,6 +80,9 @@ namespace EvdeLia.Components.Pages
         {
             await LoadCurrentUserAsync();
             await LoadDashboardDataAsync();
+            // The page may have been left while the loads ran; then no timer is started.
+            if (_disposed)
+                return;
 
             // The timer callback runs on a thread-pool thread, so the reload and StateHasChanged
             // are marshalled onto the component's dispatcher through InvokeAsync; the first tick
@@ -272,11 +275,13 @@ namespace EvdeLia.Components.Pages
             Nav.NavigateTo($"/manage-role/{roleId}");
         }
         private Timer? _refreshTimer;
+        private bool _disposed;
         private bool IsLoading = false;
         public void Dispose()
         {
             // Stops the timer so no further reloads are queued after the component leaves the
             // page.
+            _disposed = true;
             _refreshTimer?.Dispose();
         }
     }
