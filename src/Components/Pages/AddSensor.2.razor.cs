@@ -440,8 +440,8 @@ public partial class AddSensor : IDisposable
 
             // The timer callback runs on a thread-pool thread, so PollBuildLog marshals the
             // re-render through InvokeAsync. The first poll comes after 1 s and later polls every
-            // 1.5 s. A second successful save replaces pollTimer without disposing the earlier
-            // timer.
+            // 1.5 s. A second successful save disposes the earlier timer before replacing it.
+            pollTimer?.Dispose();
             pollTimer = new System.Threading.Timer(async _ => await PollBuildLog(), null,
                 TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1.5));
         }
