@@ -56,6 +56,7 @@ namespace EvdeLia.Components.Pages
         private ScheduleConditionForm EditCondition = new();
 
         private System.Threading.Timer? _refreshTimer;
+        private bool _disposed;
 
         [Inject]
         private IScheduleWakeup ScheduleWakeup { get; set; } = default!;
@@ -755,7 +756,11 @@ namespace EvdeLia.Components.Pages
         protected override async Task OnInitializedAsync()
         {
             await LoadSchedule();
-            StartRefreshTimer();
+            // The page may have been left while the load ran; then no timer is started.
+            if (!_disposed)
+            {
+                StartRefreshTimer();
+            }
         }
 
         /// <summary>
@@ -1259,7 +1264,8 @@ namespace EvdeLia.Components.Pages
 
         private async Task AddScheduleSensorCondition()
         {
-            if (Schedule is null)
+            // A second click while the first add is saving returns at once.
+            if (Schedule is null || IsSaving)
             {
                 return;
             }
@@ -1292,6 +1298,7 @@ namespace EvdeLia.Components.Pages
                 return;
             }
 
+            IsSaving = true;
             await using var db = await DbFactory.CreateDbContextAsync();
 
             db.ScheduleSensorConditions.Add(condition);
@@ -1301,6 +1308,7 @@ namespace EvdeLia.Components.Pages
             // The same context is reused for the reload. The new row is then read back with its
             // channel and sensor included.
             await LoadSensorConditionData(db);
+            IsSaving = false;
 
             ScheduleWakeup.Signal();
             Message = "Sensor condition added.";
@@ -1614,6 +1622,7 @@ namespace EvdeLia.Components.Pages
         /// </summary>
         public void Dispose()
         {
+            _disposed = true;
             _refreshTimer?.Dispose();
         }
     }
