@@ -154,12 +154,13 @@ namespace EvdeLia.Components.Pages
                 .WithAutomaticReconnect()
                 .Build();
 
-            _hubConnection.On<List<int>>("SensorReadingsChanged", async (channelIds) =>
+            // The widget list is read on the renderer, as drags, adds and removes change it there.
+            _hubConnection.On<List<int>>("SensorReadingsChanged", (channelIds) => InvokeAsync(async () =>
             {
                 // Only refresh widgets whose channel actually had new readings stored.
                 foreach (var widget in widgets.Where(w => channelIds.Contains(w.ChannelId)).ToList())
-                    await InvokeAsync(() => LoadWidgetData(widget));
-            });
+                    await LoadWidgetData(widget);
+            }));
 
             try
             {
