@@ -619,14 +619,22 @@ public class WeatherStation : ComponentBase, IDisposable
         isLoading = false;
         _ = StartHubConnectionAsync();
 
-        // Fallback poll in case the SignalR connection drops.
+        // Fallback poll in case the SignalR connection drops. An exception is logged rather than
+        // allowed to escape the timer thread.
         _refreshTimer = new System.Threading.Timer(async _ =>
         {
-            await InvokeAsync(async () =>
+            try
             {
-                await RefreshAsync();
-                StateHasChanged();
-            });
+                await InvokeAsync(async () =>
+                {
+                    await RefreshAsync();
+                    StateHasChanged();
+                });
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Weather Dashboard auto-refresh error: {ex}");
+            }
         }, null, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(5));
     }
 
