@@ -139,6 +139,23 @@ public class DashboardTests : IClassFixture<AppFactory>
         Assert.Equal(("100.0", "30.0"), (needle.GetAttribute("x2"), needle.GetAttribute("y2")));
     }
 
+    [Fact]
+    public async Task Dashboard_left_during_its_first_load_refreshes_no_widget()
+    {
+        var (sensor, channelId) = await SensorWithTemperaturesAsync("Left early", 20);
+        await AddWidgetAsync(sensor, channelId, WidgetType.ValueCard, "Card");
+        using var ctx = SensorRows.PageContext(_factory);
+        var db = HeldDbFactory.For(ctx, _factory);
+        ctx.Render<Dashboard>();
+
+        await ctx.DisposeComponentsAsync();
+        db.Open.SetResult();
+
+        // Past the card's first ten-second tick: the first load's two contexts are the only ones.
+        await Task.Delay(TimeSpan.FromSeconds(11.5));
+        Assert.Equal(2, db.Made);
+    }
+
     /// <summary>A widget of the type on the sensor's channel, over the last 24 hours.</summary>
     private async Task AddWidgetAsync(Sensor sensor, int channelId, string type, string title)
     {

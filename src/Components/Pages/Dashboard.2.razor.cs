@@ -73,6 +73,7 @@ namespace EvdeLia.Components.Pages
         private bool isLoading = true;
         private List<DashboardWidget> widgets = new();
         private readonly Dictionary<int, Timer> _timers = new();
+        private bool _disposed;
 
         // Add-widget form state
         private bool showAddWidget;
@@ -142,6 +143,9 @@ namespace EvdeLia.Components.Pages
 
             isLoading = false;
             await Task.WhenAll(widgets.Select(LoadWidgetData));
+            // The page may have been left while the loads ran; then no timer or hub connection is started.
+            if (_disposed)
+                return;
             foreach (var widget in widgets)
                 StartAutoRefresh(widget);
             await StartHubConnectionAsync();
@@ -614,6 +618,7 @@ namespace EvdeLia.Components.Pages
 
         public void Dispose()
         {
+            _disposed = true;
             foreach (var timer in _timers.Values)
                 timer.Dispose();
             _timers.Clear();
