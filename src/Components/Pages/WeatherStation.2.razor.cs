@@ -68,6 +68,7 @@ public class WeatherStation : ComponentBase, IDisposable
 
     private HubConnection? _hubConnection;
     private System.Threading.Timer? _refreshTimer;
+    private bool _disposed;
 
     // Serialize EF Core context use: the periodic timer and the SignalR hub callback can both call
     // RefreshAsync concurrently, and DbContext/Npgsql don't support overlapping queries.
@@ -617,6 +618,11 @@ public class WeatherStation : ComponentBase, IDisposable
         await LoadAltitudeAsync();
         await RefreshAsync();
         isLoading = false;
+        // The page may have been left while the loads ran; then no hub connection or timer is started.
+        if (_disposed)
+        {
+            return;
+        }
         _ = StartHubConnectionAsync();
 
         // Fallback poll in case the SignalR connection drops. An exception is logged rather than
@@ -1032,6 +1038,7 @@ public class WeatherStation : ComponentBase, IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _refreshTimer?.Dispose();
         _ = _hubConnection?.DisposeAsync();
         _dbLock.Dispose();
