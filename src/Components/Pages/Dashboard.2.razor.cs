@@ -73,6 +73,7 @@ namespace EvdeLia.Components.Pages
         private bool isLoading = true;
         private List<DashboardWidget> widgets = new();
         private readonly Dictionary<int, Timer> _timers = new();
+        private bool _disposed;
 
         // Add-widget form state
         private bool showAddWidget;
@@ -142,6 +143,9 @@ namespace EvdeLia.Components.Pages
 
             isLoading = false;
             await Task.WhenAll(widgets.Select(LoadWidgetData));
+            // The page may have been left while the loads ran; then no timer or hub connection is started.
+            if (_disposed)
+                return;
             foreach (var widget in widgets)
                 StartAutoRefresh(widget);
             await StartHubConnectionAsync();
@@ -154,12 +158,13 @@ namespace EvdeLia.Components.Pages
                 .WithAutomaticReconnect()
                 .Build();
 
-            _hubConnection.On<List<int>>("SensorReadingsChanged", async (channelIds) =>
+            // The widget list is read on the renderer, as drags, adds and removes change it there.
+            _hubConnection.On<List<int>>("SensorReadingsChanged", (channelIds) => InvokeAsync(async () =>
             {
                 // Only refresh widgets whose channel actually had new readings stored.
                 foreach (var widget in widgets.Where(w => channelIds.Contains(w.ChannelId)).ToList())
-                    await InvokeAsync(() => LoadWidgetData(widget));
-            });
+                    await LoadWidgetData(widget);
+            }));
 
             try
             {
@@ -613,6 +618,7 @@ namespace EvdeLia.Components.Pages
 
         public void Dispose()
         {
+            _disposed = true;
             foreach (var timer in _timers.Values)
                 timer.Dispose();
             _timers.Clear();

@@ -68,6 +68,7 @@ public class WeatherStation : ComponentBase, IDisposable
 
     private HubConnection? _hubConnection;
     private System.Threading.Timer? _refreshTimer;
+    private bool _disposed;
 
     // Serialize EF Core context use: the periodic timer and the SignalR hub callback can both call
     // RefreshAsync concurrently, and DbContext/Npgsql don't support overlapping queries.
@@ -617,16 +618,29 @@ public class WeatherStation : ComponentBase, IDisposable
         await LoadAltitudeAsync();
         await RefreshAsync();
         isLoading = false;
+        // The page may have been left while the loads ran; then no hub connection or timer is started.
+        if (_disposed)
+        {
+            return;
+        }
         _ = StartHubConnectionAsync();
 
-        // Fallback poll in case the SignalR connection drops.
+        // Fallback poll in case the SignalR connection drops. An exception is logged rather than
+        // allowed to escape the timer thread.
         _refreshTimer = new System.Threading.Timer(async _ =>
         {
-            await InvokeAsync(async () =>
+            try
             {
-                await RefreshAsync();
-                StateHasChanged();
-            });
+                await InvokeAsync(async () =>
+                {
+                    await RefreshAsync();
+                    StateHasChanged();
+                });
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Weather Dashboard auto-refresh error: {ex}");
+            }
         }, null, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(5));
     }
 
@@ -1024,6 +1038,7 @@ public class WeatherStation : ComponentBase, IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _refreshTimer?.Dispose();
         _ = _hubConnection?.DisposeAsync();
         _dbLock.Dispose();
