@@ -1,5 +1,3 @@
-using EvdeLia.Models.Analytics;
-
 namespace EvdeLia.Services;
 
 /// <summary>
