@@ -37,7 +37,7 @@ namespace EvdeLia.Data
         public DbSet<FiredTrigger> FiredTriggers { get; set; }
         public DbSet<LicenseState> LicenseStates { get; set; }
 
-        // Flexible sensor / frame framework (phased rollout)
+        // Flexible sensor / frame framework
         public DbSet<SensorType> SensorTypes { get; set; }
         public DbSet<SensorTypeChannel> SensorTypeChannels { get; set; }
         public DbSet<Sensor> Sensors { get; set; }
@@ -51,24 +51,23 @@ namespace EvdeLia.Data
         public DbSet<BoardVariant> BoardVariants { get; set; }
 
         // Normalised ESP firmware package registry + per-board install tracker.
-        // See App-Technical-Specification-v4.3.md § 6.13.
         public DbSet<EspPackage> EspPackages { get; set; }
         public DbSet<BoardPackageInstall> BoardPackageInstalls { get; set; }
 
         // Per-slave-board sensor wiring (display name + calibration). The Chip
         // ID + Mac + IP live on BoardDevice; this table holds the sensor-set
         // specific config consumed when "Generate & Save sensor_config.json"
-        // fires. Mirrors the LCD-builder page's wiring editor. Created 2026-05-06.
+        // fires. Mirrors the LCD-builder page's wiring editor.
         public DbSet<BoardSensorConfig> BoardSensorConfigs { get; set; }
 
         // Optional LCD builder. One config per LCD-bearing board. Slot
         // definitions live in BoardLcdContentSlots. Drives the cached
         // 60-character lcd_text_<Id>.txt render file the slave sketch
-        // reads when the LCD builder is enabled. Created 2026-05-06.
+        // reads when the LCD builder is enabled.
         public DbSet<BoardLcdConfig> BoardLcdConfigs { get; set; }
         public DbSet<BoardLcdContentSlot> BoardLcdContentSlots { get; set; }
 
-        // Cloud build pipeline (see v2.2 spec §7.11.7). One row per server-
+        // Cloud build pipeline. One row per server-
         // compiled firmware artefact. The slave-side Install-over-WiFi flow
         // queries this table for a 'Ready' row matching the board's variant.
         public DbSet<EspFirmwareBuild> EspFirmwareBuilds { get; set; }
