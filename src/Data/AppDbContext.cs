@@ -6,7 +6,7 @@ namespace EvdeLia.Data
 {
     // Existing app data lives in the Postgres A-HAPv2 database.
     // This context no longer defines an SQLite file connection string.
-    // The matching factory below only gives design-time/legacy SQLite migration
+    // AppDbContextDesignTimeFactory only gives design-time (dotnet ef) migration
     // commands a non-production target; runtime still uses ConnectionStrings:DefaultConnection.
     public class AppDbContext : DbContext
     {
@@ -54,28 +54,23 @@ namespace EvdeLia.Data
         public DbSet<EspPackage> EspPackages { get; set; }
         public DbSet<BoardPackageInstall> BoardPackageInstalls { get; set; }
 
-        // Per-slave-board sensor wiring (display name + calibration). The Chip
-        // ID + Mac + IP live on BoardDevice; this table holds the sensor-set
-        // specific config consumed when "Generate & Save sensor_config.json"
-        // fires. Mirrors the LCD-builder page's wiring editor.
+        // Per-slave-board sensor wiring. The IP lives on BoardDevice; this
+        // table holds the sensor-set specific config (sensor_config.json)
+        // that the board fetches and acknowledges.
         public DbSet<BoardSensorConfig> BoardSensorConfigs { get; set; }
 
         // Optional LCD builder. One config per LCD-bearing board. Slot
-        // definitions live in BoardLcdContentSlots. Drives the cached
-        // 60-character lcd_text_<Id>.txt render file the slave sketch
-        // reads when the LCD builder is enabled.
+        // definitions live in BoardLcdContentSlots. The firmware build
+        // writes the display into the board's sketch.
         public DbSet<BoardLcdConfig> BoardLcdConfigs { get; set; }
         public DbSet<BoardLcdContentSlot> BoardLcdContentSlots { get; set; }
 
         // Cloud build pipeline. One row per server-
-        // compiled firmware artefact. The slave-side Install-over-WiFi flow
-        // queries this table for a 'Ready' row matching the board's variant.
+        // compiled firmware artefact.
         public DbSet<EspFirmwareBuild> EspFirmwareBuilds { get; set; }
 
-        // Per-slave WiFi credentials. The deploy bundle writer encrypts
-        // PasswordCipher with the same Data-Protection key the master
-        // uses (WifiSecretProtector with mode=local). Site engineers
-        // edit via the inline form on /Setup/BoardEsp32.
+        // WiFi credentials written into the generated board firmware;
+        // edited on the Settings page.
         public DbSet<BoardWifiSettings> BoardWifiSettings { get; set; }
         public DbSet<WeatherStationSettings> WeatherStationSettings { get; set; }
         public DbSet<WeatherForecast> WeatherForecasts { get; set; }
@@ -176,7 +171,7 @@ namespace EvdeLia.Data
                 .HasIndex(s => new { s.BoardId, s.LocalSensorNo })
                 .IsUnique();
 
-            // SensorDerivedConfig -> Sensor (cascade; 1:1 when HasConfiguration)
+            // SensorDerivedConfig -> Sensor (cascade; 1:1)
             modelBuilder.Entity<SensorDerivedConfig>()
                 .HasOne(c => c.Sensor)
                 .WithOne(s => s.DerivedConfig)
@@ -282,7 +277,7 @@ namespace EvdeLia.Data
                 .HasForeignKey(s => s.BoardLcdConfigId)
                 .OnDelete(DeleteBehavior.Cascade);
 
-            // SensorChannel is null for FreeText / BlankLine slots; the FK
+            // SensorChannel is null for CustomText / Empty slots; the FK
             // must allow null.
             modelBuilder.Entity<BoardLcdContentSlot>()
                 .HasOne(s => s.SensorChannel)
@@ -302,9 +297,7 @@ namespace EvdeLia.Data
                 .HasIndex(c => c.BoardId)
                 .IsUnique();
 
-            // ESP firmware package registry. One row per build; many can
-            // share the same (Category, FileName) when multiple versions
-            // are stored for rollback.
+            // ESP firmware package registry.
             // BoardPackageInstall: many-to-one to EspPackage and to
             // BoardDevice. EspPackage delete cascades to installs (a
             // package row removed by the operator should clean up its
@@ -330,8 +323,8 @@ namespace EvdeLia.Data
                 .HasForeignKey(b => b.BoardId)
                 .OnDelete(DeleteBehavior.Cascade);
 
-            // Lookup indexes for the slave-side handshake — slave asks
-            // "any Ready build for my variant?" via (BoardId, Status).
+            // Lookup indexes for a board's builds — the build service asks
+            // "any unfinished build for this board?" via (BoardId, Status).
             modelBuilder.Entity<EspFirmwareBuild>()
                 .HasIndex(b => b.BoardId);
             // Status has its own index, so queries that filter on status alone can use an index

@@ -4,9 +4,9 @@ using Microsoft.EntityFrameworkCore.Design;
 namespace EvdeLia.Data
 {
     /// <summary>
-    /// Gives <c>dotnet ef</c> a non-production connection string only for legacy
-    /// SQLite migration/cleanup commands. Normal runtime uses Program.cs against
-    /// the host Postgres DbNames connection string.
+    /// Gives <c>dotnet ef</c> a non-production connection string only for its
+    /// migration commands. Normal runtime uses Program.cs against
+    /// the host Postgres DefaultConnection connection string.
     /// </summary>
     public class AppDbContextDesignTimeFactory : IDesignTimeDbContextFactory<AppDbContext>
     {
@@ -24,8 +24,7 @@ namespace EvdeLia.Data
                 ?? "Host=127.0.0.1;Port=55432;Database=ahap;Username=ahap_app;Password=design-time";
 
             var optionsBuilder = new DbContextOptionsBuilder<AppDbContext>();
-            // Npgsql is used here even for commands described as SQLite cleanup, so they target
-            // Postgres.
+            // Npgsql, so the commands target Postgres as the runtime does.
             optionsBuilder.UseNpgsql(connectionString);
 
             // The caller owns the returned context and disposes it.

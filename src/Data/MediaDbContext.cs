@@ -5,7 +5,7 @@ namespace EvdeLia.Data
 {
     /// <summary>
     /// Separate small database for rolling video frame recordings.
-    /// Keeps writes off dbNames.sqlite.
+    /// Keeps writes off the main database.
     /// </summary>
     public class MediaDbContext : DbContext
     {
