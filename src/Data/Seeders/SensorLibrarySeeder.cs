@@ -215,12 +215,11 @@ public static class SensorLibrarySeeder
                 Channel("gas_estimate", "Estimated Gas Level", "Number", "", 0, true, 4)
             });
 
-        // Uses the eight-argument Channel overload, whose "°C" argument is discarded.
         AddOrUpdateSensor(db, "Air / Gas", "MH-Z19B CO2 Sensor", "CO2 sensor with ppm output.", 30,
             new[] { "MHZ19" },
             "{\"rxPin\":{\"label\":\"RX Pin (from sensor TX)\",\"default\":16,\"description\":\"UART RX pin receiving data from sensor\"},\"txPin\":{\"label\":\"TX Pin (to sensor RX)\",\"default\":17,\"description\":\"UART TX pin sending commands to sensor\"}}",
             new[] {
-                Channel("co2_ppm", "CO2", "Number", "ppm", "°C", 0, true, 1),
+                Channel("co2_ppm", "CO2", "Number", "ppm", 0, true, 1),
                 Channel("temperature", "Temperature", "Number", "°C", 1, true, 2)
             });
 
@@ -281,7 +280,7 @@ public static class SensorLibrarySeeder
             new[] { "HX711 Arduino Library" },
             "{\"dataPin\":{\"label\":\"DT (Data) Pin\",\"default\":4,\"description\":\"GPIO pin connected to HX711 DT\"},\"sckPin\":{\"label\":\"SCK (Clock) Pin\",\"default\":5,\"description\":\"GPIO pin connected to HX711 SCK\"}}",
             new[] {
-                Channel("weight_kg", "Weight", "Number", "kg", "", 3, true, 1),
+                Channel("weight_kg", "Weight", "Number", "kg", 3, true, 1),
                 Channel("weight_g", "Weight", "Number", "g", 1, true, 2),
                 Channel("raw_value", "Raw ADC Value", "Number", "", 0, false, 3),
                 Channel("tare_offset", "Tare Offset", "Number", "", 0, false, 4),
@@ -494,16 +493,5 @@ public static class SensorLibrarySeeder
             IsDefaultEnabled = true,
             SortOrder = sortOrder
         };
-    }
-
-    /// <summary>
-    /// Overload taking an extra nullable string before decimalPlaces. The extra value is discarded,
-    /// so Channel("co2_ppm", "CO2", "Number", "ppm", "°C", 0, true, 1) stores the same channel as
-    /// Channel("co2_ppm", "CO2", "Number", "ppm", 0, true, 1).
-    /// </summary>
-    private static SensorTypeChannel Channel(
-        string key, string displayName, string dataType, string unit, string? _ignored, int decimalPlaces, bool isTriggerable, int sortOrder)
-    {
-        return Channel(key, displayName, dataType, unit, decimalPlaces, isTriggerable, sortOrder);
     }
 }
