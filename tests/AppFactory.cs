@@ -17,7 +17,7 @@ public class AppFactory : WebApplicationFactory<Program>
 {
     public const string AdminPassword = "Admin-Test-Pass1";
 
-    private static readonly string ServerConnection =
+    internal static readonly string ServerConnection =
         Environment.GetEnvironmentVariable("AHAP_TEST_CONNECTION") ?? "Host=127.0.0.1;Port=5432;Username=ahap;Password=ahap";
 
     public string ConnectionString { get; } = ServerConnection + $";Database=ahap_test_{Guid.NewGuid():N}";

@@ -10,8 +10,7 @@ public class MigrationTests
     [Fact]
     public async Task Initial_schema_applies_to_an_empty_database_and_rolls_back_to_none()
     {
-        var connection = (Environment.GetEnvironmentVariable("AHAP_TEST_CONNECTION") ?? "Host=127.0.0.1;Port=5432;Username=ahap;Password=ahap")
-            + $";Database=ahap_migrate_{Guid.NewGuid():N}";
+        var connection = AppFactory.ServerConnection + $";Database=ahap_migrate_{Guid.NewGuid():N}";
         await using var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(connection).Options);
         try
         {
