@@ -6,7 +6,7 @@ read at each request from --key-file (the server's {AppDataPath}/board-key), els
 sketch does. Answers "Update OK — rebooting" or "Update FAILED" (HTTP 200, like the sketch).
 Each accepted image is stored in --dir as <n>-<filename> and its size and SHA-256 printed.
 Usage: python3 stubs/ota_board.py --port 8180 --key-file App_Data/board-key [--host 127.0.0.1] [--dir /tmp/ota-received]"""
-import argparse, base64, hashlib, os, sys
+import argparse, base64, hashlib, os
 from email.parser import BytesParser
 from email.policy import HTTP
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
