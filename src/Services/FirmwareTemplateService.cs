@@ -1954,7 +1954,7 @@ namespace EvdeLia.Services
                 foreach (var slot in lcdConfig.ContentSlots.OrderBy(s => s.SlotIndex))
                 {
                     sb.AppendLine($"  display.setCursor(0, {row * 10});");
-                    EmitLcdSlotContent(sb, slot, sensors, isColour);
+                    EmitLcdSlotContent(sb, slot, sensors);
                     row++;
                 }
                 sb.AppendLine("  display.display();");
@@ -1971,7 +1971,7 @@ namespace EvdeLia.Services
                 foreach (var slot in lcdConfig.ContentSlots.OrderBy(s => s.SlotIndex))
                 {
                     sb.AppendLine($"  display.setCursor(0, {row * 20});");
-                    EmitLcdSlotContent(sb, slot, sensors, isColour);
+                    EmitLcdSlotContent(sb, slot, sensors);
                     row++;
                 }
             }
@@ -1979,9 +1979,9 @@ namespace EvdeLia.Services
             sb.AppendLine("}");
         }
 
-        private static void EmitLcdSlotContent(StringBuilder sb, BoardLcdContentSlot slot, List<Sensor> sensors, bool isColour)
+        private static void EmitLcdSlotContent(StringBuilder sb, BoardLcdContentSlot slot, List<Sensor> sensors)
         {
-            var printFn = isColour ? "display.print" : "display.print";
+            var printFn = "display.print";
             switch (slot.ContentType)
             {
                 case "Clock":
