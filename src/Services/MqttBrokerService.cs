@@ -291,7 +291,6 @@ public class MqttBrokerService : IHostedService, IDisposable
 
         var savedChannelIds = new List<int>();
         var capturedAtUtc = SensorTelemetrySaver.EnsureUtcKind(request.CapturedAtUtc ?? DateTime.UtcNow);
-        string rawPayloadJson = payload;
 
         // Path A: per-sensor items (future firmware 'sensors' array)
         if (request.Sensors?.Count > 0)
@@ -305,7 +304,7 @@ public class MqttBrokerService : IHostedService, IDisposable
                 var sensor = boardSensors.FirstOrDefault(s => s.LocalSensorNo == localNo);
                 if (sensor == null) continue;
 
-                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, item.Values, capturedAtUtc, rawPayloadJson);
+                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, item.Values, capturedAtUtc, payload);
                 savedChannelIds.AddRange(ids);
             }
         }
@@ -317,7 +316,7 @@ public class MqttBrokerService : IHostedService, IDisposable
 
             foreach (var (sensor, sensorValues) in valuesBySensor)
             {
-                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, sensorValues, capturedAtUtc, rawPayloadJson);
+                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, sensorValues, capturedAtUtc, payload);
                 savedChannelIds.AddRange(ids);
             }
         }
