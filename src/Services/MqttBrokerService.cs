@@ -14,7 +14,7 @@ using System.Text.Json;
 namespace EvdeLia.Services;
 
 /// <summary>
-/// Embedded MQTT broker (IHostedService). Starts MQTTnet MQTT server on port 1883.
+/// Embedded MQTT broker (IHostedService). Starts MQTTnet MQTT server on port Mqtt:Port (default 1883).
 /// Boards connect with the board key (<see cref="BoardKeyService"/>) and publish heartbeats/telemetry on structured topics:
 ///   ahap/board/{roleId}/heartbeat
 ///   ahap/board/{roleId}/telemetry
@@ -292,7 +292,7 @@ public class MqttBrokerService : IHostedService, IDisposable
         var savedChannelIds = new List<int>();
         var capturedAtUtc = SensorTelemetrySaver.EnsureUtcKind(request.CapturedAtUtc ?? DateTime.UtcNow);
 
-        // Path A: per-sensor items (future firmware 'sensors' array)
+        // Path A: per-sensor items (the 'sensors' array the generated firmware sends)
         if (request.Sensors?.Count > 0)
         {
             foreach (var item in request.Sensors)

@@ -118,7 +118,7 @@ public static class SensorTelemetrySaver
             var derivedConfig = await db.SensorDerivedConfigs.FirstOrDefaultAsync(c => c.SensorId == sensor.SensorId);
             if (derivedConfig != null && string.Equals(derivedConfig.Purpose, "BarometricStation", System.StringComparison.OrdinalIgnoreCase))
             {
-                // Calculate simple 3-hour trend (compare with latest sensor_reading_values pressure before this packet)
+                // Calculate simple 3-hour trend (compare with the oldest sensor_reading_values pressure of the last three hours)
                 if (numericValues.TryGetValue("pressure", out var currentPressure))
                 {
                     // The window is measured from the current server time, not from capturedAtUtc.
