@@ -14,7 +14,7 @@ using System.Text.Json;
 namespace EvdeLia.Services;
 
 /// <summary>
-/// Embedded MQTT broker (IHostedService). Starts MQTTnet MQTT server on port 1883.
+/// Embedded MQTT broker (IHostedService). Starts MQTTnet MQTT server on port Mqtt:Port (default 1883).
 /// Boards connect with the board key (<see cref="BoardKeyService"/>) and publish heartbeats/telemetry on structured topics:
 ///   ahap/board/{roleId}/heartbeat
 ///   ahap/board/{roleId}/telemetry
@@ -291,9 +291,8 @@ public class MqttBrokerService : IHostedService, IDisposable
 
         var savedChannelIds = new List<int>();
         var capturedAtUtc = SensorTelemetrySaver.EnsureUtcKind(request.CapturedAtUtc ?? DateTime.UtcNow);
-        string rawPayloadJson = payload;
 
-        // Path A: per-sensor items (future firmware 'sensors' array)
+        // Path A: per-sensor items (the 'sensors' array the generated firmware sends)
         if (request.Sensors?.Count > 0)
         {
             foreach (var item in request.Sensors)
@@ -305,7 +304,7 @@ public class MqttBrokerService : IHostedService, IDisposable
                 var sensor = boardSensors.FirstOrDefault(s => s.LocalSensorNo == localNo);
                 if (sensor == null) continue;
 
-                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, item.Values, capturedAtUtc, rawPayloadJson);
+                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, item.Values, capturedAtUtc, payload);
                 savedChannelIds.AddRange(ids);
             }
         }
@@ -317,7 +316,7 @@ public class MqttBrokerService : IHostedService, IDisposable
 
             foreach (var (sensor, sensorValues) in valuesBySensor)
             {
-                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, sensorValues, capturedAtUtc, rawPayloadJson);
+                var ids = await SensorTelemetrySaver.SaveAsync(ctx, sensor, sensorValues, capturedAtUtc, payload);
                 savedChannelIds.AddRange(ids);
             }
         }
