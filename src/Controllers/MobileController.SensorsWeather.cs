@@ -114,7 +114,7 @@ namespace EvdeLia.Controllers
             // LocalSensorNo is one past the board's current highest, or 1 when the board has no
             // sensors yet, so numbers removed by deletes are not reused. Two creates on the same
             // board at once can read the same maximum.
-            var nextLocalNo = (await db.Sensors.Where(s => s.BoardId == board.BoardId).Select(s => (int?)s.LocalSensorNo).MaxAsync()) ?? 0;
+            var maxLocalNo = (await db.Sensors.Where(s => s.BoardId == board.BoardId).Select(s => (int?)s.LocalSensorNo).MaxAsync()) ?? 0;
             var sensor = new Sensor
             {
                 BoardId = board.BoardId,
@@ -125,7 +125,7 @@ namespace EvdeLia.Controllers
                 PollIntervalSeconds = req.PollIntervalSeconds,
                 RetentionDays = req.RetentionDays,
                 IsEnabled = req.IsEnabled,
-                LocalSensorNo = nextLocalNo + 1,
+                LocalSensorNo = maxLocalNo + 1,
                 CreatedAtUtc = DateTime.UtcNow,
                 UpdatedAtUtc = DateTime.UtcNow
             };
