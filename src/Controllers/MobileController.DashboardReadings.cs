@@ -107,7 +107,7 @@ public partial class MobileController : ControllerBase
         var channels = await db.SensorChannels.AsNoTracking().OrderBy(x => x.SensorChannelId).ToListAsync();
         var channelIds = channels.Select(c => c.SensorChannelId).ToList();
 
-        var latestValues = await db.SensorReadingValues.AsNoTracking()
+        var latestPacketByChannel = await db.SensorReadingValues.AsNoTracking()
             .Include(v => v.SensorReadingPacket)
             .Where(v => channelIds.Contains(v.SensorChannelId))
             .GroupBy(v => v.SensorChannelId)
@@ -118,7 +118,7 @@ public partial class MobileController : ControllerBase
             })
             .ToListAsync();
 
-        var latestPacketIds = latestValues.Select(x => x.LatestReadingPacketId).ToList();
+        var latestPacketIds = latestPacketByChannel.Select(x => x.LatestReadingPacketId).ToList();
 
         var latestValueRows = await db.SensorReadingValues.AsNoTracking()
             .Include(v => v.SensorReadingPacket)
