@@ -205,8 +205,7 @@ namespace EvdeLia.Controllers
                 .OrderBy(s => s.LocalSensorNo)
                 .ToListAsync();
             // This result is not cached, unlike GetSensors, so it reflects edits right away.
-            var mapped = await MapSensorsAsync(db, sensors);
-            return Ok(mapped);
+            return Ok(await MapSensorsAsync(db, sensors));
         }
 
         [HttpGet("weather/snapshot")]
