@@ -116,8 +116,8 @@ public partial class MobileController : ControllerBase
                 FlashLedActiveDuringCapture = f.FlashLedActiveDuringCapture,
                 FlashLedGpioPin       = f.FlashLedGpioPin,
                 RecordingEnabled     = f.RecordingEnabled,
-                StreamUrl    = f.AutoBuildUrls && board?.IpAddress != null ? VideoFeedUrlBuilder.BuildStreamUrl(f, board!)    : f.StreamUrl,
-                SnapshotUrl  = f.AutoBuildUrls && board?.IpAddress != null ? VideoFeedUrlBuilder.BuildSnapshotUrl(f, board!) : f.SnapshotUrl
+                StreamUrl    = f.AutoBuildUrls && board?.IpAddress != null ? VideoFeedUrlBuilder.BuildStreamUrl(f, board)    : f.StreamUrl,
+                SnapshotUrl  = f.AutoBuildUrls && board?.IpAddress != null ? VideoFeedUrlBuilder.BuildSnapshotUrl(f, board) : f.SnapshotUrl
             };
         }).ToList();
 
