@@ -51,7 +51,7 @@ namespace EvdeLia.Controllers
 
         // ==================== MOBILE AUTHENTICATION ====================
         [HttpPost("login")]
-        [Microsoft.AspNetCore.Authorization.AllowAnonymous]
+        [AllowAnonymous]
         public async Task<IActionResult> Login([FromBody] MobileLoginRequest req)
         {
             if (string.IsNullOrWhiteSpace(req.Username) || string.IsNullOrWhiteSpace(req.Password))
@@ -376,7 +376,7 @@ namespace EvdeLia.Controllers
         }
 
         [HttpPost("boards/{boardId:int}/firmware-builds")]
-        [Microsoft.AspNetCore.Authorization.Authorize(Roles = "Admin")]
+        [Authorize(Roles = "Admin")]
         public async Task<IActionResult> TriggerFirmwareBuild(int boardId)
         {
             using var db = await _dbFactory.CreateDbContextAsync();
