@@ -55,7 +55,7 @@ public partial class AddSensor : IDisposable
     }
 
     private bool SelectedSensorSupportsWaterTank =>
-        selectedSensorType?.Channels.Any(c => string.Equals(c.ChannelKey, "distance_cm", StringComparison.OrdinalIgnoreCase)) == true;
+        selectedSensorType?.Channels.Any(c => string.Equals(c.ChannelKey, Services.SensorDerivedTelemetryService.DistanceCmKey, StringComparison.OrdinalIgnoreCase)) == true;
 
     private bool SelectedSensorSupportsWeatherStation =>
         selectedSensorType is not null &&
