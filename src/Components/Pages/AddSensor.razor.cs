@@ -429,12 +429,10 @@ public partial class AddSensor : IDisposable
 
             // The build is queued only after the sensor is committed. If queuing throws, the
             // sensor stays saved and only the error message is shown.
-            var newBuildId = await FirmwareBuildSvc.QueueBuildAsync(
+            buildId = await FirmwareBuildSvc.QueueBuildAsync(
                 board.BoardId,
                 "SensorAdded",
                 $"Sensor added: {sensor.AliasName} ({sensorType.Name})");
-
-            buildId = newBuildId;
             buildStatus = "Queued";
             buildLog = string.Empty;
 
