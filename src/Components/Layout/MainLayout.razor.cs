@@ -23,8 +23,8 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
         // Both shared states re-render this layout; Dispose detaches them so the disposed layout
         // is no longer called.
-        ThemeState.OnChange += HandleThemeChanged;
-        TimeMode.OnChange += HandleThemeChanged;
+        ThemeState.OnChange += HandleDisplayStateChanged;
+        TimeMode.OnChange += HandleDisplayStateChanged;
 
         await LoadThemeAsync();
         await LoadTimeDisplayModeAsync();
@@ -75,14 +75,14 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
             TimeMode.SetMode("ServerLocal");
         }
     }
-    private void HandleThemeChanged()
+    private void HandleDisplayStateChanged()
     {
         _ = InvokeAsync(StateHasChanged);
     }
     public void Dispose()
     {
         timer?.Dispose();
-        ThemeState.OnChange -= HandleThemeChanged;
-        TimeMode.OnChange -= HandleThemeChanged;
+        ThemeState.OnChange -= HandleDisplayStateChanged;
+        TimeMode.OnChange -= HandleDisplayStateChanged;
     }
 }
