@@ -49,11 +49,11 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
             // An empty settings table or a null scheme falls back to "Purple", the same value the
             // catch uses, so a theme is always set.
-            ThemeState.SetScheme(saved?.Scheme ?? "Purple");
+            ThemeState.SetScheme(saved?.Scheme ?? AppThemeSchemes.Default);
         }
         catch
         {
-            ThemeState.SetScheme("Purple");
+            ThemeState.SetScheme(AppThemeSchemes.Default);
         }
     }
     private async Task LoadTimeDisplayModeAsync()
@@ -68,11 +68,11 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
             // Missing rows and failures both fall back to "ServerLocal", so the clock label shows
             // "Server Time" unless UTC is saved.
-            TimeMode.SetMode(setting?.Mode ?? "ServerLocal");
+            TimeMode.SetMode(setting?.Mode ?? TimeDisplayModes.ServerLocal);
         }
         catch
         {
-            TimeMode.SetMode("ServerLocal");
+            TimeMode.SetMode(TimeDisplayModes.ServerLocal);
         }
     }
     private void HandleDisplayStateChanged()
