@@ -297,7 +297,7 @@ public class BoardOta : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    protected override async System.Threading.Tasks.Task OnInitializedAsync()
+    protected override async Task OnInitializedAsync()
     {
         await LoadBoardsAsync();
         // A BoardId from the query string wins. Otherwise the first board by name is chosen, and 0
@@ -316,7 +316,7 @@ public class BoardOta : ComponentBase, IDisposable
     /// Always go through this wrapper rather than calling LoadBoardsCoreAsync directly, so reloads
     /// stay serialized with the timer and with the static IP saves.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadBoardsAsync()
+    private async Task LoadBoardsAsync()
     {
         await _dbLock.WaitAsync();
         try
@@ -329,7 +329,7 @@ public class BoardOta : ComponentBase, IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task LoadBoardsCoreAsync()
+    private async Task LoadBoardsCoreAsync()
     {
         await using var db = await DbFactory.CreateDbContextAsync();
 
@@ -365,7 +365,7 @@ public class BoardOta : ComponentBase, IDisposable
         selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == boardId);
     }
 
-    private async System.Threading.Tasks.Task ForcePush(int boardId)
+    private async Task ForcePush(int boardId)
     {
         // This guard drops a second click for the same board while its queue call is still
         // running. The button is also disabled while busy, but a click can arrive before the
@@ -385,17 +385,17 @@ public class BoardOta : ComponentBase, IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task CancelBuild(int boardId)
+    private async Task CancelBuild(int boardId)
     {
         FirmwareBuildSvc.CancelBuild(boardId);
         // CancelBuild is not awaited here. This short delay gives the cancellation a chance to
         // update the build status before the reload, so the page shows the new state.
-        await System.Threading.Tasks.Task.Delay(300);
+        await Task.Delay(300);
         await LoadBoardsAsync();
         selectedRow = boardRows.FirstOrDefault(r => r.Board.BoardId == boardId);
     }
 
-    private async System.Threading.Tasks.Task ToggleStaticIp(ChangeEventArgs e)
+    private async Task ToggleStaticIp(ChangeEventArgs e)
     {
         if (selectedRow == null) return;
         var boardId = selectedRow.Board.BoardId;
@@ -423,7 +423,7 @@ public class BoardOta : ComponentBase, IDisposable
             selectedRow.Board.WifiStaticIpEnabled = enabled;
     }
 
-    private async System.Threading.Tasks.Task SaveStaticIpField(string field, string? value)
+    private async Task SaveStaticIpField(string field, string? value)
     {
         if (selectedRow == null) return;
         var boardId = selectedRow.Board.BoardId;
@@ -431,7 +431,7 @@ public class BoardOta : ComponentBase, IDisposable
         // becomes null after Trim.
         var trimmed = value?.Trim();
         await _dbLock.WaitAsync();
-        EvdeLia.Models.BoardDevice? dbBoard;
+        BoardDevice? dbBoard;
         try
         {
             await using var db = await DbFactory.CreateDbContextAsync();
