@@ -243,7 +243,7 @@ public class BoardOta : ComponentBase, IDisposable
             {
                 builder.OpenElement(114, "a");
                 builder.AddAttribute(115, "class", "btn btn-sm btn-outline-secondary");
-                builder.AddAttribute(116, "href", "/boards/firmware/build/" + selectedRow.LatestBuild.EspFirmwareBuildId.ToString() + "/download-log");
+                builder.AddAttribute(116, "href", "/boards/firmware/build/" + selectedRow.LatestBuild.EspFirmwareBuildId + "/download-log");
                 builder.AddAttribute(117, "title", "Download the full build log plus server application log for this build's time window");
                 builder.AddMarkupContent(118, "<span class=\"bi bi-download me-1\"></span> Download Full Log");
                 builder.CloseElement();
