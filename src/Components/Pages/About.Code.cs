@@ -45,9 +45,9 @@ partial class About
     {
         // Falls back to this component's assembly when there is no entry assembly, so a version
         // can still be read.
-        var assembly = System.Reflection.Assembly.GetEntryAssembly() ?? typeof(About).Assembly;
+        var assembly = Assembly.GetEntryAssembly() ?? typeof(About).Assembly;
         var informationalVersion = assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
 
         var rawVersion = !string.IsNullOrWhiteSpace(informationalVersion)
