@@ -14,12 +14,12 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
     [Inject] private TimeDisplayState TimeMode { get; set; } = default!;
     [Inject] private TimeFormattingService TimeFormat { get; set; } = default!;
-    private System.DateTime currentAppTimeUtc = System.DateTime.UtcNow;
+    private DateTime currentAppTimeUtc = DateTime.UtcNow;
     private System.Threading.Timer? timer;
 
     protected override async Task OnInitializedAsync()
     {
-        currentAppTimeUtc = System.DateTime.UtcNow;
+        currentAppTimeUtc = DateTime.UtcNow;
 
         // Both shared states re-render this layout; Dispose detaches them so the disposed layout
         // is no longer called.
@@ -33,9 +33,9 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         // rendering goes through InvokeAsync. The timer keeps running until Dispose.
         timer = new System.Threading.Timer(async _ =>
         {
-            currentAppTimeUtc = System.DateTime.UtcNow;
+            currentAppTimeUtc = DateTime.UtcNow;
             await InvokeAsync(StateHasChanged);
-        }, null, System.TimeSpan.Zero, System.TimeSpan.FromSeconds(1));
+        }, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
     }
     private async Task LoadThemeAsync()
     {
