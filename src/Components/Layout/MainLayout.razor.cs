@@ -14,17 +14,17 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
     [Inject] private TimeDisplayState TimeMode { get; set; } = default!;
     [Inject] private TimeFormattingService TimeFormat { get; set; } = default!;
-    private System.DateTime currentAppTimeUtc = System.DateTime.UtcNow;
+    private DateTime currentAppTimeUtc = DateTime.UtcNow;
     private System.Threading.Timer? timer;
 
     protected override async Task OnInitializedAsync()
     {
-        currentAppTimeUtc = System.DateTime.UtcNow;
+        currentAppTimeUtc = DateTime.UtcNow;
 
         // Both shared states re-render this layout; Dispose detaches them so the disposed layout
         // is no longer called.
-        ThemeState.OnChange += HandleThemeChanged;
-        TimeMode.OnChange += HandleThemeChanged;
+        ThemeState.OnChange += HandleDisplayStateChanged;
+        TimeMode.OnChange += HandleDisplayStateChanged;
 
         await LoadThemeAsync();
         await LoadTimeDisplayModeAsync();
@@ -33,9 +33,9 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
         // rendering goes through InvokeAsync. The timer keeps running until Dispose.
         timer = new System.Threading.Timer(async _ =>
         {
-            currentAppTimeUtc = System.DateTime.UtcNow;
+            currentAppTimeUtc = DateTime.UtcNow;
             await InvokeAsync(StateHasChanged);
-        }, null, System.TimeSpan.Zero, System.TimeSpan.FromSeconds(1));
+        }, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
     }
     private async Task LoadThemeAsync()
     {
@@ -49,11 +49,11 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
             // An empty settings table or a null scheme falls back to "Purple", the same value the
             // catch uses, so a theme is always set.
-            ThemeState.SetScheme(saved?.Scheme ?? "Purple");
+            ThemeState.SetScheme(saved?.Scheme ?? AppThemeSchemes.Default);
         }
         catch
         {
-            ThemeState.SetScheme("Purple");
+            ThemeState.SetScheme(AppThemeSchemes.Default);
         }
     }
     private async Task LoadTimeDisplayModeAsync()
@@ -68,21 +68,21 @@ public partial class MainLayout : LayoutComponentBase, IDisposable
 
             // Missing rows and failures both fall back to "ServerLocal", so the clock label shows
             // "Server Time" unless UTC is saved.
-            TimeMode.SetMode(setting?.Mode ?? "ServerLocal");
+            TimeMode.SetMode(setting?.Mode ?? TimeDisplayModes.ServerLocal);
         }
         catch
         {
-            TimeMode.SetMode("ServerLocal");
+            TimeMode.SetMode(TimeDisplayModes.ServerLocal);
         }
     }
-    private void HandleThemeChanged()
+    private void HandleDisplayStateChanged()
     {
         _ = InvokeAsync(StateHasChanged);
     }
     public void Dispose()
     {
         timer?.Dispose();
-        ThemeState.OnChange -= HandleThemeChanged;
-        TimeMode.OnChange -= HandleThemeChanged;
+        ThemeState.OnChange -= HandleDisplayStateChanged;
+        TimeMode.OnChange -= HandleDisplayStateChanged;
     }
 }

@@ -55,7 +55,7 @@ public partial class AddSensor : IDisposable
     }
 
     private bool SelectedSensorSupportsWaterTank =>
-        selectedSensorType?.Channels.Any(c => string.Equals(c.ChannelKey, "distance_cm", StringComparison.OrdinalIgnoreCase)) == true;
+        selectedSensorType?.Channels.Any(c => string.Equals(c.ChannelKey, Services.SensorDerivedTelemetryService.DistanceCmKey, StringComparison.OrdinalIgnoreCase)) == true;
 
     private bool SelectedSensorSupportsWeatherStation =>
         selectedSensorType is not null &&
@@ -429,12 +429,10 @@ public partial class AddSensor : IDisposable
 
             // The build is queued only after the sensor is committed. If queuing throws, the
             // sensor stays saved and only the error message is shown.
-            var newBuildId = await FirmwareBuildSvc.QueueBuildAsync(
+            buildId = await FirmwareBuildSvc.QueueBuildAsync(
                 board.BoardId,
                 "SensorAdded",
                 $"Sensor added: {sensor.AliasName} ({sensorType.Name})");
-
-            buildId = newBuildId;
             buildStatus = "Queued";
             buildLog = string.Empty;
 
