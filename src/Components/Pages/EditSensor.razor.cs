@@ -16,7 +16,7 @@ public partial class EditSensor
     private Sensor sensor = null!;
     private bool isLoading = true;
     private bool isSaving = false;
-    private string errorMessage = string.Empty;
+    private string message = string.Empty;
 
     protected override async Task OnInitializedAsync()
     {
@@ -42,7 +42,7 @@ public partial class EditSensor
     {
         if (sensor == null) return;
 
-        errorMessage = string.Empty;
+        message = string.Empty;
         isSaving = true;
 
         try
@@ -55,7 +55,7 @@ public partial class EditSensor
             
             if (existingSensor == null)
             {
-                errorMessage = "Sensor not found.";
+                message = "Sensor not found.";
                 return;
             }
 
@@ -69,14 +69,14 @@ public partial class EditSensor
             await db.SaveChangesAsync();
             
             // Show success message and navigate back
-            errorMessage = "Sensor saved successfully!";
+            message = "Sensor saved successfully!";
             // Holds the message on screen for one second before leaving the page.
             await Task.Delay(1000);
             Navigation.NavigateTo("/sensors");
         }
         catch (Exception ex)
         {
-            errorMessage = $"Error: {ex.Message}";
+            message = $"Error: {ex.Message}";
         }
         finally
         {
