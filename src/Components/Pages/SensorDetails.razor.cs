@@ -14,7 +14,6 @@ namespace EvdeLia.Components.Pages
     [Authorize]
     [Route("/sensors/{SensorId:int}/details")]
     [InteractiveServerMode]
-    [Authorize]
     public class SensorDetails : ComponentBase, IDisposable
     {
         [Parameter]

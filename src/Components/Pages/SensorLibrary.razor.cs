@@ -169,7 +169,6 @@ namespace EvdeLia.Components.Pages
 
     [global::Microsoft.AspNetCore.Authorization.AuthorizeAttribute]
     [Microsoft.AspNetCore.Components.RouteAttribute("/sensor-library")]
-    [global::Microsoft.AspNetCore.Authorization.AuthorizeAttribute]
     [SensorLibrary.__PrivateComponentRenderModeAttribute]
     public partial class SensorLibrary : Microsoft.AspNetCore.Components.ComponentBase
     {
