@@ -658,13 +658,7 @@ namespace EvdeLia.Components.Pages
         {
             var boardRoleId = sensor?.Board?.RoleId ?? 1;
 
-            var channels = RawEspChannels;
-
-            var rows = channels.Select(c =>
-            {
-                var value = GetExampleValue(c);
-                return $"    \"{c.ChannelKey}\": {value}";
-            });
+            var rows = RawEspChannels.Select(c => $"    \"{c.ChannelKey}\": {GetExampleValue(c)}");
 
             // Doubled braces are literal braces in the interpolated string. With no raw channels
             // the values object is empty apart from a blank line.
