@@ -207,7 +207,7 @@ namespace EvdeLia.Components.Pages
             if (IsLoading)
             {
                 // The colspan of 7 covers the six sortable columns plus Manage; adding a column
-                // means changing this and line 182.
+                // means changing this and the columns array above.
                 builder.AddMarkupContent(44, "<tr><td colspan=\"7\" class=\"empty-cell\">Loading users...</td></tr>");
             }
             else if (!FilteredUsers.Any())
