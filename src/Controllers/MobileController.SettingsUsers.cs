@@ -42,7 +42,7 @@ public partial class MobileController : ControllerBase
         await using var db = await _dbFactory.CreateDbContextAsync();
         // Only the first row is read; with no row the scheme defaults to "Purple".
         var s = await db.AppThemeSettings.AsNoTracking().FirstOrDefaultAsync();
-        return Ok(new { scheme = s?.Scheme ?? "Purple" });
+        return Ok(new { scheme = s?.Scheme ?? AppThemeSchemes.Default });
     }
 
     [HttpPost("settings/theme")]
@@ -54,7 +54,7 @@ public partial class MobileController : ControllerBase
         var s = await db.AppThemeSettings.FirstOrDefaultAsync();
         if (s == null)
         {
-            db.AppThemeSettings.Add(new AppThemeSettings { Scheme = req.Scheme ?? "Purple", UpdatedAtUtc = DateTime.UtcNow });
+            db.AppThemeSettings.Add(new AppThemeSettings { Scheme = req.Scheme ?? AppThemeSchemes.Default, UpdatedAtUtc = DateTime.UtcNow });
         }
         else
         {

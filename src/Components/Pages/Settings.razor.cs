@@ -43,8 +43,8 @@ namespace EvdeLia.Components.Pages
         private bool IsSavingBugSetting = false;
         private bool IsSavingTheme = false;
         private bool IsSavingTimeDisplayMode = false;
-        private string CurrentThemeScheme = "Purple";
-        private string CurrentTimeDisplayMode = "ServerLocal";
+        private string CurrentThemeScheme = AppThemeSchemes.Default;
+        private string CurrentTimeDisplayMode = TimeDisplayModes.ServerLocal;
 
         private bool IsErrorMessage = false;
 
@@ -431,7 +431,7 @@ namespace EvdeLia.Components.Pages
             {
                 var newSetting = new AppThemeSettings
                 {
-                    Scheme = "Purple",
+                    Scheme = AppThemeSchemes.Default,
                     UpdatedAtUtc = DateTime.UtcNow
                 };
 
@@ -517,7 +517,7 @@ namespace EvdeLia.Components.Pages
             {
                 var newSetting = new TimeDisplaySettings
                 {
-                    Mode = "ServerLocal",
+                    Mode = TimeDisplayModes.ServerLocal,
                     UpdatedAtUtc = DateTime.UtcNow
                 };
 
