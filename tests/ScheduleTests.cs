@@ -222,6 +222,14 @@ public class ScheduleTests : ScheduleTestBase, IClassFixture<ScheduleAppFactory>
             Assert.Equal(("GreaterThan", 30.0), (condition.Operator, condition.NumericValue!.Value));
         }
 
+        await page.InvokeAsync(() => Button("EDIT").ClickAsync(new()));
+        Assert.Equal("true", Field(page, "Condition Status", "select").GetAttribute("value"));
+        await page.InvokeAsync(() => Field(page, "Condition Status", "select").ChangeAsync(new() { Value = "false" }));
+        await page.InvokeAsync(() => Button("SAVE SENSOR CONDITION").ClickAsync(new()));
+        page.WaitForAssertion(() => Assert.Contains("Sensor condition updated.", page.Markup));
+        await using (var db = _factory.CreateDb())
+            Assert.False((await db.ScheduleSensorConditions.SingleAsync(c => c.ScheduleId == scheduleId)).IsEnabled);
+
         await page.InvokeAsync(() => Button("DELETE").ClickAsync(new()));
         page.WaitForAssertion(() => Assert.Contains("Sensor condition deleted.", page.Markup));
         await page.InvokeAsync(() => Button("DELETE SCHEDULE").ClickAsync(new()));

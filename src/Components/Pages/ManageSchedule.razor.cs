@@ -430,25 +430,11 @@ namespace EvdeLia.Components.Pages
 
             RenderConditionFields(builder, 2, "Edit Sensor Condition", EditCondition, dataType);
 
+            // The bool is bound through a select holding the strings "true" and "false".
             RenderDetailBox(builder, 3, "detail-box", "Condition Status", box =>
-            {
-                box.OpenElement(0, "select");
-                box.AddAttribute(1, "class", "form-select");
-                // The bool is bound through a select holding the strings "true" and "false".
-                // BindConverter parses those strings back into the bool.
-                box.AddAttribute(2, "value", BindConverter.FormatValue(EditCondition.IsEnabled));
-                box.AddAttribute(3, "onchange", EventCallback.Factory.CreateBinder(this, (bool value) => EditCondition.IsEnabled = value, EditCondition.IsEnabled));
-                box.SetUpdatesAttributeName("value");
-                box.OpenElement(4, "option");
-                box.AddAttribute(5, "value", "true");
-                box.AddContent(6, "Enabled");
-                box.CloseElement();
-                box.OpenElement(7, "option");
-                box.AddAttribute(8, "value", "false");
-                box.AddContent(9, "Disabled");
-                box.CloseElement();
-                box.CloseElement();
-            });
+                RenderStringSelect(box, 0, EditCondition.IsEnabled ? "true" : "false", value => EditCondition.IsEnabled = value == "true",
+                    ("true", "Enabled"),
+                    ("false", "Disabled")));
 
             builder.OpenElement(4, "div");
             builder.AddAttribute(5, "class", "detail-box full-width");
