@@ -302,10 +302,8 @@ public class FirmwareBuildTests : IClassFixture<FirmwareFactory>
         var key = _factory.Services.GetRequiredService<BoardKeyService>().Key;
         var baseSketch = await (await WebClient.SignedInAsync(_factory)).GetStringAsync($"/boards/firmware/{board.RoleId}/base-sketch");
 
-        var build = await _factory.WaitForBuildAsync(await Builds.QueueBuildAsync(board.BoardId, "ManualSync", "key"), "Success", "Failed");
+        var sketch = await BuildSketchAsync(board);
 
-        Assert.Equal("Success", build.Status);
-        var sketch = File.ReadAllText(Path.Combine(_factory.AppDataPath, "firmware", "sketches", $"AHAP_Board_{board.RoleId}", $"AHAP_Board_{board.RoleId}.ino"));
         foreach (var generated in new[] { baseSketch, sketch })
         {
             Assert.Contains($"BOARD_KEY        = \"{key}\";", generated);

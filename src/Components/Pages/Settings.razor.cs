@@ -372,25 +372,14 @@ namespace EvdeLia.Components.Pages
             // This renders the disabled button, the spinner and the cleared log before the long
             // download starts.
             StateHasChanged();
-            // The progress callback returns void, so it cannot await. InvokeAsync moves each
-            // log line and re-render onto the renderer's context, because the service may raise
-            // messages from another thread.
-            bool success = await ArduinoCli.DownloadAndInstallAsync(msg =>
-            {
-                InvokeAsync(() => cliLog.Add(msg));
-                InvokeAsync(StateHasChanged);
-            });
+            bool success = await ArduinoCli.DownloadAndInstallAsync(AddCliLogLine);
             // The core is only installed after a successful download. On failure the log keeps the
             // download messages and the status check below still runs.
             if (success)
             {
                 cliLog.Add("Installing ESP32 core...");
                 await InvokeAsync(StateHasChanged);
-                await ArduinoCli.InstallEsp32CoreAsync(msg =>
-                {
-                    InvokeAsync(() => cliLog.Add(msg));
-                    InvokeAsync(StateHasChanged);
-                });
+                await ArduinoCli.InstallEsp32CoreAsync(AddCliLogLine);
             }
             // Status is rechecked before the busy flag clears. The render that follows the
             // completed handler then shows the new state and the right button together.
@@ -400,16 +389,23 @@ namespace EvdeLia.Components.Pages
             cliActionInProgress = false;
         }
 
+        /// <summary>
+        /// The tools' progress callback. It returns void, so it cannot await. InvokeAsync moves each
+        /// log line and re-render onto the renderer's context, because the service may raise
+        /// messages from another thread.
+        /// </summary>
+        private void AddCliLogLine(string msg) => InvokeAsync(() =>
+        {
+            cliLog.Add(msg);
+            StateHasChanged();
+        });
+
         private async Task InstallCore()
         {
             cliActionInProgress = true;
             cliLog.Clear();
             StateHasChanged();
-            await ArduinoCli.InstallEsp32CoreAsync(msg =>
-            {
-                InvokeAsync(() => cliLog.Add(msg));
-                InvokeAsync(StateHasChanged);
-            });
+            await ArduinoCli.InstallEsp32CoreAsync(AddCliLogLine);
             await CheckCli();
             cliActionInProgress = false;
         }
